@@ -147,13 +147,17 @@ namespace Comms.Network
     private void ReadCompleted(IAsyncResult iResult)
     {
       SyncObj_t syncObj = (SyncObj_t)iResult.AsyncState;
-      Int32 bytesRead = syncObj.updSocket.EndReceiveFrom(iResult, ref syncObj.endPoint); //Returns the number of bytes read from the udp port
       try
       {
+        Int32 bytesRead = syncObj.updSocket.EndReceiveFrom(iResult, ref syncObj.endPoint); //Returns the number of bytes read from the udp port
         if (DataReceived != null)
         {
           DataReceived(syncObj.rxBuf, bytesRead, (IPEndPoint)syncObj.endPoint); //Call DataReceived()
         }
+      }
+      catch (Exception ex) when (ex is ObjectDisposedException || ex is SocketException)
+      {
+        // Closing the socket completes the pending receive; nothing was read
       }
       finally
       {

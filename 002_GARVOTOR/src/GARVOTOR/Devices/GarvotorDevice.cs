@@ -466,7 +466,7 @@ namespace GARVOTOR.Devices
       /// Filtered send for routine traffic: dropped while the device is in bootloader mode or while
       /// the block counter is above zero.
       /// </summary>
-      public void SendMsg(int cmd, int timeout, byte[] data)
+      public void SendMsg(int cmd, int timeout, byte[] data = null)
       {
          if (mode != DeviceMode.Bootloader)
          {

@@ -864,7 +864,7 @@ namespace GARVOTOR.Devices
 
                 // With no GPS object, or no fix, the row still gets three zero columns so every
                 // row has the same number of fields.
-                if ((gps != null) && (gps.fixQuality != GARVOTOR.core.GPS.FixQualityEnum.NOGPS))
+                if ((gps != null) && (gps.fixQuality != GARVOTOR.core.GPS.FixQuality.invalid))
                 {
                     str += String.Format(culture,
                         ", {0:0.000000}, {1:0.000000}, {2:0.000}\r\n",

@@ -259,7 +259,7 @@ namespace GARVOTOR.Devices
             // Settings reply not received
             if (packet.header.command == (byte)Command.setSettings)
             {
-                GARVOTOR.core.Log.AddLine("Warning: settings failed to update");
+                Log.AddLine("Warning: settings failed to update");
             }
 
         }
@@ -277,7 +277,7 @@ namespace GARVOTOR.Devices
             DataType dataType = DataType.undefined;
             int i = 0;
 
-            if (pid == GarvotorDevice.DevicePid.ISM3D)
+            if (pid == DevicePid.ISM3D)
             {
                 // Every reply is passed to the AHRS handler first, including ones this switch
                 // ignores, so its own commands are processed regardless of dataType.
@@ -285,7 +285,7 @@ namespace GARVOTOR.Devices
 
                 switch (cmd)
                 {
-                    case (Command)GarvotorDevice.GarvotorCommand.getDescriptor:
+                    case (Command)GarvotorDevice.GenericCommand.GetDescriptor:
                         dataType = DataType.descriptor;
                         break;
                     case Command.getStatus:
@@ -358,7 +358,7 @@ namespace GARVOTOR.Devices
                         }
                         break;
                     case Command.setSettings:
-                        GARVOTOR.core.Log.AddLine("Settings updated");
+                        Log.AddLine("Settings updated");
                         break;
                     case Command.getImuCal:
                         dataType = DataType.imuCal;
@@ -423,7 +423,7 @@ namespace GARVOTOR.Devices
                 String line = String.Format(culture, "{0:dd/MM/yy}, {1:H:mm:ss}, {2:0.00}, {3:0.00}, {4:0.00}", DateTime.UtcNow, DateTime.UtcNow, status.heading, status.pitch, status.roll);
                 // Without a GPS fix the position columns are written as zeros so every row keeps
                 // the same column count as the header.
-                if ((gps != null) && (gps.fixQuality != GARVOTOR.core.GPS.Quality.noFix))
+                if ((gps != null) && (gps.fixQuality != GARVOTOR.core.GPS.FixQuality.invalid))
                     line += String.Format(culture, ", {0:0.000000}, {1:0.000000}, {2:0.000}\r\n", gps.Longitude, gps.Latitude, gps.MSLAltitude);
                 else
                     line += ", 0.000000, 0.000000, 0.000\r\n";
@@ -525,7 +525,7 @@ namespace GARVOTOR.Devices
                     NewInfoReceived(DataType.loadedSettings);
             }
             else
-                GARVOTOR.core.Log.AddLine("Invalid Settings file");
+                Log.AddLine("Invalid Settings file");
         }
 
         public void LoadDefaultSettings()
