@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using GARVOTOR.Devices;
-using core;
 using GARVOTOR.core;
 using Comms.Serial;
 using Comms;

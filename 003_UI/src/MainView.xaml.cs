@@ -38,7 +38,7 @@ namespace UI
 
         private void Hyperlink_RequestNavigate(object sender, RequestNavigateEventArgs e)
         {
-            System.Diagnostics.Process.Start("http://www.maker-site.example");
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("http://www.maker-site.example") { UseShellExecute = true });
         }
 
         public string GetDockLayout()

@@ -8,6 +8,8 @@ using System.Windows.Markup;
 using System.Windows.Media;
 using System.Windows.Media.Media3D;
 
+[assembly: XmlnsDefinition("http://helix-toolkit.org/wpf", "HelixToolkit.Wpf")]
+
 namespace HelixToolkit.Wpf
 {
     /// <summary>

@@ -1,9 +1,7 @@
 using System.Windows.Controls;
 using System.Windows;
-using AHRSProtocol;
 using GARVOTOR.Devices;
 using MVVM;
-using GARVOTOR.Controls;
 
 namespace UI.AHRS
 {

@@ -3,7 +3,7 @@ namespace UI.FMD
     using System;
     using System.Windows.Input;
     using GARVOTOR.Devices;
-    using CustomControl.MultiEchoGraph;
+    using static CustomControl.MultiEchoGraph;
     using System.Collections.ObjectModel;
     using System.Collections.Generic;
     using System.Windows;

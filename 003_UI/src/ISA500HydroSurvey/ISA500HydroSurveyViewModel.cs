@@ -524,7 +524,7 @@ namespace UI.ISA500HydroSurvey
 
         private void Gps_NewGPSData()
         {
-            if (Isa500.gps.fixQuality != GPS.fix.fix_none)
+            if (Isa500.gps.fixQuality != GPS.FixQuality.invalid)
             {
                 Longitude = Isa500.gps.Longitude.ToString("0.00000");
                 Latitude = Isa500.gps.Latitude.ToString("0.00000");
@@ -774,7 +774,7 @@ namespace UI.ISA500HydroSurvey
                         double distance = Isa500.status.echoTotalDistance / 2;
 
                         if (Logging == true)
-                            if (Isa500.gps.fixQuality != GPS.fix.fix_none)
+                            if (Isa500.gps.fixQuality != GPS.FixQuality.invalid)
                             {
                                 Isa500.AddToLog(); // log to file
                                 // X is longitude and Y is latitude, matching the column roles that

@@ -1,6 +1,6 @@
 using System;
 using CustomControl;
-using CustomControl.LineGraph3s.xyz;
+using static CustomControl.LineGraph3s;
 using System.Collections.ObjectModel;
 using GARVOTOR.Devices;
 using System.Windows.Media.Media3D;

@@ -186,7 +186,7 @@ namespace seaView
                                         if (!(bool.TryParse(GetAttribute(devNode, "connect"), out con) && Enum.TryParse(GetAttribute(devNode, "interface"), out dInt))) continue;
 
                                         //open port
-                                        if (dInt == PhyType.Serial)
+                                        if (dInt == PhyType.SERIAL)
                                         {
                                             int port = CommsMgr.StrToInt(GetAttribute(devNode, "port"));
                                             int baud;
@@ -289,7 +289,7 @@ namespace seaView
                     if ((device.connection != null) && (device.connection.isOpen)) dataNode.Add(new XAttribute("connect", "true"));
                     else dataNode.Add(new XAttribute("connect", "false"));
 
-                    if (device.connectionInfo.iFace == PhyType.Serial)
+                    if (device.connectionInfo.iFace == PhyType.SERIAL)
                     {
                         dataNode.Add(new XAttribute("port", device.connectionInfo.port), new XAttribute("baud", device.connectionInfo.baud));
                     }
