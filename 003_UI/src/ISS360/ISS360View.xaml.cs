@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Data;
 using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media.Animation;
@@ -30,6 +31,11 @@ namespace UI.ISS360
             
             vm = viewModel;
             DataContext = viewModel;
+            // The chart is a 3D visual with no DataContext: its limits are the view model's.
+            BindingOperations.SetBinding(RadarChart, RadarChartGPU.DataMaxValueProperty, new Binding("ChartMax") { Source = viewModel });
+            BindingOperations.SetBinding(RadarChart, RadarChartGPU.DataMinValueProperty, new Binding("ChartMin") { Source = viewModel });
+            BindingOperations.SetBinding(RadarChart, RadarChartGPU.AxisMaxValueProperty, new Binding("MaxRange") { Source = viewModel });
+            BindingOperations.SetBinding(RadarChart, RadarChartGPU.DataTypeProperty, new Binding("DataType") { Source = viewModel });
         }
         private void TextBox_TextChanged(object sender, TextChangedEventArgs e)
         {

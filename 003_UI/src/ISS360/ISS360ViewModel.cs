@@ -144,6 +144,9 @@ namespace UI.ISS360
                 if (_running == value)
                     return;
                 _running = value;
+                // Sonar lines are requested only while the head runs.
+                if (iss360 != null)
+                    iss360.imagePoller.enabled = _running;
                 NotifyPropertyChanged("Running");
             }
         }
@@ -532,7 +535,7 @@ namespace UI.ISS360
         /// <summary>
         /// Only ISS360Device instances are accepted, and any other device is ignored. The previous
         /// device is closed first so its event handlers are removed before the new handlers are
-        /// attached. Both pollers start disabled.
+        /// attached. Status is polled from the start; the image poller follows Running.
         /// </summary>
         public override void SetDevice(int idx, GarvotorDevice device)
         {
@@ -544,9 +547,9 @@ namespace UI.ISS360
                 iss360.NewInfoReceived += NewInfoReceived;
                 iss360.ConnectionEvent += ConnectionEvent;
                 iss360.statusPoller.interval = 100;
-                iss360.statusPoller.enabled = false;
+                iss360.statusPoller.enabled = true;
                 iss360.imagePoller.interval = 100;
-                iss360.imagePoller.enabled = false;
+                iss360.imagePoller.enabled = Running;
             }
         }
         public override GarvotorDevice GetDevice(int idx)
@@ -706,7 +709,6 @@ namespace UI.ISS360
                 case ISS360Device.DataType.setup:
                     Running = iss360.setup.running;
                     MaxRange = iss360.setup.maxRange;
-                    StepDirection = !iss360.setup.stepClockwies;
                     // This is the inverse of the StepAngleSld setter, giving the slider position
                     // as log2(stepSize / 0.1125). A step of 0.9 gives 3. A step size of 0 gives
                     // negative infinity.
@@ -724,6 +726,9 @@ namespace UI.ISS360
                         Bit16 = true;
                     else
                         Bit16 = false;
+                    // Set last: its setter sends the view's setup, which must already hold the
+                    // received fields, or it would overwrite them on the device.
+                    StepDirection = !iss360.setup.stepClockwies;
                     break;
 
                 case ISS360Device.DataType.adcWaveForm:
