@@ -31,6 +31,11 @@ namespace UI.ISD4000
             {
                 PressureCert cert = new PressureCert();
                 cert.DataContext = this.PressureCalViewModel;
+                // The certificate is never shown: let its pending bindings run, then lay it out.
+                cert.Dispatcher.Invoke(() => { }, System.Windows.Threading.DispatcherPriority.Loaded);
+                cert.Measure(new Size(cert.Width, cert.Height));
+                cert.Arrange(new Rect(0, 0, cert.Width, cert.Height));
+                cert.UpdateLayout();
                 printDialog.PrintVisual(cert, "Pressure Calibration");
             }
         }

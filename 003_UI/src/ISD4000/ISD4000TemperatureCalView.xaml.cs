@@ -39,6 +39,11 @@ namespace UI.ISD4000
             {
                 TemperatureCert cert = new TemperatureCert();
                 cert.DataContext = this.TemperatureCalViewModel;
+                // The certificate is never shown: let its pending bindings run, then lay it out.
+                cert.Dispatcher.Invoke(() => { }, System.Windows.Threading.DispatcherPriority.Loaded);
+                cert.Measure(new Size(cert.Width, cert.Height));
+                cert.Arrange(new Rect(0, 0, cert.Width, cert.Height));
+                cert.UpdateLayout();
                 printDialog.PrintVisual(cert, "Temperature Calibration");
             }
         }

@@ -10,18 +10,11 @@ namespace UI.ISD4000
     public partial class TemperatureCert : UserControl
     {
         /// <summary>
-        /// Certificate view. It is printed without being shown, so it lays itself out once its
-        /// data is set.
+        /// Certificate view with no code-behind logic beyond setup.
         /// </summary>
         public TemperatureCert()
         {
             InitializeComponent();
-            DataContextChanged += (s, e) =>
-            {
-                Measure(new Size(Width, Height));
-                Arrange(new Rect(0, 0, Width, Height));
-                UpdateLayout();
-            };
         }
     }
 }
