@@ -445,6 +445,15 @@ namespace UI
             }
             return devices;
         }
+
+        /// <summary>
+        /// The idx-th device of the hosted applications, as GetDevices orders them; null past the end.
+        /// </summary>
+        public override GarvotorDevice GetDevice(int idx)
+        {
+            List<GarvotorDevice> devices = GetDevices();
+            return idx < devices.Count ? devices[idx] : null;
+        }
         private void ShowConnectionPage()
         {
             // The connection page returns through CloseView, which restores or clears the modal
