@@ -201,6 +201,8 @@ namespace seaView
                                             device.UseUSB(vid, pid);
                                         }
 
+                                        else if (dInt == PhyType.NETWORK) device.UseNetwork();
+
                                         device.isMultiDrop = multi;
                                         if (multi)
                                         {
