@@ -222,7 +222,7 @@ namespace UI.ISS360
                 StepAngleVal = 0.1125 * Math.Pow(2, _stepAngleSld);
             }
         }
-        private double _stepAngleVal;
+        private double _stepAngleVal = 0.1125;
         public double StepAngleVal
         {
             get { return _stepAngleVal; }
@@ -287,7 +287,7 @@ namespace UI.ISS360
             }
         }
 
-        private int _dataType;
+        private int _dataType = 1;
         public int DataType
         {
             get { return _dataType; }
