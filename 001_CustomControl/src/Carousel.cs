@@ -41,14 +41,20 @@ namespace CustomControl
 
         protected override Size MeasureOverride(Size availableSize)
         {
+            Size largest = new Size();
+
             foreach (var child in Children)
             {
                 UIElement c = (UIElement)child;
 
                 c.Measure(availableSize);
+                largest.Width = Math.Max(largest.Width, c.DesiredSize.Width);
+                largest.Height = Math.Max(largest.Height, c.DesiredSize.Height);
             }
 
-            return availableSize;
+            // An unbounded side, as in a StackPanel or ScrollViewer, takes the largest child's size.
+            return new Size(double.IsInfinity(availableSize.Width) ? largest.Width : availableSize.Width,
+                double.IsInfinity(availableSize.Height) ? largest.Height : availableSize.Height);
         }
 
         protected override Size ArrangeOverride(Size finalSize)

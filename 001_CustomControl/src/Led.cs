@@ -127,11 +127,17 @@ namespace CustomControl
             // The static Tick handler finds its Led through Tag.
             timer.Tag = this;
 
+            // FlashNow may already be set by markup or a binding, before the timer existed.
+            if (FlashNow)
+            {
+                timer.Interval = TimeSpan.FromMilliseconds(FlashTime);
+                timer.Start();
+            }
         }
 
 
         /// <summary>
-        /// Ends a flash by showing ColourOff.
+        /// Ends a flash by showing the colour for LedOn.
         /// </summary>
         private static void TimerTick(object sender, EventArgs e)
         {
@@ -139,7 +145,7 @@ namespace CustomControl
 
             var led = (Led)(dis.Tag);
 
-            led.LedColour = led.ColourOff;
+            led.LedColour = led.LedOn ? led.ColourOn : led.ColourOff;
 
             // The timer stops after one tick, so each Start gives exactly one on-period.
             dis.Stop();
@@ -172,6 +178,9 @@ namespace CustomControl
             {
                 led.LedColour = led.ColourOn ;
                 
+                if (led.timer == null)
+                    return;
+
                 // FlashTime is in milliseconds, so 500 keeps the lamp on for half a second.
                 led.timer.Interval = TimeSpan.FromMilliseconds(led.FlashTime);
                 led.timer.Start();

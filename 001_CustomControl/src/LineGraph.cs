@@ -28,13 +28,13 @@ namespace CustomControl
         Typeface typeface;
 
         /// <summary>
-        /// The default collection is created once in the metadata, so every LineGraph without its
-        /// own ItemsSource shares that same instance.
+        /// Each LineGraph gets its own collection in the constructor, so one without a bound
+        /// ItemsSource still draws what is added to it.
         /// </summary>
         [Description("Data points")]
         [Category("Features")]
         public static readonly DependencyProperty ItemsSourceProperty =
-                DependencyProperty.Register("ItemsSource", typeof(ObservableCollection<Point>), typeof(LineGraph), new PropertyMetadata(new ObservableCollection<Point>(), OnDataChanged));
+                DependencyProperty.Register("ItemsSource", typeof(ObservableCollection<Point>), typeof(LineGraph), new PropertyMetadata(null, OnDataChanged));
 
         public ObservableCollection<Point> ItemsSource
         {
@@ -359,6 +359,11 @@ namespace CustomControl
                 observable.CollectionChanged += new NotifyCollectionChangedEventHandler(sender.ItemsSource_CollectionChanged);
                 // A null argument is passed deliberately; the handler reads only the sender.
                 sender.ItemsSource_CollectionChanged(observable, null);
+            }
+            else
+            {
+                sender.points = null;
+                sender.InvalidateVisual();
             };
         }
 
@@ -379,6 +384,8 @@ namespace CustomControl
             // Keeps ticks, labels and lines that fall outside the range from being painted beyond
             // the control.
             ClipToBounds = true;
+
+            ItemsSource = new ObservableCollection<Point>();
         }
 
         protected override void OnRender(DrawingContext drawingContext)
@@ -708,8 +715,8 @@ namespace CustomControl
             drawingContext.Pop();
 
             // Draw the axis line
-            drawingContext.DrawLine(pen, new Point(axisPosition, 0),
-                    new Point(axisPosition, plotArea.Height));
+            drawingContext.DrawLine(pen, new Point(axisPosition, plotArea.Top),
+                    new Point(axisPosition, plotArea.Bottom));
 
             double count;
 

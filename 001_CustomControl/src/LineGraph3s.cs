@@ -50,6 +50,8 @@ namespace CustomControl
         {
             // Keeps lines that are scaled outside the box within the control's bounds.
             this.ClipToBounds = true;
+
+            ItemsSource = new ObservableCollection<xyz>();
         }
 
         #endregion
@@ -58,14 +60,14 @@ namespace CustomControl
 
         [Description("Data points")]
         [Category("Features")]
-        public static readonly DependencyProperty ItemsSourceProperty = DependencyProperty.Register("ItemsSource", typeof(ObservableCollection<xyz>), typeof(LineGraph3s), new PropertyMetadata(new ObservableCollection<xyz>(), OnValueChanged));
+        public static readonly DependencyProperty ItemsSourceProperty = DependencyProperty.Register("ItemsSource", typeof(ObservableCollection<xyz>), typeof(LineGraph3s), new PropertyMetadata(null, OnValueChanged));
         public ObservableCollection<xyz> ItemsSource
         {
             get { return (ObservableCollection<xyz>)GetValue(ItemsSourceProperty); }
             set { SetValue(ItemsSourceProperty, value); }
         }
 
-        public static readonly DependencyProperty LineColourProperty = DependencyProperty.Register("LineColour", typeof(Brush), typeof(LineGraph3s), new UIPropertyMetadata(new SolidColorBrush(Colors.Red)));
+        public static readonly DependencyProperty LineColourProperty = DependencyProperty.Register("LineColour", typeof(Brush), typeof(LineGraph3s), new FrameworkPropertyMetadata(new SolidColorBrush(Colors.Red), FrameworkPropertyMetadataOptions.AffectsRender));
         [Description("Set colour of line")]
         [Category("Features")]
         public Brush LineColour
@@ -74,7 +76,7 @@ namespace CustomControl
             set { SetValue(LineColourProperty, value); }
         }
 
-        public static readonly DependencyProperty XAxisLabelProperty = DependencyProperty.Register("XAxisLabel", typeof(string), typeof(LineGraph3s), new UIPropertyMetadata(""));
+        public static readonly DependencyProperty XAxisLabelProperty = DependencyProperty.Register("XAxisLabel", typeof(string), typeof(LineGraph3s), new FrameworkPropertyMetadata("", FrameworkPropertyMetadataOptions.AffectsRender));
         [Description("X axis lable")]
         [Category("Features")]
         public string XAxisLabel
@@ -83,7 +85,7 @@ namespace CustomControl
             set { SetValue(XAxisLabelProperty, value); }
         }
 
-        public static readonly DependencyProperty YAxisLabelProperty = DependencyProperty.Register("YAxisLabel", typeof(string), typeof(LineGraph3s), new UIPropertyMetadata(""));
+        public static readonly DependencyProperty YAxisLabelProperty = DependencyProperty.Register("YAxisLabel", typeof(string), typeof(LineGraph3s), new FrameworkPropertyMetadata("", FrameworkPropertyMetadataOptions.AffectsRender));
         [Description("Y axis lable")]
         [Category("Features")]
         public string YAxisLabel
@@ -92,7 +94,7 @@ namespace CustomControl
             set { SetValue(YAxisLabelProperty, value); }
         }
 
-        public static readonly DependencyProperty XAxisTextFormatProperty = DependencyProperty.Register("XAxisTextFormat", typeof(string), typeof(LineGraph3s), new UIPropertyMetadata("0"));
+        public static readonly DependencyProperty XAxisTextFormatProperty = DependencyProperty.Register("XAxisTextFormat", typeof(string), typeof(LineGraph3s), new FrameworkPropertyMetadata("0", FrameworkPropertyMetadataOptions.AffectsRender));
         [Description("Format of X axis lable")]
         [Category("Features")]
         public string XAxisTextFormat
@@ -101,7 +103,7 @@ namespace CustomControl
             set { SetValue(XAxisTextFormatProperty, value); }
         }
 
-        public static readonly DependencyProperty YAxisTextFormatProperty = DependencyProperty.Register("YAxisTextFormat", typeof(string), typeof(LineGraph3s), new UIPropertyMetadata("0"));
+        public static readonly DependencyProperty YAxisTextFormatProperty = DependencyProperty.Register("YAxisTextFormat", typeof(string), typeof(LineGraph3s), new FrameworkPropertyMetadata("0", FrameworkPropertyMetadataOptions.AffectsRender));
         [Description("Format of Y axis lable")]
         [Category("Features")]
         public string YAxisTextFormat
@@ -110,7 +112,7 @@ namespace CustomControl
             set { SetValue(YAxisTextFormatProperty, value); }
         }
 
-        public static readonly DependencyProperty YAxisIntervalProperty = DependencyProperty.Register("YAxisInterval", typeof(double), typeof(LineGraph3s), new UIPropertyMetadata(1.0));
+        public static readonly DependencyProperty YAxisIntervalProperty = DependencyProperty.Register("YAxisInterval", typeof(double), typeof(LineGraph3s), new FrameworkPropertyMetadata(1.0, FrameworkPropertyMetadataOptions.AffectsRender));
         [Description("Y axis interval")]
         [Category("Features")]
         public double YAxisInterval
@@ -119,7 +121,7 @@ namespace CustomControl
             set { SetValue(YAxisIntervalProperty, value); }
         }
 
-        public static readonly DependencyProperty XAxisIntervalProperty = DependencyProperty.Register("XAxisInterval", typeof(double), typeof(LineGraph3s), new UIPropertyMetadata(1.0));
+        public static readonly DependencyProperty XAxisIntervalProperty = DependencyProperty.Register("XAxisInterval", typeof(double), typeof(LineGraph3s), new FrameworkPropertyMetadata(1.0, FrameworkPropertyMetadataOptions.AffectsRender));
         [Description("X axis interval")]
         [Category("Features")]
         public double XAxisInterval
@@ -128,7 +130,7 @@ namespace CustomControl
             set { SetValue(XAxisIntervalProperty, value); }
         }
 
-        public static readonly DependencyProperty YAxisMinSpanProperty = DependencyProperty.Register("YAxisMinSpan", typeof(double), typeof(LineGraph3s), new UIPropertyMetadata(1.0));
+        public static readonly DependencyProperty YAxisMinSpanProperty = DependencyProperty.Register("YAxisMinSpan", typeof(double), typeof(LineGraph3s), new FrameworkPropertyMetadata(1.0, FrameworkPropertyMetadataOptions.AffectsRender));
         [Description("Y axis minimum span")]
         [Category("Features")]
         public double YAxisMinSpan
@@ -137,7 +139,7 @@ namespace CustomControl
             set { SetValue(YAxisMinSpanProperty, value); }
         }
 
-        public static readonly DependencyProperty ShowL1Property = DependencyProperty.Register("ShowL1", typeof(bool), typeof(LineGraph3s), new UIPropertyMetadata(true));
+        public static readonly DependencyProperty ShowL1Property = DependencyProperty.Register("ShowL1", typeof(bool), typeof(LineGraph3s), new FrameworkPropertyMetadata(true, FrameworkPropertyMetadataOptions.AffectsRender));
         [Description("Show series 1")]
         [Category("Features")]
         public bool ShowL1
@@ -146,7 +148,7 @@ namespace CustomControl
             set { SetValue(ShowL1Property, value); }
         }
 
-        public static readonly DependencyProperty ShowL2Property = DependencyProperty.Register("ShowL2", typeof(bool), typeof(LineGraph3s), new UIPropertyMetadata(true));
+        public static readonly DependencyProperty ShowL2Property = DependencyProperty.Register("ShowL2", typeof(bool), typeof(LineGraph3s), new FrameworkPropertyMetadata(true, FrameworkPropertyMetadataOptions.AffectsRender));
         [Description("Show series 2")]
         [Category("Features")]
         public bool ShowL2
@@ -155,7 +157,7 @@ namespace CustomControl
             set { SetValue(ShowL2Property, value); }
         }
 
-        public static readonly DependencyProperty ShowL3Property = DependencyProperty.Register("ShowL3", typeof(bool), typeof(LineGraph3s), new UIPropertyMetadata(true));
+        public static readonly DependencyProperty ShowL3Property = DependencyProperty.Register("ShowL3", typeof(bool), typeof(LineGraph3s), new FrameworkPropertyMetadata(true, FrameworkPropertyMetadataOptions.AffectsRender));
         [Description("Show series 3")]
         [Category("Features")]
         public bool ShowL3
@@ -167,9 +169,8 @@ namespace CustomControl
 
         #region Methods
         /// <summary>
-        /// Moves the CollectionChanged subscription from the old collection to the new one. Only
-        /// changes inside the collection trigger a redraw, and points is only refreshed from that
-        /// handler, so a new collection that never changes is never drawn.
+        /// Moves the CollectionChanged subscription from the old collection to the new one and
+        /// takes a snapshot of the new one, since no collection event fires for items already in it.
         /// </summary>
         private static void OnValueChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
@@ -186,7 +187,14 @@ namespace CustomControl
             if (e.NewValue != null)
             {
                 ((INotifyCollectionChanged)e.NewValue).CollectionChanged += control.ItemsSource_CollectionChanged;
+                control.ItemsSource_CollectionChanged(e.NewValue, null);
             }
+            else
+            {
+                control.points = null;
+                control.InvalidateVisual();
+            }
+
         }
 
         /// <summary>
@@ -210,8 +218,8 @@ namespace CustomControl
         }
 
         /// <summary>
-        /// Draws both axes and then one polyline per shown series: red for x, green for y, blue for
-        /// z. LineColour is not read here.
+        /// Draws both axes and then one polyline per shown series: LineColour (red by default) for
+        /// x, green for y, blue for z.
         /// </summary>
         public void DrawGraph(DrawingContext drawingContext)
         {
@@ -296,7 +304,7 @@ namespace CustomControl
 
                 if (ShowL1)
                 {
-                    myPen.Brush = new SolidColorBrush(Colors.Red);
+                    myPen.Brush = LineColour;
                     myPen.Thickness = 2;
                     // The first point is the start of the line. Each segment then ends at the next
                     // point, so a single point draws nothing.

@@ -16,13 +16,12 @@ namespace CustomControl
 	public class MultiEchoGraph : Control
 	{
 		/// <summary>
-		/// The default collection instance is shared by every MultiEchoGraph that never sets
-		/// ItemsSource. OnValueChanged does not run for that default, so its changes are never
-		/// observed.
+		/// Each MultiEchoGraph gets its own collection in the constructor, so one that never sets
+		/// ItemsSource still draws what is added to it.
 		/// </summary>
 		[Description("Data points"), Category("Features")]
 		public static readonly DependencyProperty ItemsSourceProperty = DependencyProperty.Register("ItemsSource", typeof(ObservableCollection<EchoPoint>), typeof(MultiEchoGraph), 
-			new PropertyMetadata(new ObservableCollection<EchoPoint>(), OnValueChanged)); 
+			new PropertyMetadata(null, OnValueChanged)); 
 
 		public static readonly DependencyProperty PlotAreaMarginProperty = DependencyProperty.Register("PlotAreaMargin", typeof(Thickness), typeof(MultiEchoGraph), 
 			new UIPropertyMetadata(new Thickness(30, 10, 10, 30))); 
@@ -207,9 +206,8 @@ namespace CustomControl
 		}
 
 		/// <summary>
-		/// Moves the CollectionChanged handler from the old collection to the new one. It does not
-		/// refresh the points snapshot or redraw, so a newly assigned collection shows only after
-		/// its next change.
+		/// Moves the CollectionChanged handler from the old collection to the new one, and takes a
+		/// snapshot of the new one, since no collection event fires for points already in it.
 		/// </summary>
 		private static void OnValueChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
 		{
@@ -222,6 +220,12 @@ namespace CustomControl
 			if (e.NewValue != null)
 			{
 				((ObservableCollection<EchoPoint>)e.NewValue).CollectionChanged += ctrl.ItemsSource_CollectionChanged;
+				ctrl.ItemsSource_CollectionChanged(e.NewValue, null);
+			}
+			else
+			{
+				ctrl.points = null;
+				ctrl.InvalidateVisual();
 			}
 		}
 
@@ -238,6 +242,8 @@ namespace CustomControl
 		public MultiEchoGraph()
 		{
 			this.ClipToBounds = true;
+
+			ItemsSource = new ObservableCollection<EchoPoint>();
 		}
 
 		protected override void OnRender(DrawingContext drawingContext)
@@ -248,7 +254,7 @@ namespace CustomControl
 		}
 
 		/// <summary>
-		/// Axis ranges come from the data's n (x) and p (y) extremes. Any non-NaN XAxis/YAxis
+		/// Axis ranges come from the data's n (x) and +p and -p (y) extremes. Any non-NaN XAxis/YAxis
 		/// Min/Max property overrides them, and a MinSpan widens the maximum when the range is
 		/// narrower than the span.
 		/// </summary>
@@ -283,10 +289,11 @@ namespace CustomControl
 						xAxisMaxValue = points[loop].n;
 					if (points[loop].n < xAxisMinValue)
 						xAxisMinValue = points[loop].n;
-					if (points[loop].p > yAxisMaxValue)
-						yAxisMaxValue = points[loop].p;
-					if (points[loop].p < yAxisMinValue)
-						yAxisMinValue = points[loop].p;
+					// Each bar runs from +p to -p, so both ends take part in the y range.
+					if (System.Math.Abs(points[loop].p) > yAxisMaxValue)
+						yAxisMaxValue = System.Math.Abs(points[loop].p);
+					if (-System.Math.Abs(points[loop].p) < yAxisMinValue)
+						yAxisMinValue = -System.Math.Abs(points[loop].p);
 				}
 
 				if (!double.IsNaN(XAxisMinValue)) xAxisMinValue = XAxisMinValue;

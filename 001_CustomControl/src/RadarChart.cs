@@ -26,7 +26,7 @@ namespace CustomControl
 			typeof(RadarChart), new PropertyMetadata(new ObservableCollection<RadarChartData>(), OnDataChanged));
 
 		public static readonly DependencyProperty LineColourProperty = DependencyProperty.Register("LineColour", typeof(Brush), typeof(RadarChart),
-			new UIPropertyMetadata(new SolidColorBrush(Colors.Red)));
+			new UIPropertyMetadata(new SolidColorBrush(Colors.Red), PropertyChangedRedraw));
 
 		public static readonly DependencyProperty CurrentAngleProperty = DependencyProperty.Register("CurrentAngle", typeof(double), typeof(RadarChart),
 			new UIPropertyMetadata(0d, PropertyChangedRedraw));
@@ -94,6 +94,11 @@ namespace CustomControl
 				// handler never reads the args.
 				ctrl.ItemsSource_CollectionChanged(newdata, null);
 			}
+			else
+			{
+				ctrl.radarChartData = new ObservableCollection<RadarChartData>();
+				ctrl.InvalidateVisual();
+			}
 		}
 
 		private void ItemsSource_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
@@ -133,14 +138,14 @@ namespace CustomControl
 				ringPen.Thickness = 2;
 
 				Pen linePen = new Pen();
-				linePen.Brush = new SolidColorBrush(Colors.Red);
+				linePen.Brush = LineColour;
 				linePen.Thickness = 1;
 
 				drawingContext.DrawEllipse(null, ringPen, center, halfRadius, halfRadius);
 
 				drawingContext.DrawImage(RenderImageData((int)radius), new Rect(center.X - halfRadius, center.Y - halfRadius, radius, radius));
-				// The line always uses its own red pen; LineColour is not read here.
-				drawingContext.DrawLine(linePen, center, GetPoint(center, halfRadius, CurrentAngle));
+				drawingContext
+.DrawLine(linePen, center, GetPoint(center, halfRadius, CurrentAngle));
 			}
 		}
 

@@ -317,11 +317,11 @@ namespace CustomControl
 
             RenderImageLine(data, ref img, width, height, xScale);
 
+            RenderAxis(ref img, width, height);
+
             BitmapSource image7 = BitmapSource.Create(width, height, 96, 96, PixelFormats.Bgra32, null, img, width * 4);
             image7.Freeze();
             var material = new DiffuseMaterial(new ImageBrush(image7) { });
-
-            RenderAxis(ref img, width, height);
 
             return material;
         }

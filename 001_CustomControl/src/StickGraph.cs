@@ -7,13 +7,13 @@ namespace CustomControl
 {
     public class StickGraph : Control
     {
-        public static readonly DependencyProperty MinProperty = DependencyProperty.Register("Min", typeof(double), typeof(StickGraph), new UIPropertyMetadata(0.0));
-        public static readonly DependencyProperty MaxProperty = DependencyProperty.Register("Max", typeof(double), typeof(StickGraph), new UIPropertyMetadata(1.0));
+        public static readonly DependencyProperty MinProperty = DependencyProperty.Register("Min", typeof(double), typeof(StickGraph), new UIPropertyMetadata(0.0, PropertyChangedRedraw));
+        public static readonly DependencyProperty MaxProperty = DependencyProperty.Register("Max", typeof(double), typeof(StickGraph), new UIPropertyMetadata(1.0, PropertyChangedRedraw));
         public static readonly DependencyProperty Value1Property = DependencyProperty.Register("Value1", typeof(double), typeof(StickGraph), new UIPropertyMetadata((double)+0.1, PropertyChangedRedraw));
         public static readonly DependencyProperty Value2Property = DependencyProperty.Register("Value2", typeof(double), typeof(StickGraph), new UIPropertyMetadata((double)+0.5, PropertyChangedRedraw));
-        public static readonly DependencyProperty Brush1Property = DependencyProperty.Register("Brush1", typeof(System.Windows.Media.Brush), typeof(StickGraph), new UIPropertyMetadata(new SolidColorBrush(Colors.Red)));
-        public static readonly DependencyProperty Brush2Property = DependencyProperty.Register("Brush2", typeof(System.Windows.Media.Brush), typeof(StickGraph), new UIPropertyMetadata(new SolidColorBrush(Colors.Green)));
-        public static readonly DependencyProperty HorizontalProperty = DependencyProperty.Register("Horizontal", typeof(bool), typeof(StickGraph), new UIPropertyMetadata(true));
+        public static readonly DependencyProperty Brush1Property = DependencyProperty.Register("Brush1", typeof(System.Windows.Media.Brush), typeof(StickGraph), new UIPropertyMetadata(new SolidColorBrush(Colors.Red), PropertyChangedRedraw));
+        public static readonly DependencyProperty Brush2Property = DependencyProperty.Register("Brush2", typeof(System.Windows.Media.Brush), typeof(StickGraph), new UIPropertyMetadata(new SolidColorBrush(Colors.Green), PropertyChangedRedraw));
+        public static readonly DependencyProperty HorizontalProperty = DependencyProperty.Register("Horizontal", typeof(bool), typeof(StickGraph), new UIPropertyMetadata(true, PropertyChangedRedraw));
 
         [System.ComponentModel.Description("Set the minimum"), System.ComponentModel.Category("Features")]
         public double Min
@@ -92,12 +92,13 @@ namespace CustomControl
                     value2 = Min;
                 }
                 // Worked example: width 102, Min -1, Max 1 gives a scale of 50 px per unit and an
-                // offset of 50, so zero sits mid-width and Value1 0.5 ends at 75. If Max equals
-                // Min, the scale is infinite or NaN rather than an exception.
+                // offset of 50, so zero sits mid-width and Value1 0.5 ends at 75. Bars start at
+                // zero, or at the nearer end when zero is outside Min..Max. If Max equals Min, the
+                // scale is infinite or NaN rather than an exception.
                 double scale = (ActualWidth - 2) / (Max - Min);
-                double offset = Math.Abs(scale * (0 - Min));
-                double fillbar1 = Math.Abs(offset + (scale * value1));
-                double fillbar2 = Math.Abs(offset + (scale * value2));
+                double offset = scale * (Math.Min(Math.Max(0, Min), Max) - Min);
+                double fillbar1 = Math.Abs(scale * (value1 - Min));
+                double fillbar2 = Math.Abs(scale * (value2 - Min));
                 // Keeps both bar ends between 0 and ActualWidth - 2, the span the scale maps
                 // Min..Max onto.
                 if (fillbar1 > ActualWidth - 2)
@@ -125,20 +126,20 @@ namespace CustomControl
             else
             {
                 double scaley = (ActualHeight - 2) / (Max - Min);
-                double fillbar1y = scaley * Value1;
-                // Rect throws ArgumentException on a negative width or height, so Value1 must
-                // scale to a non-negative height and ActualWidth must be at least 2. Height 102,
-                // Min 0, Max 1: Value1 0.3 is 30 px tall, top at 70.
+                double fillbar1y = Math.Max(0, scaley * (Value1 - Min));
+                // Rect throws ArgumentException on a negative width or height, so a Value1 below
+                // Min draws nothing and ActualWidth must be at least 2. Height 102, Min 0, Max 1:
+                // Value1 0.3 is 30 px tall, top at 70.
                 drawingContext.DrawRectangle(Brush1, null, new Rect(1, ActualHeight - 2 - fillbar1y, ActualWidth - 2, fillbar1y));
 
                 double scaley2 = (ActualHeight - 2) / (Max - Min);
-                double fillbar2y = scaley2 * Value2;
-                // Bar 2 is drawn only when its scaled height exceeds bar 1's; otherwise only bar 1
-                // shows.
+                double fillbar2y = scaley2 * (Value2 - Min);
+                // Bar 2 is drawn only when its scaled height exceeds bar 1's, stacked on top of
+                // bar 1; otherwise only bar 1 shows.
                 if (fillbar1y < fillbar2y)
                 {
                     fillbar2y -= fillbar1y;
-                    drawingContext.DrawRectangle(Brush2, null, new Rect(1, ActualHeight - 2 - fillbar2y, ActualWidth - 2, fillbar2y));
+                    drawingContext.DrawRectangle(Brush2, null, new Rect(1, ActualHeight - 2 - fillbar1y - fillbar2y, ActualWidth - 2, fillbar2y));
                 }
             }
         }
