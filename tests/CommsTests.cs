@@ -99,6 +99,19 @@ public class CommsTests
         Assert.False(new PacketV1().Deserialise(frame, 10));
     }
 
+    [Fact]
+    public void SixtyFourBitFieldReadsBackWithTheFieldAfterIt()
+    {
+        byte[] data = new byte[12];
+        int offset = 0;
+        Comms.CommsMgr.Pack64BitValue(0x0102030405060708, data, ref offset);
+        Comms.CommsMgr.Pack32BitValue(99, data, ref offset);
+
+        offset = 0;
+        Assert.Equal(0x0102030405060708, Comms.CommsMgr.Get64BitValue(data, ref offset));
+        Assert.Equal(99, Comms.CommsMgr.Get32BitValue(data, ref offset));
+    }
+
     static byte[] Nmea(string body, int checksumDelta = 0)
     {
         byte sum = 0;

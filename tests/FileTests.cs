@@ -52,13 +52,25 @@ public class FileTests : IDisposable
     }
 
     [Fact]
-    public void HexFileWithBadChecksumFails()
+    public void HexFileWithBadLineFails()
     {
         string line = HexLine(0, 0, 1, 2, 3);
-        string path = WriteHex(line.Substring(0, line.Length - 2) + "00", ":00000001FF");
         var image = new Firmware();
 
-        Assert.False(new HexFile(ref image).LoadFile(path));
+        Assert.False(new HexFile(ref image).LoadFile(WriteHex(line.Substring(0, line.Length - 2) + "00", ":00000001FF")));
+        Assert.False(new HexFile(ref image).LoadFile(WriteHex(line.Replace('1', 'G'), ":00000001FF")));
+        Assert.False(new HexFile(ref image).LoadFile(WriteHex(":0300000001FD", ":00000001FF")));
+    }
+
+    [Fact]
+    public void FirmwareCopiesToTheGivenOffset()
+    {
+        var image = new Firmware();
+        new HexFile(ref image).LoadFile(GoodHex());
+        byte[] data = new byte[4];
+
+        Assert.Equal(2, image.GetFirmware(ref data, 3, 2));
+        Assert.Equal(new byte[] { 0, 0, 0, 2, 3, 4, 5 }, data);
     }
 
     [Fact]

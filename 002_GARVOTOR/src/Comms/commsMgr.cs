@@ -188,8 +188,7 @@ namespace Comms
         }
 
         /// <summary>
-        /// Only four bytes are read and the offset moves by four, while Pack64BitValue writes
-        /// eight.
+        /// Reads the eight bytes that Pack64BitValue writes.
         /// </summary>
         public static Int64 Get64BitValue(byte[] data, ref int offset)
         {
@@ -199,6 +198,10 @@ namespace Comms
             val |= (Int64)data[offset++] << 8;
             val |= (Int64)data[offset++] << 16;
             val |= (Int64)data[offset++] << 24;
+            val |= (Int64)data[offset++] << 32;
+            val |= (Int64)data[offset++] << 40;
+            val |= (Int64)data[offset++] << 48;
+            val |= (Int64)data[offset++] << 56;
             return val;
         }
 

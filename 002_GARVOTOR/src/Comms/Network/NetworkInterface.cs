@@ -185,7 +185,7 @@ namespace Comms.Network
         {
           try
           {
-            udpSocket.SendTo(bytes, bytes.Length, SocketFlags.None, endPoint);
+            udpSocket.SendTo(bytes, length, SocketFlags.None, endPoint);
           }
           catch (Exception ex)
           {

@@ -245,6 +245,7 @@ namespace GARVOTOR.Devices
          }
          connectionInfo.interfaceError = false;
          commsEventsubscribed = false;
+         DiscoverDeviceTmr.Stop();
          connected = false;
          pid = DevicePid.Unknown;
          mode = DeviceMode.Unknown;

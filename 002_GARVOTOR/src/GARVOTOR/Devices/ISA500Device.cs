@@ -786,14 +786,11 @@ namespace GARVOTOR.Devices
             o++;
 
             CommsMgr.Pack32BitValue(settings.pingAutoIntervalMs, data, ref o);
-            // The first byte is the character count, followed by the UTF-8 bytes in a 20-byte
-            // slot. The offset then moves a full 20 bytes so the fields after it land where the
-            // reader expects them.
-            data[o++] = (byte)settings.pingInterrogationStr.Count();
-            // The copy length is the character count, not the encoded byte count. Non-ASCII text
-            // would therefore be cut short, and strings longer than the slot spill into the
-            // following fields.
-            System.Buffer.BlockCopy(Encoding.UTF8.GetBytes(settings.pingInterrogationStr), 0, data, o, settings.pingInterrogationStr.Length);
+            // The first byte is the UTF-8 byte count, cut to the 20-byte slot that the bytes
+            // follow in. The offset then moves a full 20 bytes so the fields after it land where
+            // the reader expects them.
+            data[o++] = (byte)Math.Min(Encoding.UTF8.GetByteCount(settings.pingInterrogationStr), 20);
+            System.Buffer.BlockCopy(Encoding.UTF8.GetBytes(settings.pingInterrogationStr), 0, data, o, data[o - 1]);
             o += 20;
 
             data[o] = 0;
@@ -808,8 +805,8 @@ namespace GARVOTOR.Devices
             o++;
 
             CommsMgr.Pack32BitValue(settings.ahrsAutoIntervalMs, data, ref o);
-            data[o++] = (byte)settings.ahrsInterrogationStr.Count();
-            System.Buffer.BlockCopy(Encoding.UTF8.GetBytes(settings.ahrsInterrogationStr), 0, data, o, settings.ahrsInterrogationStr.Length);
+            data[o++] = (byte)Math.Min(Encoding.UTF8.GetByteCount(settings.ahrsInterrogationStr), 20);
+            System.Buffer.BlockCopy(Encoding.UTF8.GetBytes(settings.ahrsInterrogationStr), 0, data, o, data[o - 1]);
             // The AHRS string slot is also fixed at 20 bytes.
             o += 20;
 

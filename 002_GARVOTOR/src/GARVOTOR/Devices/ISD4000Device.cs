@@ -921,10 +921,10 @@ namespace GARVOTOR.Devices
             if (settings.depthUseString) data[offset] |= (1 << 3);
             offset++;
             CommsMgr.Pack32BitValue(settings.depthAutoIntervalMs, data, ref offset);
-            // The length byte and the copy both use the character count, and the copy writes from
-            // the UTF-8 bytes into the fixed 20-byte slot.
-            data[offset++] = (byte)settings.depthInterrogationStr.Length;
-            System.Buffer.BlockCopy(System.Text.Encoding.UTF8.GetBytes(settings.depthInterrogationStr), 0, data, offset, settings.depthInterrogationStr.Length);
+            // The length byte and the copy both use the UTF-8 byte count, cut to the fixed 20-byte
+            // slot.
+            data[offset++] = (byte)Math.Min(System.Text.Encoding.UTF8.GetByteCount(settings.depthInterrogationStr), 20);
+            System.Buffer.BlockCopy(System.Text.Encoding.UTF8.GetBytes(settings.depthInterrogationStr), 0, data, offset, data[offset - 1]);
             offset += 20;
 
             data[offset] = 0x00;
@@ -932,15 +932,15 @@ namespace GARVOTOR.Devices
             if (settings.ahrsUseString) data[offset] |= (1 << 3);
             offset++;
             CommsMgr.Pack32BitValue(settings.ahrsAutoIntervalMs, data, ref offset);
-            data[offset++] = (byte)settings.ahrsInterrogationStr.Length;
-            System.Buffer.BlockCopy(System.Text.Encoding.UTF8.GetBytes(settings.ahrsInterrogationStr), 0, data, offset, settings.ahrsInterrogationStr.Length);
+            data[offset++] = (byte)Math.Min(System.Text.Encoding.UTF8.GetByteCount(settings.ahrsInterrogationStr), 20);
+            System.Buffer.BlockCopy(System.Text.Encoding.UTF8.GetBytes(settings.ahrsInterrogationStr), 0, data, offset, data[offset - 1]);
             offset += 20;
 
             data[offset] = 0x00;
             if (settings.useTareString) data[offset] |= (1 << 0);
             offset++;
-            data[offset++] = (byte)settings.tareStr.Length;
-            System.Buffer.BlockCopy(System.Text.Encoding.UTF8.GetBytes(settings.tareStr), 0, data, offset, settings.tareStr.Length);
+            data[offset++] = (byte)Math.Min(System.Text.Encoding.UTF8.GetByteCount(settings.tareStr), 20);
+            System.Buffer.BlockCopy(System.Text.Encoding.UTF8.GetBytes(settings.tareStr), 0, data, offset, data[offset - 1]);
             offset += 20;
 
             // Only the ids are sent. The count bytes read from the device have no slot here.
@@ -1006,7 +1006,7 @@ namespace GARVOTOR.Devices
         /// Sends a pressure calibration: the date (4 bytes), six zero-padded text fields of 21, 51,
         /// 51, 51, 21 and 151 bytes (346 in all), a count byte, then 8 bytes per point. For 4
         /// points that is 5 + 346 + 32 = 383 bytes. The text slots include one byte for a
-        /// terminator, which the zero-filled buffer supplies.
+        /// terminator, which the zero-filled buffer supplies, so longer text is cut to fit.
         /// </summary>
         public void CalPressure(DateTime calDate, string certNumber, string organisation, string person, string equipment, string equipmentSn, string other, CalPoint[] points)
         {
@@ -1019,27 +1019,27 @@ namespace GARVOTOR.Devices
 
             // A null field is sent as an empty, all-zero slot.
             if (certNumber == null) certNumber = "";
-            System.Buffer.BlockCopy(System.Text.Encoding.UTF8.GetBytes(certNumber), 0, data, offset, certNumber.Length);
+            System.Buffer.BlockCopy(System.Text.Encoding.UTF8.GetBytes(certNumber), 0, data, offset, Math.Min(System.Text.Encoding.UTF8.GetByteCount(certNumber), 20));
             offset += 21;
 
             if (organisation == null) organisation = "";
-            System.Buffer.BlockCopy(System.Text.Encoding.UTF8.GetBytes(organisation), 0, data, offset, organisation.Length);
+            System.Buffer.BlockCopy(System.Text.Encoding.UTF8.GetBytes(organisation), 0, data, offset, Math.Min(System.Text.Encoding.UTF8.GetByteCount(organisation), 50));
             offset += 51;
 
             if (person == null) person = "";
-            System.Buffer.BlockCopy(System.Text.Encoding.UTF8.GetBytes(person), 0, data, offset, person.Length);
+            System.Buffer.BlockCopy(System.Text.Encoding.UTF8.GetBytes(person), 0, data, offset, Math.Min(System.Text.Encoding.UTF8.GetByteCount(person), 50));
             offset += 51;
 
             if (equipment == null) equipment = "";
-            System.Buffer.BlockCopy(System.Text.Encoding.UTF8.GetBytes(equipment), 0, data, offset, equipment.Length);
+            System.Buffer.BlockCopy(System.Text.Encoding.UTF8.GetBytes(equipment), 0, data, offset, Math.Min(System.Text.Encoding.UTF8.GetByteCount(equipment), 50));
             offset += 51;
 
             if (equipmentSn == null) equipmentSn = "";
-            System.Buffer.BlockCopy(System.Text.Encoding.UTF8.GetBytes(equipmentSn), 0, data, offset, equipmentSn.Length);
+            System.Buffer.BlockCopy(System.Text.Encoding.UTF8.GetBytes(equipmentSn), 0, data, offset, Math.Min(System.Text.Encoding.UTF8.GetByteCount(equipmentSn), 20));
             offset += 21;
 
             if (other == null) other = "";
-            System.Buffer.BlockCopy(System.Text.Encoding.UTF8.GetBytes(other), 0, data, offset, other.Length);
+            System.Buffer.BlockCopy(System.Text.Encoding.UTF8.GetBytes(other), 0, data, offset, Math.Min(System.Text.Encoding.UTF8.GetByteCount(other), 150));
             offset += 151;
 
             // The count is one byte, so a point count above 255 is stored modulo 256.
@@ -1089,27 +1089,27 @@ namespace GARVOTOR.Devices
             data[offset++] = (byte)calDate.Day;
 
             if (certNumber == null) certNumber = "";
-            System.Buffer.BlockCopy(System.Text.Encoding.UTF8.GetBytes(certNumber), 0, data, offset, certNumber.Length);
+            System.Buffer.BlockCopy(System.Text.Encoding.UTF8.GetBytes(certNumber), 0, data, offset, Math.Min(System.Text.Encoding.UTF8.GetByteCount(certNumber), 20));
             offset += 21;
 
             if (organisation == null) organisation = "";
-            System.Buffer.BlockCopy(System.Text.Encoding.UTF8.GetBytes(organisation), 0, data, offset, organisation.Length);
+            System.Buffer.BlockCopy(System.Text.Encoding.UTF8.GetBytes(organisation), 0, data, offset, Math.Min(System.Text.Encoding.UTF8.GetByteCount(organisation), 50));
             offset += 51;
 
             if (person == null) person = "";
-            System.Buffer.BlockCopy(System.Text.Encoding.UTF8.GetBytes(person), 0, data, offset, person.Length);
+            System.Buffer.BlockCopy(System.Text.Encoding.UTF8.GetBytes(person), 0, data, offset, Math.Min(System.Text.Encoding.UTF8.GetByteCount(person), 50));
             offset += 51;
 
             if (equipment == null) equipment = "";
-            System.Buffer.BlockCopy(System.Text.Encoding.UTF8.GetBytes(equipment), 0, data, offset, equipment.Length);
+            System.Buffer.BlockCopy(System.Text.Encoding.UTF8.GetBytes(equipment), 0, data, offset, Math.Min(System.Text.Encoding.UTF8.GetByteCount(equipment), 50));
             offset += 51;
 
             if (equipmentSn == null) equipmentSn = "";
-            System.Buffer.BlockCopy(System.Text.Encoding.UTF8.GetBytes(equipmentSn), 0, data, offset, equipmentSn.Length);
+            System.Buffer.BlockCopy(System.Text.Encoding.UTF8.GetBytes(equipmentSn), 0, data, offset, Math.Min(System.Text.Encoding.UTF8.GetByteCount(equipmentSn), 20));
             offset += 21;
 
             if (other == null) other = "";
-            System.Buffer.BlockCopy(System.Text.Encoding.UTF8.GetBytes(other), 0, data, offset, other.Length);
+            System.Buffer.BlockCopy(System.Text.Encoding.UTF8.GetBytes(other), 0, data, offset, Math.Min(System.Text.Encoding.UTF8.GetByteCount(other), 150));
             offset += 151;
 
             data[offset++] = (byte)points.Length;
@@ -1630,13 +1630,14 @@ namespace GARVOTOR.Devices
         }
 
         /// <summary>
-        /// Parses with the current culture. A missing or unparseable value returns def.
+        /// Parses with the invariant culture, as XAttribute writes numbers. A missing or
+        /// unparseable value returns def.
         /// </summary>
         private float GetAttributeAsfloat(XElement element, string str, int def)
         {
             float myFloat;
 
-            if (float.TryParse(GetAttribute(element, str), out myFloat))
+            if (float.TryParse(GetAttribute(element, str), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out myFloat))
             {
                 return myFloat;
             }

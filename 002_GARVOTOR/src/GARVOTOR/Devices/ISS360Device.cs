@@ -287,17 +287,20 @@ namespace GARVOTOR.Devices
                         }
                         else
                         {
-                            if((length & 1) == 1)
+                            // A packet that starts at an odd byte offset first completes the high
+                            // byte of the element the last packet left half filled.
+                            int odd = (first != 0) ? 0 : (lineLength & 1);
+                            if(odd == 1)
                             {
-                                imageLine.data[ptr] |= packet.payload[index++]<<8;
+                                imageLine.data[ptr++] |= packet.payload[index++]<<8;
                             }
-                            for (n = 0; n < length / 2; n++)
+                            for (n = 0; n < (length - odd) / 2; n++)
                             {
                                 imageLine.data[n + ptr] =  (UInt16)Comms.CommsMgr.Get16BitValue(packet.payload, ref index);
                             }
-                            if ((length & 1) == 1 && index < packet.payload.Length)
+                            if (((length - odd) & 1) == 1 && index < packet.payload.Length)
                             {
-                                imageLine.data[ptr + (length / 2)] = packet.payload[index++];
+                                imageLine.data[ptr + ((length - odd) / 2)] = packet.payload[index++];
                             }
                             bytesSaved += length;
                         }

@@ -115,12 +115,16 @@ namespace GARVOTOR.Devices
                         }
                         break;
                     case Command.getSettings:
-                        settings.baudrate = CommsMgr.Get32BitValue(packet.payload, ref index);
-                        settings.serialMode = (TestJigDevice.Settings.SerialMode)packet.payload[index++];
-                        settings.analogueMode = (TestJigDevice.Settings.AnalogueMode)packet.payload[index++];
-                        settings.power = packet.payload[index++] == 0?false:true;
-                        settings.triggerLevel = packet.payload[index++] == 0?false:true;
-                        type = DataType.settings;
+                        // 8 bytes: baud 4, then serial mode, analogue mode, power and trigger.
+                        if(packet.payload.Length >= 8)
+                        {
+                            settings.baudrate = CommsMgr.Get32BitValue(packet.payload, ref index);
+                            settings.serialMode = (TestJigDevice.Settings.SerialMode)packet.payload[index++];
+                            settings.analogueMode = (TestJigDevice.Settings.AnalogueMode)packet.payload[index++];
+                            settings.power = packet.payload[index++] == 0?false:true;
+                            settings.triggerLevel = packet.payload[index++] == 0?false:true;
+                            type = DataType.settings;
+                        }
                         break;
                     case Command.findClient:
                         // 14 bytes: sn, pn and pid at 16 bits, config at 32, then firmware part

@@ -179,7 +179,7 @@ namespace GARVOTOR.core
             byteCount = byteTotal2;
           }
           Array.Resize(ref data, byteCount + srcOffset);
-          memBlocks[i].code.CopyTo(firmwareOffset - j, data, 0, byteCount);
+          memBlocks[i].code.CopyTo(firmwareOffset - j, data, srcOffset, byteCount);
           return (memBlocks[i].address + (firmwareOffset - j));
         }
       }
@@ -209,13 +209,13 @@ namespace GARVOTOR.core
 
       for (int i = 0; i < memBlocks.Count; i++)
       {
-        using (FileStream fileStream = File.Create(path + "\\0x" + String.Format("{0,8:X8}",memBlocks[i].address) + ".bin"))
+        using (FileStream fileStream = File.Create(Path.Combine(path, "0x" + String.Format("{0,8:X8}",memBlocks[i].address) + ".bin")))
         using (BinaryWriter writer = new BinaryWriter(fileStream))
         {
           writer.Write(memBlocks[i].code.ToArray());
         }
       }
-      using (FileStream fileStream = File.Create(path + "\\keys(0x1a03FE00).bin"))
+      using (FileStream fileStream = File.Create(Path.Combine(path, "keys(0x1a03FE00).bin")))
       using (BinaryWriter writer = new BinaryWriter(fileStream))
       {
         writer.Write(imageKey.Length);

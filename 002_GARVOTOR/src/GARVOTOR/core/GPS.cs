@@ -106,7 +106,7 @@ namespace GARVOTOR.core
         }
         else
         {
-          time = new TimeSpan(0, int.Parse(items[1].Substring(0, 2)), int.Parse(items[1].Substring(2, 2)), int.Parse(items[1].Substring(4, 2)), int.Parse(items[1].Substring(7)));
+          time = new TimeSpan(0, int.Parse(items[1].Substring(0, 2)), int.Parse(items[1].Substring(2, 2)), int.Parse(items[1].Substring(4, 2)), (int)Math.Round(double.Parse("0" + items[1].Substring(6), CultureInfo.InvariantCulture) * 1000));
         }
       }
       if (items[2] != string.Empty)

@@ -130,8 +130,9 @@ namespace GARVOTOR.core {
             recordType = RecordType.Invalid;
             data = new byte[0];
 
-            // Lines that do not start with ':' are counted as errors by the caller.
-            if (line[0] == ':') {
+            // Lines that do not start with ':', are shorter than a record or hold a non-hex
+            // character are counted as errors by the caller.
+            if (line[0] == ':' && line.Length >= 11 && line.Skip(1).All(Uri.IsHexDigit)) {
                 byte temp;
                 byte sum = 0;
                 // Every hex byte pair before the trailing checksum is summed. Length, address,
@@ -145,7 +146,7 @@ namespace GARVOTOR.core {
                 // The two's complement of the sum must equal the checksum byte. For ":00000001FF"
                 // the sum is 0x01, and 256 - 1 = 0xFF.
                 sum = (byte)(256 - sum);
-                if (sum == Convert.ToByte(line.Substring(line.Length - 2, 2), 16)) {
+                if (sum == Convert.ToByte(line.Substring(line.Length - 2, 2), 16) && line.Length == 11 + 2 * Convert.ToByte(line.Substring(1, 2), 16)) {
                     int lineLen = Convert.ToByte(line.Substring(1, 2), 16);
                     address = Convert.ToUInt16(line.Substring(3, 4), 16);
                     recordType = (RecordType)Convert.ToByte(line.Substring(7, 2), 16);
