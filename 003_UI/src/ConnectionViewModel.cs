@@ -154,6 +154,7 @@ namespace UI
         public ICommand DisconnectCmd { get; set; }
 
         GARVOTORApplication app;
+        int deviceId;
 
         /// <summary>
         /// deviceId picks which of the application's devices is edited; a null device leaves all
@@ -162,6 +163,7 @@ namespace UI
         public ConnectionViewModel(GARVOTORApplication appl, int deviceId = 0, bool hasNetwork = false)
         {
             app = appl;
+            this.deviceId = deviceId;
 
             AvailableComPorts = new ObservableCollection<string>(Comms.Serial.SerialUtil.GetPortNames());
             // USB and NETWORK are inserted at the front, so with both enabled the list starts
@@ -204,6 +206,8 @@ namespace UI
 
             CloseCmd = new MVVM.RelayCommand((p) =>
             {
+                if (device != null)
+                    device.ConnectionEvent -= Device_ConnectionEvent;
                 SetView(null);
             });
 
@@ -264,8 +268,8 @@ namespace UI
                 if (existDev != null && !Object.ReferenceEquals(existDev, device))
                 {
                     device = existDev;
-                    // Always stores into slot 0, whatever deviceId this dialog was opened with.
-                    app.SetDevice(0, existDev);
+                    // Stores into the slot this dialog was opened with.
+                    app.SetDevice(deviceId, existDev);
                 }
                 else
                 {

@@ -494,6 +494,8 @@ namespace UI.AHRS
             AutoSetGyroBiasCmd = new MVVM.RelayCommand(p =>
             {
                 ahrs.AutoGyroBias();
+                // Reads the values back, as for the accelerometer.
+                ahrs.GetImuCal();
             });
 
             SetGyroBiasCmd = new MVVM.RelayCommand(p =>

@@ -28,13 +28,15 @@ namespace UI.AHRS
             this.Children.Add(this.axisChild);
             this.Children.Add(this.dataChild);
             this.axisChild.Content = this.DrawAxis(); // Draws Axis
+            // Each graph gets its own collection, so points added to it are drawn.
+            this.ItemsSource = new ObservableCollection<Point3D>();
         }
 
         private readonly ModelVisual3D axisChild;
         private readonly ModelVisual3D dataChild;
 
                 // Collection of data points
-        public static readonly DependencyProperty ItemsSourceProperty = DependencyProperty.Register("ItemsSource", typeof(ObservableCollection<Point3D>), typeof(Graph3D), new PropertyMetadata(new ObservableCollection<Point3D>(), OnDataChanged));
+        public static readonly DependencyProperty ItemsSourceProperty = DependencyProperty.Register("ItemsSource", typeof(ObservableCollection<Point3D>), typeof(Graph3D), new PropertyMetadata(null, OnDataChanged));
 
         /// <summary>
         /// Replacing the collection redraws both axis and points. Adding to or removing from the
@@ -327,6 +329,11 @@ namespace UI.AHRS
                 view.dataChild.Content = view.DrawDataPoints();
 
             }
+            else
+            {
+                view.points = null;
+                view.dataChild.Content = view.DrawDataPoints();
+            }
         }
 
         /// <summary>
@@ -471,7 +478,7 @@ namespace UI.AHRS
                 // reached by adding the step only skips it if it sums to exactly 0.
                 if (i1 != 0)
                 {
-                    xTagsBuilder.AddPipe(new Point3D(xAxisMin, i1, 0), new Point3D(xAxisMax, i1, 0), 0.0, xAxisThickness, 4);
+                    xTagsBuilder.AddPipe(new Point3D(i1, yAxisMin, 0), new Point3D(i1, yAxisMax, 0), 0.0, xAxisThickness, 4);
                 }
 
                 // The number is printed with at most two decimals, for example 12.5 or 33.33.
@@ -493,7 +500,7 @@ namespace UI.AHRS
             {
                 if (i1 != 0)
                 {
-                    yTagsBuilder.AddPipe(new Point3D(i1, yAxisMin, 0), new Point3D(i1, yAxisMax, 0), 0.0, xAxisThickness, 4);
+                    yTagsBuilder.AddPipe(new Point3D(xAxisMin, i1, 0), new Point3D(xAxisMax, i1, 0), 0.0, xAxisThickness, 4);
                 }
 
                 axis.Children.Add(TextCreator.CreateTextLabelModel3D(i1.ToString("0.##"), Brushes.White, true, tagThickness, new Point3D(xAxisMin - tagThickness * 3, i1, 0), new Vector3D(1, 0, 0), new Vector3D(0, 1, 0)));

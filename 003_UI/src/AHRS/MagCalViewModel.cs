@@ -139,7 +139,7 @@ namespace UI.AHRS
         void StartCal()
         {
             Data3D.Clear();
-            GraphPointColour = Colors.Red;
+            GraphPointColour = _magAquireModeCal ? Colors.Red : Colors.Green;
             
             ahrs.imuPoller.enabled = true;
 

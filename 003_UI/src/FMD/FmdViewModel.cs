@@ -737,6 +737,12 @@ namespace UI.FMD
                     offset = new Quaternion(0, 0, 0, 1);
                     Tare3dModel(true);
                 }
+                // A newer unit after an older one gets the mounting offset back.
+                else if (offset.IsIdentity)
+                {
+                    offset = new Quaternion(Math.Sqrt(0.5), 0, 0, Math.Sqrt(0.5));
+                    Tare3dModel(true);
+                }
             }
         }
 

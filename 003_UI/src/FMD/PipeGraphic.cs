@@ -226,17 +226,22 @@ namespace UI.FMD
 
             if (e.NewValue != null)
             {
-                // If the new source is a plain IEnumerable without change notification, sc is null
-                // and the subscription line throws.
+                // A plain IEnumerable without change notification is drawn but not watched.
                 var sc = e.NewValue as INotifyCollectionChanged;
                 //register collection changed event
-                sc.CollectionChanged += ReadingsChanged;
+                if (sc != null)
+                    sc.CollectionChanged += ReadingsChanged;
 
                 //display items
                 BindItems(e.NewValue as IEnumerable);
                 // Draws a second time right after BindItems; the null event args are never read by
                 // the handler.
                 ReadingsChanged(sc, null);
+            }
+            else
+            {
+                // With no source the pipe is drawn with no readings.
+                Draw();
             }
         }
 

@@ -643,7 +643,7 @@ namespace UI.ISA500
         }
 
         /// <summary>
-        /// Turns characters outside printable ASCII 32–126 into editable tags. CR and LF become
+        /// Turns characters outside printable ASCII 32–126, and '&lt;', into editable tags. CR and LF become
         /// &lt;CR&gt; and &lt;LF&gt;, and others become their decimal code, so "#d\r\n" gives
         /// "#d&lt;CR&gt;&lt;LF&gt;" and a tab gives "&lt;9&gt;". Null returns null.
         /// </summary>
@@ -653,7 +653,8 @@ namespace UI.ISA500
             string decStr = "";
             for(int i = 0; i < str.Length; i++)
             {
-                if(str[i] < 32 || str[i] > 126)
+                // '<' would start a tag, so it is written as its code too.
+                if(str[i] < 32 || str[i] > 126 || str[i] == '<')
                 {
                     string hex;
                     if (str[i] == '\r')
@@ -674,8 +675,8 @@ namespace UI.ISA500
 
         /// <summary>
         /// This is the inverse of DecodeBinStr. A tag holds a decimal 0–255 or CR/LF in any case,
-        /// so "a&lt;cr&gt;b" gives "a\rb". Any '&lt;' starts a tag, including one that came through
-        /// DecodeBinStr unchanged. A tag that is empty, unterminated, non-numeric or out of range
+        /// so "a&lt;cr&gt;b" gives "a\rb". Any '&lt;' starts a tag; DecodeBinStr writes a literal
+        /// one as &lt;60&gt;. A tag that is empty, unterminated, non-numeric or out of range
         /// makes the whole result null. An empty input returns an empty string.
         /// </summary>
         private string EncodeStringToBin(string str)

@@ -65,11 +65,13 @@ namespace UI.ISA500HydroSurvey
 		/// <param name="e">Event arguments</param>
 		private void TextBox_PreviewKeyDown(object sender, KeyEventArgs e)
 		{
-			// Only allow digits, period, delete, backspace and arrow keys
+			// Only allow digits, period, delete, backspace and arrow keys; with Shift the top-row
+			// digits type symbols, so they are refused
 			e.Handled = (((e.Key < Key.D0) || (e.Key > Key.D9)) &&
 				((e.Key < Key.NumPad0) || (e.Key > Key.NumPad9)) &&
 				((e.Key != Key.Delete) && (e.Key != Key.Back) && (e.Key != Key.Left) && (e.Key != Key.Right)) &&
-				(e.Key != Key.OemPeriod));
+				(e.Key != Key.OemPeriod)) ||
+				(((Keyboard.Modifiers & ModifierKeys.Shift) != 0) && (e.Key >= Key.D0) && (e.Key <= Key.D9));
 
 			// Enter is not among the allowed keys, so it is swallowed. Moving focus to the plot
 			// takes focus away from the entry box.

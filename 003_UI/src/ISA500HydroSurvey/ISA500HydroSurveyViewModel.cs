@@ -880,11 +880,12 @@ namespace UI.ISA500HydroSurvey
 
             if (File.Exists(fileName))
             {
-                StreamReader sr = new StreamReader(fileName);
+                // Disposed on leaving the block, so an exception does not leave the file locked.
+                using StreamReader sr = new StreamReader(fileName);
                 
-                // The first line must be the header. An empty file gives a null line here.
+                // The first line must be the header. An empty file has none, so no column is found.
                 ln = sr.ReadLine();
-                heads = ln.Split(',');
+                heads = (ln ?? "").Split(',');
 
                 // find out what columns we're dealing with
                 int di = GetIdx("distance", heads);

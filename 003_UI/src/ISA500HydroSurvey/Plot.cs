@@ -17,7 +17,7 @@ namespace UI.ISA500HydroSurvey
     {
         [Description("Data points")]
         [Category("Features")]
-        public static readonly DependencyProperty ItemsSourceProperty = DependencyProperty.Register(nameof(ItemsSource), typeof(ObservableCollection<Point3D>), typeof(Plot), new PropertyMetadata(new ObservableCollection<Point3D>(), OnDataChanged));
+        public static readonly DependencyProperty ItemsSourceProperty = DependencyProperty.Register(nameof(ItemsSource), typeof(ObservableCollection<Point3D>), typeof(Plot), new PropertyMetadata(null, OnDataChanged));
         public ObservableCollection<Point3D> ItemsSource
         {
             get => (ObservableCollection<Point3D>)GetValue(ItemsSourceProperty);
@@ -161,6 +161,10 @@ namespace UI.ISA500HydroSurvey
             // otherwise handle the move.
             PreviewMouseMove += Plot_MouseMove;
             MouseWheel += Plot_MouseWheel;
+            // The first layout gives the size that a fit made while loading did not have.
+            SizeChanged += (s, e) => { if (e.PreviousSize.Width == 0 || e.PreviousSize.Height == 0) ZoomExtent(); };
+
+            ItemsSource = new ObservableCollection<Point3D>();
         }
 
         private void Plot_MouseWheel(object sender, MouseWheelEventArgs e)
@@ -241,10 +245,11 @@ namespace UI.ISA500HydroSurvey
                 {
                     // Offsets from the reference point in metres: the degree difference is taken
                     // in radians, passed through asin and multiplied by an earth radius of 6371000
-                    // m. Asin returns NaN once the difference goes past about 57.3 degrees. This
-                    // formula must match the one in DrawGraph, or the fitted extent will not line
-                    // up with the plotted points.
-                    var Xval = (Math.Asin((points[i].X - refLat) * (Math.PI / 180))) * 6371000;
+                    // m, and east-west by the cosine of the reference latitude as well. Asin
+                    // returns NaN once the difference goes past about 57.3 degrees. This formula
+                    // must match the one in DrawGraph, or the fitted extent will not line up with
+                    // the plotted points.
+                    var Xval = (Math.Asin((points[i].X - refLat) * (Math.PI / 180))) * 6371000 * Math.Cos(refLon * (Math.PI / 180));
                     var Yval = (Math.Asin((points[i].Y - refLon) * (Math.PI / 180))) * 6371000;
 
                     maxX = Math.Max(maxX, Xval);
@@ -253,15 +258,16 @@ namespace UI.ISA500HydroSurvey
                     minX = Math.Min(minX, Xval);
                     minY = Math.Min(minY, Yval);
                 }
-                //adding some offset
-                maxX = maxX + maxX * 0.1;
-                minX = minX + minX * 0.1;
-                maxY = maxY + maxY * 0.1;
-                minY = minY + minY * 0.1;
+                //adding some offset, always outward
+                maxX = maxX + Math.Abs(maxX) * 0.1;
+                minX = minX - Math.Abs(minX) * 0.1;
+                maxY = maxY + Math.Abs(maxY) * 0.1;
+                minY = minY - Math.Abs(minY) * 0.1;
 
 
                 // This uses ActualWidth and ActualHeight. They are zero before the first layout
-                // pass, so a fit done during construction or property setup uses an empty area.
+                // pass, so a fit done during construction or property setup uses an empty area;
+                // the first SizeChanged fits again.
                 double wid = this.ActualWidth - PlotAreaMargin.Left - PlotAreaMargin.Right;
                 double hei = this.ActualHeight - PlotAreaMargin.Top - PlotAreaMargin.Bottom;
 
@@ -270,11 +276,11 @@ namespace UI.ISA500HydroSurvey
                 // infinite. Math.Min then keeps the other axis's scale.
                 scaleX = wid / (maxX - minX);
                 scaleY = hei / (maxY - minY);
-                // The grid scale is rounded down to a whole number of units per cell, with a floor
-                // of 1, so the wheel steps of plus or minus 1 land on the same values. Both scale
-                // and newScale are set together so that DrawGraph does not apply a cursor-anchored
-                // shift on top of this fit.
-                GridScale = Math.Max(1, (int)(gridSpacing / Math.Min(scaleX, scaleY)));
+                // The grid scale is rounded up to a whole number of units per cell, so the data
+                // still fits, with a floor of 1, so the wheel steps of plus or minus 1 land on the
+                // same values. Both scale and newScale are set together so that DrawGraph does not
+                // apply a cursor-anchored shift on top of this fit.
+                GridScale = Math.Max(1, (int)Math.Ceiling(gridSpacing / Math.Min(scaleX, scaleY)));
                 newScale = scale = gridSpacing / GridScale;
                 axisMin.X = minX;
                 axisMin.Y = minY;
@@ -338,7 +344,7 @@ namespace UI.ISA500HydroSurvey
 
                 for (int i = 0; i < points.Length; i++)
                 {
-                    x = (Math.Asin((points[i].X - refLat) * (Math.PI / 180)) * 6371000) - axisMin.X;
+                    x = (Math.Asin((points[i].X - refLat) * (Math.PI / 180)) * 6371000 * Math.Cos(refLon * (Math.PI / 180))) - axisMin.X;
                     y = (Math.Asin((points[i].Y - refLon) * (Math.PI / 180)) * 6371000) - axisMin.Y;
 
                     mappedPoints[i].X = plotArea.Left + (x * scale);
@@ -359,7 +365,7 @@ namespace UI.ISA500HydroSurvey
                 {
                     if (CurrentPosition.Y != 0)
                     {
-                        x = plotArea.Left + ((Math.Asin((CurrentPosition.X - refLat) * (Math.PI / 180)) * 6371000) - axisMin.X) * scale;
+                        x = plotArea.Left + ((Math.Asin((CurrentPosition.X - refLat) * (Math.PI / 180)) * 6371000 * Math.Cos(refLon * (Math.PI / 180))) - axisMin.X) * scale;
                         y = plotArea.Bottom - ((Math.Asin((CurrentPosition.Y - refLon) * (Math.PI / 180)) * 6371000) - axisMin.Y) * scale;
 
                         if (x >= plotArea.Left && x <= plotArea.Right && y >= plotArea.Top && y <= plotArea.Bottom)
@@ -430,7 +436,7 @@ namespace UI.ISA500HydroSurvey
                     0));
             drawingContext.Pop();
 
-            drawingContext.DrawLine(pen, new Point(axisPosition, 0), new Point(axisPosition, plotArea.Height));
+            drawingContext.DrawLine(pen, new Point(axisPosition, plotArea.Top), new Point(axisPosition, plotArea.Bottom));
 
 
             double heig = plotArea.Height;

@@ -692,11 +692,12 @@ namespace UI.ISD4000
                     }
                     UpdateDisplay();
 
-                    // The pass message is only shown when at least two points are displayed, so an
-                    // empty or single-point certificate shows no verdict.
-                    if (Points.Count >= 2)
+                    // The pass message is only shown when there are at least two verification
+                    // points, so an empty or single-point certificate shows no verdict. The
+                    // verdict judges the verification points, whichever list is shown.
+                    if (VerifyPoints.Count >= 2)
                     {
-                        if (!PointsInSpec())
+                        if (VerifyPoints.Any(p => p.E > PassThreshold | p.E < -PassThreshold))
                         {
                             Msg = "Device out of calibration";
                         }
@@ -768,8 +769,9 @@ namespace UI.ISD4000
         {
             Points.Clear();
             // The current point is flagged before sorting so CurrentPoint can follow the same
-            // entry to its new position after reordering by applied pressure.
-            if(calData.Count >= CurrentPoint)
+            // entry to its new position after reordering by applied pressure. Only the modes that
+            // show calData clear the flag again, so only they set it.
+            if(calData.Count >= CurrentPoint && (currentDisplayInfo == DisplayInfo.calValues || currentDisplayInfo == DisplayInfo.unCalValues))
             {
                 calData[CurrentPoint - 1].selected = true;
             }
@@ -1023,6 +1025,7 @@ namespace UI.ISD4000
 
         private void Close() 
         {            
+            isd4000.NewInfoReceived -= NewInfoReceived;
             SetView(null);
         }
 

@@ -649,8 +649,8 @@ namespace UI.ISD4000
         {
             // Send the settings down to the device
             isd4000.SetSettings(ReadUiSettings(), true);
-            // Close the window (probably)
-            SetView(null);
+            // Close the window, unhooking from the device
+            Close();
         }
         private GARVOTOR.Devices.ISD4000Device.Settings ReadUiSettings()
         {
@@ -779,8 +779,8 @@ namespace UI.ISD4000
         }
 
         /// <summary>
-        /// Turns raw device bytes into editable text. Printable ASCII from space to tilde passes
-        /// through, carriage return and line feed become &lt;CR&gt; and &lt;LF&gt;, and any other
+        /// Turns raw device bytes into editable text. Printable ASCII from space to tilde, but
+        /// '&lt;', passes through, carriage return and line feed become &lt;CR&gt; and &lt;LF&gt;, and any other
         /// character becomes its numeric code in angle brackets. For example, "A\r\n" plus char 3
         /// gives "A&lt;CR&gt;&lt;LF&gt;&lt;3&gt;". EncodeStringToBin reverses this, so the two
         /// formats must stay in step.
@@ -794,7 +794,8 @@ namespace UI.ISD4000
             string result = "";
             for (int i = 0; i < str.Length; i++)
             {
-                if (str[i] < ' ' || str[i] > '~')
+                // '<' would start a tag, so it is written as its code too.
+                if (str[i] < ' ' || str[i] > '~' || str[i] == '<')
                 {
                     string s = null;
                     if (str[i] == '\r')

@@ -575,10 +575,11 @@ namespace UI.ISD4000
                     {
                         UpdateDisplay();
                         // A single point cannot confirm a calibration, so with fewer than two
-                        // stored points no pass or fail message is given.
-                        if (Points.Count >= 2)
+                        // verification points no pass or fail message is given. The verdict
+                        // judges the verification points, whichever list is shown.
+                        if (VerifyPoints.Count >= 2)
                         {
-                            if (PointsInSpec() == false)
+                            if (VerifyPoints.Any(p => p.E > PassThreshold || p.E < -PassThreshold))
                             {
                                 Msg = "Device out of calibration";
                             }
@@ -646,8 +647,9 @@ namespace UI.ISD4000
             Points.Clear();
 
             // Mark the point under the cursor before sorting so its new position can be found
-            // afterwards; the flag is cleared again in the loop.
-            if(calData.Count >= CurrentPoint)
+            // afterwards; the flag is cleared again in the loop, so only the modes that show
+            // calData mark it.
+            if(calData.Count >= CurrentPoint && (currentDisplayInfo == DisplayInfo.calValues || currentDisplayInfo == DisplayInfo.unCalValues))
                 calData[CurrentPoint - 1].selected = true;
 
             switch (currentDisplayInfo)
@@ -784,6 +786,7 @@ namespace UI.ISD4000
                         // Points are reviewed as raw readings before saving, because the raw
                         // values are what get written as the calibration.
                         currentDisplayInfo = DisplayInfo.unCalValues;
+                        UpdateDisplay();
 
                         this.CalDate = DateTime.UtcNow;
                     }
@@ -823,6 +826,7 @@ namespace UI.ISD4000
                     else if (btn == -1)
                     {
                         currentDisplayInfo = DisplayInfo.calValues;
+                        UpdateDisplay();
                         CalProgress = CalStage.collectPoints;
                     }
                     break;
@@ -920,6 +924,7 @@ namespace UI.ISD4000
 
         private void Close()
         {
+            isd4000.NewInfoReceived -= NewInfoReceived;
             SetView(null);
         }
     }

@@ -378,7 +378,7 @@ namespace UI.ISM3D
         private void SetSettings()
         {
             ism3d.SetSettings(ReadUiSettings(), true);
-            SetView(null);
+            Close();
         }
 
         /// <summary>
@@ -451,7 +451,7 @@ namespace UI.ISM3D
         }
 
         /// <summary>
-        /// Printable ASCII, codes 32 to 126, is copied as is. CR and LF become named tags and any
+        /// Printable ASCII, codes 32 to 126 but '&lt;', is copied as is. CR and LF become named tags and any
         /// other character becomes its decimal code in angle brackets, so character 2 becomes
         /// "&lt;2&gt;".
         /// </summary>
@@ -461,7 +461,8 @@ namespace UI.ISM3D
             string result = "";
             for(int i = 0; i < str.Length; i++)
             {
-                if (str[i] < 32 || str[i] > 126)
+                // '<' would start a tag, so it is written as its code too.
+                if (str[i] < 32 || str[i] > 126 || str[i] == '<')
                 {
                     string @sbyte;
                     if (str[i] == '\r') @sbyte = "CR";

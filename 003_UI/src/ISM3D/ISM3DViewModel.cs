@@ -214,7 +214,7 @@ namespace UI.ISM3D
 
             ShowSettingsCmd = new RelayCommand((p) => ShowSettingsPage());
             ShowConnectionCmd = new RelayCommand((p) => ShowConnectionPage());
-            CloseCmd = new RelayCommand((p) => { ChildView = null; });
+            CloseCmd = new RelayCommand((p) => { SetChildView(null); });
             ImuTestCmd = new RelayCommand((p) => ShowImuTest());
             TareCmd = new RelayCommand((p) => Tare3dModel());
             UnTareCmd = new RelayCommand((p) => Tare3dModel(true));

@@ -186,7 +186,7 @@ namespace UI.ISS360
             iss360.settings.orientationInverted = Inverted;
             iss360.SetSettings(iss360.settings, true);
 
-            SetView(null);
+            Close();
         }
     }
 }

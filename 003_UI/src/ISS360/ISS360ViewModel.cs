@@ -809,7 +809,9 @@ namespace UI.ISS360
                             {
                                 if (startAngle > chunk.startAngle || startAngle < chunk.endAngle)
                                     chunk.endAngle = startAngle;
-                                if (endAngle > chunk.startAngle || endAngle < chunk.endAngle)
+                                // A line in the upper part leaves a chunk that no longer wraps, so
+                                // its start is then clipped by a range test.
+                                if (chunk.endAngle < chunk.startAngle ? (endAngle > chunk.startAngle || endAngle < chunk.endAngle) : (endAngle > chunk.startAngle && endAngle < chunk.endAngle))
                                     chunk.startAngle = endAngle;
                                 // Removal of a wrapped chunk needs the new line to wrap as well
                                 // (startAngle > endAngle) and to reach past both of the chunk's

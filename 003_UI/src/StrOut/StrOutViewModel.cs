@@ -121,7 +121,8 @@ namespace UI.StrOut
         public StrOutViewModel(string fmt1, string fmt2)
         {
             View = new StrOutView(this);
-            CloseCmd = new RelayCommand((p) => { SetView(null); });
+            // Closing releases the port, so it can be opened again elsewhere.
+            CloseCmd = new RelayCommand((p) => { Stop(); SetView(null); });
             StartCmd = new RelayCommand((p) => { Start(); });
             StopCmd = new RelayCommand((p) => { Stop(); });
 

@@ -150,9 +150,11 @@ namespace seaView
                             var deviceNodes = node.Descendants("device");
                             if (deviceNodes != null)
                             {
-                                int ix = 0;
+                                int ix = -1;
                                 foreach (var devNode in deviceNodes)
                                 {
+                                    // Counted first, so an entry skipped below still takes its slot.
+                                    ix++;
                                     //need to serach devices for pn and sn that match
                                     int tmpPn = 0;
                                     int.TryParse(GetAttribute(devNode, "pn"), out tmpPn);
@@ -211,7 +213,6 @@ namespace seaView
                                         }
                                         if (con) device.Connect();
                                     }
-                                    ix++;
                                 }
                             }
 
