@@ -19,11 +19,11 @@ namespace CustomControl
 		private Typeface typeface;
 
 		/// <summary>
-		/// Unlike MultiEchoGraph, OnDataChanged adopts a newly set collection immediately.
+		/// OnDataChanged adopts a newly set collection immediately.
 		/// </summary>
 		[Description("Data"), Category("Features")]
 		public static readonly DependencyProperty ItemsSourceProperty = DependencyProperty.Register("ItemsSource", typeof(ObservableCollection<RadarChartData>),
-			typeof(RadarChart), new PropertyMetadata(new ObservableCollection<RadarChartData>(), OnDataChanged));
+			typeof(RadarChart), new PropertyMetadata(null, OnDataChanged));
 
 		public static readonly DependencyProperty LineColourProperty = DependencyProperty.Register("LineColour", typeof(Brush), typeof(RadarChart),
 			new UIPropertyMetadata(new SolidColorBrush(Colors.Red), PropertyChangedRedraw));
@@ -113,8 +113,10 @@ namespace CustomControl
 			this.ClipToBounds = true;
 			radarChartData = new ObservableCollection<RadarChartData>();
 			// The constructor fills radarChartData with generated sectors, which show until
-			// ItemsSource is set.
+			// ItemsSource is set. They are this chart's own ItemsSource until then, so what is
+			// added to it is drawn too.
 			TestData();
+			ItemsSource = radarChartData;
 		}
 
 		protected override void OnRender(DrawingContext drawingContext)

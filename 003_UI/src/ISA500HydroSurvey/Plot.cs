@@ -121,6 +121,11 @@ namespace UI.ISA500HydroSurvey
                 plot.ItemsSource_CollectionChanged(observable, null);
                 plot.ZoomExtent();
             }
+            else
+            {
+                plot.points = null;
+                plot.InvalidateVisual();
+            }
         }
 
         private void ItemsSource_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)

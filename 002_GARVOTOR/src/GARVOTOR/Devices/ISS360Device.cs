@@ -270,9 +270,13 @@ namespace GARVOTOR.Devices
                             imageLine.length = lineLength;
                             ptr = 0;
                         }
+                        // A 16-bit packet that starts at an odd byte offset first completes the
+                        // high byte of the element the last packet left half filled.
+                        int odd = (first != 0) ? 0 : (lineLength & 1);
                         // Elements this packet fills. Type 1 uses one per byte; otherwise two
-                        // bytes per element, rounded up, so 201 bytes need 101 elements.
-                        int needed = (imageLine.dataType == 1) ? length : (length / 2) + (length & 1);
+                        // bytes per element, rounded up and counting a half-filled first one, so
+                        // 201 bytes need 101 elements.
+                        int needed = (imageLine.dataType == 1) ? length : ((length + odd) / 2) + ((length + odd) & 1);
                         // A dropped packet does not add to bytesSaved, so the line cannot complete
                         // until the next first packet.
                         if (ptr + needed > imageLine.data.Length)
@@ -287,9 +291,6 @@ namespace GARVOTOR.Devices
                         }
                         else
                         {
-                            // A packet that starts at an odd byte offset first completes the high
-                            // byte of the element the last packet left half filled.
-                            int odd = (first != 0) ? 0 : (lineLength & 1);
                             if(odd == 1)
                             {
                                 imageLine.data[ptr++] |= packet.payload[index++]<<8;
