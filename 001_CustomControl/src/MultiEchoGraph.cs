@@ -290,10 +290,11 @@ namespace CustomControl
 					if (points[loop].n < xAxisMinValue)
 						xAxisMinValue = points[loop].n;
 					// Each bar runs from +p to -p, so both ends take part in the y range.
-					if (System.Math.Abs(points[loop].p) > yAxisMaxValue)
-						yAxisMaxValue = System.Math.Abs(points[loop].p);
-					if (-System.Math.Abs(points[loop].p) < yAxisMinValue)
-						yAxisMinValue = -System.Math.Abs(points[loop].p);
+					double halfBar = System.Math.Abs(points[loop].p);
+					if (halfBar > yAxisMaxValue)
+						yAxisMaxValue = halfBar;
+					if (-halfBar < yAxisMinValue)
+						yAxisMinValue = -halfBar;
 				}
 
 				if (!double.IsNaN(XAxisMinValue)) xAxisMinValue = XAxisMinValue;

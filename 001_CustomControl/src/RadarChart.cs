@@ -146,8 +146,7 @@ namespace CustomControl
 				drawingContext.DrawEllipse(null, ringPen, center, halfRadius, halfRadius);
 
 				drawingContext.DrawImage(RenderImageData((int)radius), new Rect(center.X - halfRadius, center.Y - halfRadius, radius, radius));
-				drawingContext
-.DrawLine(linePen, center, GetPoint(center, halfRadius, CurrentAngle));
+				drawingContext.DrawLine(linePen, center, GetPoint(center, halfRadius, CurrentAngle));
 			}
 		}
 

@@ -246,6 +246,8 @@ namespace UI.ISA500HydroSurvey
                     refLat = points[0].X;
                     refLon = points[0].Y;
                 }
+                // East-west offsets shrink with the cosine of the reference latitude.
+                double cosLat = Math.Cos(refLon * (Math.PI / 180));
                 for (int i = 0; i < points.Length; i++)
                 {
                     // Offsets from the reference point in metres: the degree difference is taken
@@ -254,7 +256,7 @@ namespace UI.ISA500HydroSurvey
                     // returns NaN once the difference goes past about 57.3 degrees. This formula
                     // must match the one in DrawGraph, or the fitted extent will not line up with
                     // the plotted points.
-                    var Xval = (Math.Asin((points[i].X - refLat) * (Math.PI / 180))) * 6371000 * Math.Cos(refLon * (Math.PI / 180));
+                    var Xval = (Math.Asin((points[i].X - refLat) * (Math.PI / 180))) * 6371000 * cosLat;
                     var Yval = (Math.Asin((points[i].Y - refLon) * (Math.PI / 180))) * 6371000;
 
                     maxX = Math.Max(maxX, Xval);
@@ -346,10 +348,11 @@ namespace UI.ISA500HydroSurvey
                     refLat = points[0].X;
                     refLon = points[0].Y;
                 }
+                double cosLat = Math.Cos(refLon * (Math.PI / 180));
 
                 for (int i = 0; i < points.Length; i++)
                 {
-                    x = (Math.Asin((points[i].X - refLat) * (Math.PI / 180)) * 6371000 * Math.Cos(refLon * (Math.PI / 180))) - axisMin.X;
+                    x = (Math.Asin((points[i].X - refLat) * (Math.PI / 180)) * 6371000 * cosLat) - axisMin.X;
                     y = (Math.Asin((points[i].Y - refLon) * (Math.PI / 180)) * 6371000) - axisMin.Y;
 
                     mappedPoints[i].X = plotArea.Left + (x * scale);
@@ -370,7 +373,7 @@ namespace UI.ISA500HydroSurvey
                 {
                     if (CurrentPosition.Y != 0)
                     {
-                        x = plotArea.Left + ((Math.Asin((CurrentPosition.X - refLat) * (Math.PI / 180)) * 6371000 * Math.Cos(refLon * (Math.PI / 180))) - axisMin.X) * scale;
+                        x = plotArea.Left + ((Math.Asin((CurrentPosition.X - refLat) * (Math.PI / 180)) * 6371000 * cosLat) - axisMin.X) * scale;
                         y = plotArea.Bottom - ((Math.Asin((CurrentPosition.Y - refLon) * (Math.PI / 180)) * 6371000) - axisMin.Y) * scale;
 
                         if (x >= plotArea.Left && x <= plotArea.Right && y >= plotArea.Top && y <= plotArea.Bottom)
