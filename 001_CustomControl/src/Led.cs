@@ -141,14 +141,14 @@ namespace CustomControl
         /// </summary>
         private static void TimerTick(object sender, EventArgs e)
         {
-            var dis = sender as DispatcherTimer;
+            var dispatcherTimer = sender as DispatcherTimer;
 
-            var led = (Led)(dis.Tag);
+            var led = (Led)dispatcherTimer.Tag;
 
             led.LedColour = led.LedOn ? led.ColourOn : led.ColourOff;
 
             // The timer stops after one tick, so each Start gives exactly one on-period.
-            dis.Stop();
+            dispatcherTimer.Stop();
         }
 
         /// <summary>
@@ -157,12 +157,12 @@ namespace CustomControl
         private static void LedOnCallBack(DependencyObject d,
             DependencyPropertyChangedEventArgs e)
         {
-            var volm = (Led)d;
+            var led = (Led)d;
 
-            if (volm.LedOn)
-                volm.LedColour = volm.ColourOn;
+            if (led.LedOn)
+                led.LedColour = led.ColourOn;
             else
-                volm.LedColour = volm.ColourOff;
+                led.LedColour = led.ColourOff;
         }
 
         /// <summary>
