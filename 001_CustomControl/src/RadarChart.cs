@@ -128,11 +128,10 @@ namespace CustomControl
 		public void DrawGraph(DrawingContext drawingContext)
 		{
 			Point center = new Point(this.ActualWidth / 2, this.ActualHeight / 2);
-			// Despite the name, this is the diameter: the smaller side of the control. Nothing is
-			// drawn at 2 px or less.
-			double radius = Math.Min(this.ActualWidth, this.ActualHeight);
-			double halfRadius = radius / 2;
-			if (radius > 2)
+			// The diameter is the smaller side of the control. Nothing is drawn at 2 px or less.
+			double diameter = Math.Min(this.ActualWidth, this.ActualHeight);
+			double radius = diameter / 2;
+			if (diameter > 2)
 			{
 				Brush backgroundBrush = new SolidColorBrush(Color.FromArgb(255, 30, 30, 30));
 				Pen ringPen = new Pen();
@@ -143,10 +142,10 @@ namespace CustomControl
 				linePen.Brush = LineColour;
 				linePen.Thickness = 1;
 
-				drawingContext.DrawEllipse(null, ringPen, center, halfRadius, halfRadius);
+				drawingContext.DrawEllipse(null, ringPen, center, radius, radius);
 
-				drawingContext.DrawImage(RenderImageData((int)radius), new Rect(center.X - halfRadius, center.Y - halfRadius, radius, radius));
-				drawingContext.DrawLine(linePen, center, GetPoint(center, halfRadius, CurrentAngle));
+				drawingContext.DrawImage(RenderImageData((int)diameter), new Rect(center.X - radius, center.Y - radius, diameter, diameter));
+				drawingContext.DrawLine(linePen, center, GetPoint(center, radius, CurrentAngle));
 			}
 		}
 
@@ -189,15 +188,15 @@ namespace CustomControl
 			return image;
 		}
 
-		private void Save(BitmapSource image5)
+		private void Save(BitmapSource image)
 		{
 
 			// Create an image file with a PNG encoder.
-			using (System.IO.FileStream stream5 = new System.IO.FileStream(@"D:\pic.png", System.IO.FileMode.Create))
+			using (System.IO.FileStream stream = new System.IO.FileStream(@"D:\pic.png", System.IO.FileMode.Create))
 			{
-				PngBitmapEncoder encoder5 = new PngBitmapEncoder();
-				encoder5.Frames.Add(BitmapFrame.Create(image5));
-				encoder5.Save(stream5);
+				PngBitmapEncoder encoder = new PngBitmapEncoder();
+				encoder.Frames.Add(BitmapFrame.Create(image));
+				encoder.Save(stream);
 			}
 		}
 
@@ -219,7 +218,7 @@ namespace CustomControl
 				// sector in list order.
 				if (t >= radarChartData[i].startAngle && t <= radarChartData[i].endAngle)
 				{
-					int index = (int)((radarChartData[i].data.Length - 1) * r + 0);
+					int index = (int)((radarChartData[i].data.Length - 1) * r);
 					// Sets alpha to 255 and puts the sample in the green channel. For example, 255
 					// gives 0xFF00FF00. Samples above 255 spill into the red channel.
 					return -16777216 | (radarChartData[i].data[index] << 8);
@@ -255,16 +254,16 @@ namespace CustomControl
 			}
 		}
 
-		private int[] GenTestData(int length, bool p)
+		private int[] GenTestData(int length, bool oddPhase)
 		{
 			int[] data = new int[length];
 			int segment = 1;
 			for (int loop = 0; loop < length; loop++)
 			{
-				if (p)
+				if (oddPhase)
 				{
-					// With segment 1 this alternates 0 and 255 sample by sample; p chooses which
-					// phase starts.
+					// With segment 1 this alternates 0 and 255 sample by sample; oddPhase chooses
+					// which phase starts.
 					if ((loop & segment) == segment)
 						data[loop] = 255;
 					else

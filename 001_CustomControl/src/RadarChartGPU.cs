@@ -152,7 +152,7 @@ namespace CustomControl
         /// <summary>
         /// Turns heading, pitch and roll in degrees into a quaternion.
         /// </summary>
-        private Quaternion e2q(double h, double p, double r)
+        private Quaternion EulerToQuaternion(double h, double p, double r)
         {
 
             // converts from euler angles to quaternion
@@ -197,7 +197,7 @@ namespace CustomControl
                 // gives 255. rangeScale uses the unrounded quotients.
                 dmax = (int)(DataMaxValue / 128.0f);
                 dmin = (int)(DataMinValue / 128.0f);
-                rangeScale = 255.0f / ((float)DataMaxValue/128.0f - (float)DataMinValue/128.0f);
+                rangeScale = 255.0f / (DataMaxValue/128.0f - DataMinValue/128.0f);
             }
             
             Material material;
@@ -217,9 +217,9 @@ namespace CustomControl
             // Children[0] is the disc and Children[1] is the sweep line, in the order the
             // constructor added them.
             model.Children[0] = this.chartGeometryModel3D;
-            // With only pitch set, e2q gives a turn about Z. Negating the angle turns the line
+            // With only pitch set, EulerToQuaternion gives a turn about Z. Negating the angle turns the line
             // clockwise from +Y toward +X, matching the disc's bearing layout.
-            model.Children[1].Transform = new RotateTransform3D(new QuaternionRotation3D(e2q(0, -currentAngle, 0)));
+            model.Children[1].Transform = new RotateTransform3D(new QuaternionRotation3D(EulerToQuaternion(0, -currentAngle, 0)));
             this.radarImage.Content = model;
         }
 
@@ -259,14 +259,14 @@ namespace CustomControl
 
                 pointCollection.Add(new Point3D(x, y, centre.Z));
                 normCollection.Add(new Vector3D(0.0, 0.0, 1.0));
-                texCoords.Add(new System.Windows.Point((float)n / (float)circle.Length, 1.0));
+                texCoords.Add(new System.Windows.Point((float)n / circle.Length, 1.0));
 
                 x = circle[n].X * thickness + centre.X;
                 y = circle[n].Y * thickness + centre.Y;
 
                 pointCollection.Add(new Point3D(x, y, centre.Z));
                 normCollection.Add(new Vector3D(0.0, 0.0, 1.0));
-                texCoords.Add(new System.Windows.Point((float)n / (float)circle.Length, 0.0));
+                texCoords.Add(new System.Windows.Point((float)n / circle.Length, 0.0));
             }
 
             // The first pair is repeated with u = 1 so the last section samples up to the
@@ -286,7 +286,7 @@ namespace CustomControl
         {
             int total = width * height;
             // Columns per degree: 6400 / 360 is about 17.78.
-            double xScale = (double)width / 360.0;
+            double xScale = width / 360.0;
 
             // Clears every pixel to opaque black.
             for (var x = 0; x < total; x++)
@@ -304,24 +304,24 @@ namespace CustomControl
 
             // Stride is width * 4 because each pixel is 4 bytes. The bitmap is frozen and copied
             // from img, so each call makes a new one.
-            BitmapSource image7 = BitmapSource.Create(width, height, 96, 96, PixelFormats.Bgra32, null, img, width * 4);
-            image7.Freeze();
-            var material = new DiffuseMaterial(new ImageBrush(image7) { });
+            BitmapSource image = BitmapSource.Create(width, height, 96, 96, PixelFormats.Bgra32, null, img, width * 4);
+            image.Freeze();
+            var material = new DiffuseMaterial(new ImageBrush(image));
 
             return material;
         }
 
         private Material UpdateMaterial(RadarChartData data, ref int[] img, int width, int height)
         {
-            double xScale = (double)width / 360.0;
+            double xScale = width / 360.0;
 
             RenderImageLine(data, ref img, width, height, xScale);
 
             RenderAxis(ref img, width, height);
 
-            BitmapSource image7 = BitmapSource.Create(width, height, 96, 96, PixelFormats.Bgra32, null, img, width * 4);
-            image7.Freeze();
-            var material = new DiffuseMaterial(new ImageBrush(image7) { });
+            BitmapSource image = BitmapSource.Create(width, height, 96, 96, PixelFormats.Bgra32, null, img, width * 4);
+            image.Freeze();
+            var material = new DiffuseMaterial(new ImageBrush(image));
 
             return material;
         }
@@ -347,27 +347,28 @@ namespace CustomControl
         }
         private void RenderImageLine(RadarChartData data, ref int[] img, int width, int height, double xScale)
         {
-            int ss;
-            int se;
-            int dex = 0;
+            int startColumn;
+            int endColumn;
+            int wrapEndColumn = 0;
             // Samples per range unit. For example, 256 samples over range 0..1 gives 256, so
             // distance 0.5 reads index 128.
             double stepSize = (double)data.data.Length / (data.maxRange - data.minRange);
             // Range units per texture row. Row 0 is AxisMinValue, and the last row falls just
             // short of AxisMaxValue.
-            var yScale = (AxisMaxValue - AxisMinValue) / (double)height;
+            var yScale = (AxisMaxValue - AxisMinValue) / height;
             // Sector crossing 360 degrees: fill from the start column to the right edge, then
-            // columns 0..dex. For example, 350 to 10 gives ss = 6222, se = 6400 and dex = 178.
+            // columns 0..wrapEndColumn. For example, 350 to 10 gives startColumn = 6222, endColumn =
+            // 6400 and wrapEndColumn = 178.
             if (data.endAngle < data.startAngle)
             {
-                ss = (int)((data.startAngle * xScale) + 0.5);
-                se = width;
-                dex = (int)((data.endAngle * xScale) + 0.5);
+                startColumn = (int)((data.startAngle * xScale) + 0.5);
+                endColumn = width;
+                wrapEndColumn = (int)((data.endAngle * xScale) + 0.5);
             }
             else
             {
-                ss = (int)((data.startAngle * xScale) + 0.5);
-                se = (int)((data.endAngle * xScale) + 0.5);
+                startColumn = (int)((data.startAngle * xScale) + 0.5);
+                endColumn = (int)((data.endAngle * xScale) + 0.5);
             }
 
             for (var y = 0; y < height; y++)
@@ -386,22 +387,22 @@ namespace CustomControl
 
                     dataValue -= dmin;
                     if (dataValue < 0) dataValue = 0;
-                    dataValue = (int)((float)dataValue * rangeScale);
+                    dataValue = (int)(dataValue * rangeScale);
                     if (dataValue > 255) dataValue = 255;
 
-                    var idx2 = y * width;
-                    for (var x = ss; x < se; x++)
+                    var rowStart = y * width;
+                    for (var x = startColumn; x < endColumn; x++)
                     {
                         // Opaque Bgra32 pixel with the value in blue and green and red at zero,
                         // giving a cyan ramp. For example, 128 gives 0xFF008080.
-                        img[idx2 + x] = unchecked((int)(0xff000000 | (dataValue) | (dataValue << 8)));
+                        img[rowStart + x] = unchecked((int)(0xff000000 | (dataValue) | (dataValue << 8)));
                     }
 
-                    if (dex != 0)
+                    if (wrapEndColumn != 0)
                     {
-                        for (var x = 0; x < dex; x++)
+                        for (var x = 0; x < wrapEndColumn; x++)
                         {
-                            img[idx2 + x] = unchecked((int)(0xff000000 | (dataValue) | (dataValue << 8)));
+                            img[rowStart + x] = unchecked((int)(0xff000000 | (dataValue) | (dataValue << 8)));
                         }
                     }
 
@@ -409,14 +410,14 @@ namespace CustomControl
             }
         }
 
-        private void Save(BitmapSource image5)
+        private void Save(BitmapSource image)
         {
-            PngBitmapEncoder encoder7 = new PngBitmapEncoder();
-            encoder7.Frames.Add(BitmapFrame.Create(image5));
+            PngBitmapEncoder encoder = new PngBitmapEncoder();
+            encoder.Frames.Add(BitmapFrame.Create(image));
 
-            using (FileStream stream5 = new FileStream("D:\\pic.png", FileMode.Create))
+            using (FileStream stream = new FileStream("D:\\pic.png", FileMode.Create))
             {
-                encoder7.Save(stream5);
+                encoder.Save(stream);
             }
         }
         #endregion Render
@@ -425,32 +426,32 @@ namespace CustomControl
 
         private List<RadarChartData> TestData(float startAngle, float sectorSize, int segCount)
         {
-            List<RadarChartData> l = new List<RadarChartData>();
+            List<RadarChartData> sectors = new List<RadarChartData>();
 
             for (int i = 0; i < segCount; i++)
             {
-                var sd = new RadarChartData();
+                var sector = new RadarChartData();
 
-                sd.startAngle = startAngle + (i * sectorSize); ;
-                sd.endAngle = sd.startAngle + sectorSize;
-                sd.minRange = (float)AxisMinValue;
-                sd.maxRange = (float)AxisMaxValue;
-                sd.data = GenTestData(256, (i & 1) == 1);
-                l.Add(sd);
+                sector.startAngle = startAngle + (i * sectorSize);
+                sector.endAngle = sector.startAngle + sectorSize;
+                sector.minRange = (float)AxisMinValue;
+                sector.maxRange = (float)AxisMaxValue;
+                sector.data = GenTestData(256, (i & 1) == 1);
+                sectors.Add(sector);
             }
 
-            return l;
+            return sectors;
         }
 
-        private int[] GenTestData(int length, bool p)
+        private int[] GenTestData(int length, bool oddPhase)
         {
             int[] data = new int[length];
-            // Bit 2 toggles every 4 samples, giving stripes 4 samples wide. p swaps which stripes
-            // are 255 and which are 0.
+            // Bit 2 toggles every 4 samples, giving stripes 4 samples wide. oddPhase swaps which
+            // stripes are 255 and which are 0.
             int mask = 4;
             for (int n = 0; n < length; n++)
             {
-                if (p)
+                if (oddPhase)
                 {
                     if ((n & mask) == mask)
                     {
