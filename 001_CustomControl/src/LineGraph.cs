@@ -60,7 +60,7 @@ namespace CustomControl
         /// </summary>
         public static readonly DependencyProperty InvertYAxisProperty =
                 DependencyProperty.Register("InvertYAxis", typeof(bool), typeof(LineGraph),
-                new UIPropertyMetadata(false, new PropertyChangedCallback(OnYAxisInvertChanged)));
+                new UIPropertyMetadata(false, new PropertyChangedCallback(PropertyChangedRedraw)));
 
         [Description("Invert Y axis")]
         [Category("Features")]
@@ -104,7 +104,7 @@ namespace CustomControl
         /// </summary>
         public static readonly DependencyProperty YAxisLabelProperty =
                 DependencyProperty.Register("YAxisLabel", typeof(string), typeof(LineGraph),
-                new UIPropertyMetadata("", new PropertyChangedCallback(OnYAxisInvertChanged)));
+                new UIPropertyMetadata("", new PropertyChangedCallback(PropertyChangedRedraw)));
 
         [Description("Y axis lable")]
         [Category("Features")]
@@ -332,7 +332,7 @@ namespace CustomControl
             }
         }
 
-        static void OnYAxisInvertChanged(DependencyObject d,
+        static void PropertyChangedRedraw(DependencyObject d,
             DependencyPropertyChangedEventArgs e)
         {
             (d as LineGraph).InvalidateVisual();
@@ -364,7 +364,7 @@ namespace CustomControl
             {
                 sender.points = null;
                 sender.InvalidateVisual();
-            };
+            }
         }
 
         /// <summary>

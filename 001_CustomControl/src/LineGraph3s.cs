@@ -223,12 +223,12 @@ namespace CustomControl
         /// </summary>
         public void DrawGraph(DrawingContext drawingContext)
         {
-            // min and max y values
-            double max = double.MinValue;
-            double min = double.MaxValue;
-            // min and max x values
-            double maxx = double.MinValue;
-            double minx = double.MaxValue;
+            // range of n, the horizontal value
+            double maxN = double.MinValue;
+            double minN = double.MaxValue;
+            // range of the shown series, the vertical values
+            double maxSeries = double.MinValue;
+            double minSeries = double.MaxValue;
             // position of the graph box
             Point graphBoxPosition = new Point(70, 50);
             double width = this.ActualWidth - graphBoxPosition.X - 10;
@@ -255,47 +255,47 @@ namespace CustomControl
                 // Work out minimum and maximum values
                 for (int i = 0; i < points.Length; i++)
                 {
-                    // min and max span the shared horizontal value n across all points, whether a
-                    // series is shown or not.
-                    if (points[i].n > max)
-                        max = points[i].n;
-                    if (points[i].n < min)
-                        min = points[i].n;
-                    // maxx and minx are the vertical range. Only shown series take part in it, so
-                    // hiding one rescales the rest.
+                    // minN and maxN span the shared horizontal value n across all points, whether
+                    // a series is shown or not.
+                    if (points[i].n > maxN)
+                        maxN = points[i].n;
+                    if (points[i].n < minN)
+                        minN = points[i].n;
+                    // maxSeries and minSeries are the vertical range. Only shown series take
+                    // part in it, so hiding one rescales the rest.
                     if (ShowL1)
                     {
-                        if (points[i].x > maxx) maxx = points[i].x;
-                        if (points[i].x < minx) minx = points[i].x;
+                        if (points[i].x > maxSeries) maxSeries = points[i].x;
+                        if (points[i].x < minSeries) minSeries = points[i].x;
                     }
                     if (ShowL2)
                     {
-                        if (points[i].y > maxx) maxx = points[i].y;
-                        if (points[i].y < minx) minx = points[i].y;
+                        if (points[i].y > maxSeries) maxSeries = points[i].y;
+                        if (points[i].y < minSeries) minSeries = points[i].y;
                     }
                     if (ShowL3)
                     {
-                        if (points[i].z > maxx) maxx = points[i].z;
-                        if (points[i].z < minx) minx = points[i].z;
+                        if (points[i].z > maxSeries) maxSeries = points[i].z;
+                        if (points[i].z < minSeries) minSeries = points[i].z;
                     }
                 }
                 // Widens the vertical range to at least YAxisMinSpan, so a flat or nearly flat
-                // series still has a span to divide by. With all series hidden, minx stays at
-                // double.MaxValue and maxx at double.MinValue.
-                if (minx + YAxisMinSpan > maxx)
+                // series still has a span to divide by. With all series hidden, minSeries stays
+                // at double.MaxValue and maxSeries at double.MinValue.
+                if (minSeries + YAxisMinSpan > maxSeries)
                 {
-                    maxx = minx + YAxisMinSpan;
+                    maxSeries = minSeries + YAxisMinSpan;
                 }
 
 
                 // The horizontal axis uses the n range and the x interval settings. The vertical
                 // axis uses the series range with the Y settings.
-                DrawAxis(drawingContext, graphBoxPosition, graphBoxArea, min, max, XAxisInterval, XAxisTextFormat, true);
-                DrawAxis(drawingContext, graphBoxPosition, graphBoxArea, minx, maxx, YAxisInterval, YAxisTextFormat, false);
+                DrawAxis(drawingContext, graphBoxPosition, graphBoxArea, minN, maxN, XAxisInterval, XAxisTextFormat, true);
+                DrawAxis(drawingContext, graphBoxPosition, graphBoxArea, minSeries, maxSeries, YAxisInterval, YAxisTextFormat, false);
 
                 // Calculate the scale for the x and y axis
-                double xAxisScale = (graphBoxArea.Width / (max - min));
-                double yAxisScale = (graphBoxArea.Height / (maxx - minx));
+                double xAxisScale = (graphBoxArea.Width / (maxN - minN));
+                double yAxisScale = (graphBoxArea.Height / (maxSeries - minSeries));
 
                 // Set up variables for drawing the points
                 Point start=new Point();
@@ -308,15 +308,15 @@ namespace CustomControl
                     myPen.Thickness = 2;
                     // The first point is the start of the line. Each segment then ends at the next
                     // point, so a single point draws nothing.
-                    start.X = ((points[0].n - min) * xAxisScale) + graphBoxPosition.X;
+                    start.X = ((points[0].n - minN) * xAxisScale) + graphBoxPosition.X;
                     // Screen Y grows downward, so the value offset is subtracted from the bottom
                     // edge of the graph box.
-                    start.Y = this.ActualHeight - graphBoxPosition.Y - ((points[0].x - minx) * yAxisScale);
+                    start.Y = this.ActualHeight - graphBoxPosition.Y - ((points[0].x - minSeries) * yAxisScale);
                     // Draw line for each data point
                     for (int i = 1; i < points.Length; i++)
                     {
-                        end.X = ((points[i].n - min) * xAxisScale) + graphBoxPosition.X;
-                        end.Y = this.ActualHeight - graphBoxPosition.Y - ((points[i].x - minx) * yAxisScale);
+                        end.X = ((points[i].n - minN) * xAxisScale) + graphBoxPosition.X;
+                        end.Y = this.ActualHeight - graphBoxPosition.Y - ((points[i].x - minSeries) * yAxisScale);
 
                         drawingContext.DrawLine(myPen, start, end);
                         // Point is a struct, so this copies the value. The next end does not move
@@ -332,13 +332,13 @@ namespace CustomControl
                     myPen = new System.Windows.Media.Pen();
                     myPen.Thickness = 2;
                     myPen.Brush = new SolidColorBrush(Colors.Green);
-                    start.X = ((points[0].n - min) * xAxisScale) + graphBoxPosition.X;
-                    start.Y = this.ActualHeight - graphBoxPosition.Y - ((points[0].y - minx) * yAxisScale);
+                    start.X = ((points[0].n - minN) * xAxisScale) + graphBoxPosition.X;
+                    start.Y = this.ActualHeight - graphBoxPosition.Y - ((points[0].y - minSeries) * yAxisScale);
                     // Draw line for each data point
                     for (int i = 1; i < points.Length; i++)
                     {
-                        end.X = ((points[i].n - min) * xAxisScale) + graphBoxPosition.X;
-                        end.Y = this.ActualHeight - graphBoxPosition.Y - ((points[i].y - minx) * yAxisScale);
+                        end.X = ((points[i].n - minN) * xAxisScale) + graphBoxPosition.X;
+                        end.Y = this.ActualHeight - graphBoxPosition.Y - ((points[i].y - minSeries) * yAxisScale);
 
                         drawingContext.DrawLine(myPen, start, end);
                         start = end;
@@ -350,13 +350,13 @@ namespace CustomControl
                     myPen = new System.Windows.Media.Pen();
                     myPen.Thickness = 2;
                     myPen.Brush = new SolidColorBrush(Colors.Blue);
-                    start.X = ((points[0].n - min) * xAxisScale) + graphBoxPosition.X;
-                    start.Y = this.ActualHeight - graphBoxPosition.Y - ((points[0].z - minx) * yAxisScale);
+                    start.X = ((points[0].n - minN) * xAxisScale) + graphBoxPosition.X;
+                    start.Y = this.ActualHeight - graphBoxPosition.Y - ((points[0].z - minSeries) * yAxisScale);
                     // Draw line for each data point
                     for (int i = 1; i < points.Length; i++)
                     {
-                        end.X = ((points[i].n - min) * xAxisScale) + graphBoxPosition.X;
-                        end.Y = this.ActualHeight - graphBoxPosition.Y - ((points[i].z - minx) * yAxisScale);
+                        end.X = ((points[i].n - minN) * xAxisScale) + graphBoxPosition.X;
+                        end.Y = this.ActualHeight - graphBoxPosition.Y - ((points[i].z - minSeries) * yAxisScale);
 
                         drawingContext.DrawLine(myPen, start, end);
                         start = end;

@@ -72,9 +72,7 @@ namespace CustomControl
 			new UIPropertyMetadata(double.NaN)); 
 
 		/// <summary>
-		/// Snapshot of ItemsSource taken on each collection change; it stays null until the first
-		/// change, so a collection that is assigned already filled draws empty axes until it
-		/// changes.
+		/// Snapshot of ItemsSource, taken when a collection is assigned and on each change to it.
 		/// </summary>
 		private EchoPoint[] points;
 		private Typeface typeface;
@@ -260,8 +258,7 @@ namespace CustomControl
 		/// </summary>
 		public void DrawGraph(DrawingContext drawingContext)
 		{
-			double w = this.ActualWidth;
-			double plotAreaWidth = (w - PlotAreaMargin.Left) - PlotAreaMargin.Right;
+			double plotAreaWidth = (this.ActualWidth - PlotAreaMargin.Left) - PlotAreaMargin.Right;
 			double plotAreaHeight = (this.ActualHeight - PlotAreaMargin.Top) - PlotAreaMargin.Bottom;
 			// The margins can exceed the control's size; clamping keeps the Rect constructor from
 			// getting a negative size, which it rejects.

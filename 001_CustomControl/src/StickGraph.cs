@@ -9,8 +9,8 @@ namespace CustomControl
     {
         public static readonly DependencyProperty MinProperty = DependencyProperty.Register("Min", typeof(double), typeof(StickGraph), new UIPropertyMetadata(0.0, PropertyChangedRedraw));
         public static readonly DependencyProperty MaxProperty = DependencyProperty.Register("Max", typeof(double), typeof(StickGraph), new UIPropertyMetadata(1.0, PropertyChangedRedraw));
-        public static readonly DependencyProperty Value1Property = DependencyProperty.Register("Value1", typeof(double), typeof(StickGraph), new UIPropertyMetadata((double)+0.1, PropertyChangedRedraw));
-        public static readonly DependencyProperty Value2Property = DependencyProperty.Register("Value2", typeof(double), typeof(StickGraph), new UIPropertyMetadata((double)+0.5, PropertyChangedRedraw));
+        public static readonly DependencyProperty Value1Property = DependencyProperty.Register("Value1", typeof(double), typeof(StickGraph), new UIPropertyMetadata(0.1, PropertyChangedRedraw));
+        public static readonly DependencyProperty Value2Property = DependencyProperty.Register("Value2", typeof(double), typeof(StickGraph), new UIPropertyMetadata(0.5, PropertyChangedRedraw));
         public static readonly DependencyProperty Brush1Property = DependencyProperty.Register("Brush1", typeof(System.Windows.Media.Brush), typeof(StickGraph), new UIPropertyMetadata(new SolidColorBrush(Colors.Red), PropertyChangedRedraw));
         public static readonly DependencyProperty Brush2Property = DependencyProperty.Register("Brush2", typeof(System.Windows.Media.Brush), typeof(StickGraph), new UIPropertyMetadata(new SolidColorBrush(Colors.Green), PropertyChangedRedraw));
         public static readonly DependencyProperty HorizontalProperty = DependencyProperty.Register("Horizontal", typeof(bool), typeof(StickGraph), new UIPropertyMetadata(true, PropertyChangedRedraw));
@@ -132,8 +132,7 @@ namespace CustomControl
                 // Value1 0.3 is 30 px tall, top at 70.
                 drawingContext.DrawRectangle(Brush1, null, new Rect(1, ActualHeight - 2 - fillbar1y, ActualWidth - 2, fillbar1y));
 
-                double scaley2 = (ActualHeight - 2) / (Max - Min);
-                double fillbar2y = scaley2 * (Value2 - Min);
+                double fillbar2y = scaley * (Value2 - Min);
                 // Bar 2 is drawn only when its scaled height exceeds bar 1's, stacked on top of
                 // bar 1; otherwise only bar 1 shows.
                 if (fillbar1y < fillbar2y)
