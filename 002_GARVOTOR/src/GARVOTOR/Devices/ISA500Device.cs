@@ -41,14 +41,11 @@ namespace GARVOTOR.Devices
             status = new Status();
             settings = new Settings();
             echoData = new EchoData[0];
-            // The numbers passed here are this device's command ids for the IMU commands in the
-            // Command enum below.
-            ahrs = new Ahrs(this, 11, 14, 15, 16, 17, 18, 19);
+            ahrs = new Ahrs(this, (int)Command.getImuData, (int)Command.getImuCal, (int)Command.setGyroBias, (int)Command.setAccelBias, (int)Command.setMagBias, (int)Command.autoAccelBias, (int)Command.autoGyroBias);
             ReplyReceived += ISA500ReplyReceived;
             ReplyTimeOut += ISA500ReplyTimeOut;
             HasImuSensor = true;
-            // The status poller is created with 10, the getStatus command id.
-            statusPoller = new GarvotorDevice.AutoPoller(this, 10);
+            statusPoller = new GarvotorDevice.AutoPoller(this, (int)Command.getStatus);
         }
 
         #region Device Commands
@@ -749,7 +746,7 @@ namespace GARVOTOR.Devices
 
             // This byte uses the same nibble layout the getSettings reader expects: detection mode
             // in the high 4 bits, echo analyse mode in the low 4 bits.
-            data[o++] = (byte)((byte)((int)settings.detectionMode << 4) | ((byte)((int)settings.echoAnalyseMode) & 0x0F));
+            data[o++] = (byte)((int)settings.detectionMode << 4 | ((int)settings.echoAnalyseMode & 0x0F));
 
             CommsMgr.PackFloat(settings.correlationThreasholdLow, data, ref o);
             CommsMgr.PackFloat(settings.correlationThreasholdHigh, data, ref o);
@@ -844,12 +841,12 @@ namespace GARVOTOR.Devices
 
         public void TestPing()
         {
-            SendMsg(25, 1500, null);
+            SendMsg((byte)Command.testPing, 1500, null);
         }
 
         public void TestUart()
         {
-            SendMsg(26, stdTimeout, null);
+            SendMsg((byte)Command.testUart, stdTimeout, null);
         }
 
         public void GetEchoData()

@@ -234,9 +234,7 @@ namespace GARVOTOR.Devices
             status = new Status();
             settings = new Settings();
 
-            // Passes the command numbers for IMU data, calibration and the bias commands, matching
-            // the values in the Command enum.
-            ahrs = new Ahrs(this, 11, 14, 15, 16, 17, 18, 19);
+            ahrs = new Ahrs(this, (int)Command.getImuData, (int)Command.getImuCal, (int)Command.setGyroBias, (int)Command.setAccelBias, (int)Command.setMagBias, (int)Command.autoAccelBias, (int)Command.autoGyroBias);
 
             ReplyReceived += new ReplyReceivedDelegate(ISM3DReplyReceived);
             ReplyTimeOut += new ReplyTimeOutDelegate(ISM3DReplyTimeOut);
@@ -249,7 +247,7 @@ namespace GARVOTOR.Devices
             status.q2 = 0.0f;
             status.q3 = 0.0f;
 
-            statusPoller = new GarvotorDevice.AutoPoller(this, 10);
+            statusPoller = new GarvotorDevice.AutoPoller(this, (int)Command.getStatus);
         }
 
         void ISM3DReplyTimeOut(Ipacket packetx, int timeout)
@@ -328,7 +326,7 @@ namespace GARVOTOR.Devices
                             settings.stopBits = packet.payload[i++];
                             settings.serialMode = (Settings.SerialMode)packet.payload[i++];
 
-                            settings.mode = (int)Comms.CommsMgr.Get32BitValue(packet.payload, ref i);
+                            settings.mode = Comms.CommsMgr.Get32BitValue(packet.payload, ref i);
 
                             settings.headingOffset = Comms.CommsMgr.GetfloatValue(packet.payload, ref i);
                             settings.pitchOffset = Comms.CommsMgr.GetfloatValue(packet.payload, ref i);
@@ -345,7 +343,7 @@ namespace GARVOTOR.Devices
                             settings.ahrsUseString = (packet.payload[i] & 0x08) == 0x08;
                             i += 1;
 
-                            settings.ahrsAutoIntervalMs = (int)Comms.CommsMgr.Get32BitValue(packet.payload, ref i);
+                            settings.ahrsAutoIntervalMs = Comms.CommsMgr.Get32BitValue(packet.payload, ref i);
                             int length = packet.payload[i++];
                             // Decodes only the counted bytes, then skips the whole fixed 20-byte
                             // field so the following fields keep their offsets.

@@ -124,9 +124,7 @@ namespace GARVOTOR.Devices
             adcData = new List<Int16>();
             xcData = new List<Int32>();
             energyData = new List<float>();
-            // These numbers are getImuData, getImuCal and setGyroBias through autoGyroBias from
-            // Command. Keep them in step if the enum changes.
-            ahrs = new Ahrs(this, 11, 14, 15, 16, 17, 18, 19);
+            ahrs = new Ahrs(this, (int)Command.getImuData, (int)Command.getImuCal, (int)Command.setGyroBias, (int)Command.setAccelBias, (int)Command.setMagBias, (int)Command.autoAccelBias, (int)Command.autoGyroBias);
             ReplyReceived += ISS360ReplyReceived;
             ReplyTimeOut += ISS360ReplyTimeOut;
             /* Initiliase vars */
