@@ -93,7 +93,7 @@ namespace Comms.Framing
 
     public Frame BuildFrame(byte[] bytes, Int32 length)
     {
-      Array.Copy(bytes, txFrame.data, (Int32)length);
+      Array.Copy(bytes, txFrame.data, length);
       txFrame.length = length;
       return txFrame;
     }

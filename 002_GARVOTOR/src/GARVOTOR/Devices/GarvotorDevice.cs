@@ -412,16 +412,16 @@ namespace GARVOTOR.Devices
          // Payload layout, all little-endian: sn (2 bytes), variant (2), pid (2), config (4), 10
          // bytes in total. Sent with timeout 0, so no reply is requested.
          byte[] data = new byte[10];
-         data[0] = (byte)((int)sn >> 0); 
-         data[1] = (byte)((int)sn >> 8);
-         data[2] = (byte)((int)variant >> 0);
-         data[3] = (byte)((int)variant >> 8);
-         data[4] = (byte)((int)pid >> 0);
-         data[5] = (byte)((int)pid >> 8);
-         data[6] = (byte)((int)config >> 0); 
-         data[7] = (byte)((int)config >> 8);
-         data[8] = (byte)((int)config >> 16);
-         data[9] = (byte)((int)config >> 24);
+         data[0] = (byte)(sn >> 0); 
+         data[1] = (byte)(sn >> 8);
+         data[2] = (byte)(variant >> 0);
+         data[3] = (byte)(variant >> 8);
+         data[4] = (byte)(pid >> 0);
+         data[5] = (byte)(pid >> 8);
+         data[6] = (byte)(config >> 0); 
+         data[7] = (byte)(config >> 8);
+         data[8] = (byte)(config >> 16);
+         data[9] = (byte)(config >> 24);
 
          SendCmd((int)GenericCommand.SetPidSn, 0, data);
       }
@@ -447,7 +447,7 @@ namespace GARVOTOR.Devices
       public void SetDebugLevel(DebugLevel level)
       {
          byte[] data = new byte[1];
-         data[0] = (byte)(int)level;
+         data[0] = (byte)level;
 
          SendCmd((int)GenericCommand.setDebugLevel, stdTimeout, data);
       }

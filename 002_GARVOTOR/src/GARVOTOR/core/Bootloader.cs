@@ -103,7 +103,7 @@ namespace GARVOTOR.core
               if (packet.payload[0] == 0)
               {
                 SendNextFirmwareBlock();
-                FirmwareProgress = (double)firmwareImg.ReadByteCount / (double)firmwareImg.codeSize * 100.0;
+                FirmwareProgress = (double)firmwareImg.ReadByteCount / firmwareImg.codeSize * 100.0;
               }
               else
               {
@@ -173,7 +173,7 @@ namespace GARVOTOR.core
 
     public int SelectFile()
     {
-      FirmwareProgress = (double)0.0;
+      FirmwareProgress = 0.0;
       FwImageSize = 0;
       var dialog = new OpenFileDialog();
 
@@ -226,7 +226,7 @@ namespace GARVOTOR.core
           block = 0;
           loadingFirmware = true;
           FwImageSize = firmwareImg.codeSize;
-          FirmwareProgress = (double)0;
+          FirmwareProgress = 0;
 
           Device.GetDescriptor();
         }
@@ -244,15 +244,15 @@ namespace GARVOTOR.core
     private void SendNextFirmwareBlock()
     {
       int blockSize;
-      int j = 0;
+      int offset = 0;
       byte[] bytes;
       byte[] code = firmwareImg.GetCodeBlock(512, out blockSize);
 
       if (code != null)
       {
         bytes = new byte[code.Length + 8];
-        CommsMgr.Pack32BitValue(block, bytes, ref j);
-        CommsMgr.Pack32BitValue(blockSize, bytes, ref j);
+        CommsMgr.Pack32BitValue(block, bytes, ref offset);
+        CommsMgr.Pack32BitValue(blockSize, bytes, ref offset);
 
         code.CopyTo(bytes, 8);
         block++;
@@ -260,16 +260,16 @@ namespace GARVOTOR.core
       }
       else
       {
-        Firmware.ImageKey[] nn = firmwareImg.GenerateKeys();
-        bytes = new byte[(nn.Length * 12) + 8];
-        CommsMgr.Pack32BitValue(block, bytes, ref j);
-        CommsMgr.Pack32BitValue(nn.Length, bytes, ref j);
+        Firmware.ImageKey[] keys = firmwareImg.GenerateKeys();
+        bytes = new byte[(keys.Length * 12) + 8];
+        CommsMgr.Pack32BitValue(block, bytes, ref offset);
+        CommsMgr.Pack32BitValue(keys.Length, bytes, ref offset);
 
-        for (var i = 0; i < nn.Length; i++)
+        for (var i = 0; i < keys.Length; i++)
         {
-          CommsMgr.Pack32BitValue(nn[i].address, bytes, ref j);
-          CommsMgr.Pack32BitValue(nn[i].length, bytes, ref j);
-          CommsMgr.Pack32BitValue((Int32)nn[i].crc, bytes, ref j);
+          CommsMgr.Pack32BitValue(keys[i].address, bytes, ref offset);
+          CommsMgr.Pack32BitValue(keys[i].length, bytes, ref offset);
+          CommsMgr.Pack32BitValue((Int32)keys[i].crc, bytes, ref offset);
         }
         Device.SendCmd((byte)BootloaderCommand.Install, 500, bytes);
       }

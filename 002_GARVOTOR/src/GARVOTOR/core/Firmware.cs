@@ -90,8 +90,8 @@ namespace GARVOTOR.core
       memBlocks.Sort();
       for (int i = 0; i < memBlocks.Count; i++)
       {
-        int j = memBlocks[i].address + memBlocks[i].code.Count();
-        if (i < (memBlocks.Count - 1) && j == memBlocks[i + 1].address)
+        int blockEnd = memBlocks[i].address + memBlocks[i].code.Count();
+        if (i < (memBlocks.Count - 1) && blockEnd == memBlocks[i + 1].address)
         {
           memBlocks[i].code.AddRange(memBlocks[i + 1].code);
           memBlocks.RemoveAt(i + 1);
@@ -104,15 +104,15 @@ namespace GARVOTOR.core
     public ImageKey[] GenerateKeys()
     {
       int i;
-      List<ImageKey> nn = new List<ImageKey>();
+      List<ImageKey> keys = new List<ImageKey>();
 
       for (i = 0; i < memBlocks.Count; i++)
       {
-        uint a = Crc32(0xffffffff, memBlocks[i].code.ToArray(), memBlocks[i].code.Count);
-        nn.Add(new ImageKey(memBlocks[i].address, memBlocks[i].code.Count, a));
+        uint crc = Crc32(0xffffffff, memBlocks[i].code.ToArray(), memBlocks[i].code.Count);
+        keys.Add(new ImageKey(memBlocks[i].address, memBlocks[i].code.Count, crc));
       }
 
-      return nn.ToArray();
+      return keys.ToArray();
     }
 
     public uint Crc32(uint seed, byte[] data, int length)
@@ -147,16 +147,16 @@ namespace GARVOTOR.core
         byteTotal += memBlocks[i].code.Count();
         if (ReadByteCount < byteTotal)
         {
-          int j = (byteTotal - memBlocks[i].code.Count());
-          int byteCount = memBlocks[i].code.Count() - (ReadByteCount - j);
+          int blockStart = (byteTotal - memBlocks[i].code.Count());
+          int byteCount = memBlocks[i].code.Count() - (ReadByteCount - blockStart);
           if (blockSize > byteCount)
           {
             blockSize = byteCount;
           }
           code = new byte[blockSize];
-          memBlocks[i].code.CopyTo(ReadByteCount - j, code, 0, blockSize);
+          memBlocks[i].code.CopyTo(ReadByteCount - blockStart, code, 0, blockSize);
           ReadByteCount += blockSize;
-          address = memBlocks[i].address + (ReadByteCount - blockSize - j);
+          address = memBlocks[i].address + (ReadByteCount - blockSize - blockStart);
           return (code);
         }
       }
@@ -172,15 +172,15 @@ namespace GARVOTOR.core
         byteTotal += memBlocks[i].code.Count();
         if (firmwareOffset < byteTotal)
         {
-          int j = (byteTotal - memBlocks[i].code.Count());
-          int byteTotal2 = memBlocks[i].code.Count() - (firmwareOffset - j);
-          if (byteCount > byteTotal2)
+          int blockStart = (byteTotal - memBlocks[i].code.Count());
+          int blockBytesLeft = memBlocks[i].code.Count() - (firmwareOffset - blockStart);
+          if (byteCount > blockBytesLeft)
           {
-            byteCount = byteTotal2;
+            byteCount = blockBytesLeft;
           }
           Array.Resize(ref data, byteCount + srcOffset);
-          memBlocks[i].code.CopyTo(firmwareOffset - j, data, srcOffset, byteCount);
-          return (memBlocks[i].address + (firmwareOffset - j));
+          memBlocks[i].code.CopyTo(firmwareOffset - blockStart, data, srcOffset, byteCount);
+          return (memBlocks[i].address + (firmwareOffset - blockStart));
         }
       }
       return (0);

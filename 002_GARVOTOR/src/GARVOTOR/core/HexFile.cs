@@ -71,29 +71,31 @@ namespace GARVOTOR.core {
             for (int blockIndex = 0; blockIndex < FirmwareImg.memBlocks.Count; blockIndex++) {
                 address = FirmwareImg.memBlocks[blockIndex].address;
                 fileIndex = 0;
-                int c = address;
+                int lineAddress = address;
                 while (fileIndex < FirmwareImg.memBlocks[blockIndex].code.Count) {
                     lineSize = 0x10;
                     // When the running address passes 64 KiB, an extended linear address record is
-                    // emitted for the upper bits and c drops back to the 16-bit field. This also
-                    // happens for the first line of a block that starts at or above 0x10000.
-                    if (c >= 0x10000) {
+                    // emitted for the upper bits and lineAddress drops back to the 16-bit field.
+                    // This also happens for the first line of a block that starts at or above
+                    // 0x10000.
+                    if (lineAddress >= 0x10000) {
                         address = FirmwareImg.memBlocks[blockIndex].address + fileIndex;
                         content += CreateIntelHexLine(0, RecordType.ExtendLinAddress, new byte[] { (byte)(address >> 24), (byte)(address >> 16) });
-                        c = c & 0xffff;
+                        lineAddress = lineAddress & 0xffff;
                     }
-                    // A line is cut short so it never crosses a 64 KiB boundary. For example, c =
-                    // 0xFFF8 allows only 8 bytes, and the next line starts a new segment.
-                    if (0x10000 - c < lineSize) {
-                        lineSize = 0x10000 - c;
+                    // A line is cut short so it never crosses a 64 KiB boundary. For example,
+                    // lineAddress = 0xFFF8 allows only 8 bytes, and the next line starts a new
+                    // segment.
+                    if (0x10000 - lineAddress < lineSize) {
+                        lineSize = 0x10000 - lineAddress;
                     }
                     int size = lineSize;
                     // The last line of a block carries only the bytes that remain.
                     if (FirmwareImg.memBlocks[blockIndex].code.Count - fileIndex < lineSize) {
                         size = FirmwareImg.memBlocks[blockIndex].code.Count - fileIndex;
                     }
-                    content += CreateIntelHexLine(c, RecordType.Data, FirmwareImg.memBlocks[blockIndex].code.GetRange(fileIndex, size).ToArray());
-                    c = c + size;
+                    content += CreateIntelHexLine(lineAddress, RecordType.Data, FirmwareImg.memBlocks[blockIndex].code.GetRange(fileIndex, size).ToArray());
+                    lineAddress = lineAddress + size;
                     fileIndex = fileIndex + size;
                 }
             }
