@@ -129,7 +129,7 @@ public class CommsTests
         var frames = Receive(new NmeaProtocol(), stream);
         var gps = new GPS();
 
-        gps.ParesGPGGA(Encoding.UTF8.GetString(frames.Single()));
+        gps.ParseGPGGA(Encoding.UTF8.GetString(frames.Single()));
 
         Assert.Equal(-(48 + 7.038 / 60), gps.Latitude, 9);
         Assert.Equal(-(11 + 31.0 / 60), gps.Longitude, 9);

@@ -13,7 +13,7 @@ namespace Comms.Network
 
     struct SyncObj_t
     {
-      public Socket updSocket;
+      public Socket udpSocket;
       public byte[] rxBuf;
       public EndPoint endPoint;
     }
@@ -130,7 +130,7 @@ namespace Comms.Network
     private void BeginAsyncRead(ref Socket socket, EndPoint endPoint)
     {
       SyncObj_t syncObj;
-      syncObj.updSocket = socket;
+      syncObj.udpSocket = socket;
       syncObj.endPoint = endPoint;
       syncObj.rxBuf = new byte[1000000];
 
@@ -149,7 +149,7 @@ namespace Comms.Network
       SyncObj_t syncObj = (SyncObj_t)iResult.AsyncState;
       try
       {
-        Int32 bytesRead = syncObj.updSocket.EndReceiveFrom(iResult, ref syncObj.endPoint); //Returns the number of bytes read from the udp port
+        Int32 bytesRead = syncObj.udpSocket.EndReceiveFrom(iResult, ref syncObj.endPoint); //Returns the number of bytes read from the udp port
         if (DataReceived != null)
         {
           DataReceived(syncObj.rxBuf, bytesRead, (IPEndPoint)syncObj.endPoint); //Call DataReceived()
@@ -161,7 +161,7 @@ namespace Comms.Network
       }
       finally
       {
-        BeginAsyncRead(ref syncObj.updSocket, syncObj.endPoint);
+        BeginAsyncRead(ref syncObj.udpSocket, syncObj.endPoint);
       }
     }
 

@@ -86,7 +86,7 @@ namespace Comms.USB
             int index = 0;
             int cnt = length;
             byte[] msg = new byte[64 - 1];
-            int tfrag;
+            int fragLength;
             // Header bit 0x40 marks the first report of a frame, 0x80 the last, and the low six
             // bits the data length; a frame of up to 63 bytes sets both.
             byte hdr = 0x40;
@@ -97,16 +97,16 @@ namespace Comms.USB
                 {
                     // Full 63-byte fragments carry 63 in the length bits.
                     hdr |= (63);
-                    tfrag = 63;
+                    fragLength = 63;
                 }
                 else
                 {
                     hdr |= (byte)(0x80 | cnt);
-                    tfrag = cnt;
+                    fragLength = cnt;
                 }
-                Array.Copy(data, index, msg, 0, tfrag);
-                index += tfrag;
-                cnt -= tfrag;
+                Array.Copy(data, index, msg, 0, fragLength);
+                index += fragLength;
+                cnt -= fragLength;
                 usbHidDevice.SendMessage(new CommandMessage(hdr, msg));
                 // Only the first fragment carries the start flag.
                 hdr = 0;

@@ -505,7 +505,7 @@ namespace GARVOTOR.Devices
                         // Sensor info layout: six single-byte fields, a 32-bit serial, a 4-byte
                         // date, then min and max pressure as floats.
                         case Command.getPressureSensorInfo:
-                            sensorInfo.classs = packet.payload[offset++];
+                            sensorInfo.sensorClass = packet.payload[offset++];
                             sensorInfo.group = packet.payload[offset++];
                             sensorInfo.year = packet.payload[offset++];
                             sensorInfo.week = packet.payload[offset++];
@@ -717,7 +717,7 @@ namespace GARVOTOR.Devices
 
         public class SensorInfo
         {
-            public int classs;
+            public int sensorClass;
             public int group;
             public int year;
             public int week;

@@ -83,7 +83,7 @@ namespace GARVOTOR.core
       string type = nmeaFrame.Substring(1, 5);
       if (type == "GPGGA")
       {
-        ParesGPGGA(nmeaFrame);
+        ParseGPGGA(nmeaFrame);
       }
       if(NewGPSData != null)
       {
@@ -94,7 +94,7 @@ namespace GARVOTOR.core
       }
     }
 
-    public void ParesGPGGA(string sentence)
+    public void ParseGPGGA(string sentence)
     {
       string[] items = sentence.Split(",".ToCharArray());
 
