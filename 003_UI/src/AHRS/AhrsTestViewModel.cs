@@ -17,12 +17,12 @@ namespace UI.AHRS
         /// X position for the next raw-reading sample in the rotation, acceleration and magnetic
         /// graphs.
         /// </summary>
-        private int n;
+        private int rawSample;
         /// <summary>
-        /// X position for the next angle sample. It is kept apart from n because angle frames and
-        /// raw-reading frames arrive as different data types, each at its own pace.
+        /// X position for the next angle sample. It is kept apart from rawSample because angle
+        /// frames and raw-reading frames arrive as different data types, each at its own pace.
         /// </summary>
-        private int n1;
+        private int angleSample;
         /// <summary>
         /// The most points any one graph holds. Once it is reached, the oldest point is dropped for
         /// each new one.
@@ -522,7 +522,7 @@ namespace UI.AHRS
 
             // Counters start at zero, so the first point of each graph sits at x = 0.
             graphWinSize = 100;
-            n = n1 = 0;
+            rawSample = angleSample = 0;
 
             GyroGraph = new System.Collections.ObjectModel.ObservableCollection<CustomControl.LineGraph3s.xyz>();
             AccelGraph = new System.Collections.ObjectModel.ObservableCollection<CustomControl.LineGraph3s.xyz>();
@@ -572,7 +572,7 @@ namespace UI.AHRS
         /// </summary>
         public void ClearGraph()
         {
-            n = n1 = 0;
+            rawSample = angleSample = 0;
 
             GyroGraph.Clear();
             AccelGraph.Clear();
@@ -595,8 +595,8 @@ namespace UI.AHRS
                     Q1 = ahrs.imu.q1;
                     Q2 = ahrs.imu.q2;
                     Q3 = ahrs.imu.q3;
-                    // n1 increments only here, so the x axis counts angle frames.
-                    AngleGraph.Add(new LineGraph3s.xyz(n1++, Heading, Pitch, Roll));
+                    // angleSample increments only here, so the x axis counts angle frames.
+                    AngleGraph.Add(new LineGraph3s.xyz(angleSample++, Heading, Pitch, Roll));
                     // After the Add the count can be one over the limit. This brings it back to
                     // graphWinSize, so a window of 100 ends up holding 100 points.
                     if (AngleGraph.Count > graphWinSize) AngleGraph.RemoveAt(0);
@@ -622,11 +622,11 @@ namespace UI.AHRS
                     // the sensor's orientation.
                     AccelMagnitude = Math.Sqrt(AccelX * AccelX + AccelY * AccelY + AccelZ * AccelZ);
                     MagMagnitude = Math.Sqrt(MagX * MagX + MagY * MagY + MagZ * MagZ);
-                    // All three graphs share the same x, and n advances only on the last Add, so
-                    // each sample lines up across the graphs.
-                    GyroGraph.Add(new LineGraph3s.xyz(n, GyroX, GyroY, GyroZ));
-                    AccelGraph.Add(new LineGraph3s.xyz(n, AccelX, AccelY, AccelZ));
-                    MagGraph.Add(new LineGraph3s.xyz(n++, MagX, MagY, MagZ));
+                    // All three graphs share the same x, and rawSample advances only on the last
+                    // Add, so each sample lines up across the graphs.
+                    GyroGraph.Add(new LineGraph3s.xyz(rawSample, GyroX, GyroY, GyroZ));
+                    AccelGraph.Add(new LineGraph3s.xyz(rawSample, AccelX, AccelY, AccelZ));
+                    MagGraph.Add(new LineGraph3s.xyz(rawSample++, MagX, MagY, MagZ));
                     if (GyroGraph.Count > graphWinSize) GyroGraph.RemoveAt(0);
                     if (AccelGraph.Count > graphWinSize) AccelGraph.RemoveAt(0);
                     if (MagGraph.Count > graphWinSize) MagGraph.RemoveAt(0);

@@ -440,7 +440,7 @@ namespace UI.AHRS
             // (pipe diameter 0.8) and a label height of 2.
             double xAxisThickness = (xAxisMax - xAxisMin) / 500, tagThickness = (xAxisMax - xAxisMin) / 100;
 
-            Material material2 = MaterialHelper.CreateMaterial(Colors.Gray);
+            Material gridMaterial = MaterialHelper.CreateMaterial(Colors.Gray);
 
             // X axis
             MeshBuilder xAxisBuilder = new MeshBuilder();
@@ -468,7 +468,7 @@ namespace UI.AHRS
             // X axis tage
             int count = (int)((xAxisMax - xAxisMin) / this.XAxisInterval);
             double interval = (xAxisMax - xAxisMin) / count;
-            double i1 = xAxisMin;
+            double tick = xAxisMin;
 
             MeshBuilder xTagsBuilder = new MeshBuilder();
             // The loop runs count+1 times so both ends get a tick.
@@ -476,59 +476,59 @@ namespace UI.AHRS
             {
                 // No grid line is drawn at exactly 0, where the coloured axis already lies; a tick
                 // reached by adding the step only skips it if it sums to exactly 0.
-                if (i1 != 0)
+                if (tick != 0)
                 {
-                    xTagsBuilder.AddPipe(new Point3D(i1, yAxisMin, 0), new Point3D(i1, yAxisMax, 0), 0.0, xAxisThickness, 4);
+                    xTagsBuilder.AddPipe(new Point3D(tick, yAxisMin, 0), new Point3D(tick, yAxisMax, 0), 0.0, xAxisThickness, 4);
                 }
 
                 // The number is printed with at most two decimals, for example 12.5 or 33.33.
-                axis.Children.Add(TextCreator.CreateTextLabelModel3D(i1.ToString("0.##"), Brushes.White, true, tagThickness, new Point3D(i1, yAxisMin - tagThickness * 3, 0), new Vector3D(0, 1, 0), new Vector3D(1, 0, 0)));
+                axis.Children.Add(TextCreator.CreateTextLabelModel3D(tick.ToString("0.##"), Brushes.White, true, tagThickness, new Point3D(tick, yAxisMin - tagThickness * 3, 0), new Vector3D(0, 1, 0), new Vector3D(1, 0, 0)));
 
-                i1 += interval;
+                tick += interval;
             }
 
             // All grid lines of one axis share a single mesh and material.
-            axis.Children.Add(new GeometryModel3D() { Geometry = xTagsBuilder.ToMesh(), Material = material2, BackMaterial = material2 });
+            axis.Children.Add(new GeometryModel3D() { Geometry = xTagsBuilder.ToMesh(), Material = gridMaterial, BackMaterial = gridMaterial });
 
             // Y axis tage
             count = (int)((yAxisMax - yAxisMin) / this.YAxisInterval);
             interval = (yAxisMax - yAxisMin) / count;
-            i1 = yAxisMin;
+            tick = yAxisMin;
 
             MeshBuilder yTagsBuilder = new MeshBuilder();
             for (int i = 0; i < count + 1; i++)
             {
-                if (i1 != 0)
+                if (tick != 0)
                 {
-                    yTagsBuilder.AddPipe(new Point3D(xAxisMin, i1, 0), new Point3D(xAxisMax, i1, 0), 0.0, xAxisThickness, 4);
+                    yTagsBuilder.AddPipe(new Point3D(xAxisMin, tick, 0), new Point3D(xAxisMax, tick, 0), 0.0, xAxisThickness, 4);
                 }
 
-                axis.Children.Add(TextCreator.CreateTextLabelModel3D(i1.ToString("0.##"), Brushes.White, true, tagThickness, new Point3D(xAxisMin - tagThickness * 3, i1, 0), new Vector3D(1, 0, 0), new Vector3D(0, 1, 0)));
+                axis.Children.Add(TextCreator.CreateTextLabelModel3D(tick.ToString("0.##"), Brushes.White, true, tagThickness, new Point3D(xAxisMin - tagThickness * 3, tick, 0), new Vector3D(1, 0, 0), new Vector3D(0, 1, 0)));
 
-                i1 += interval;
+                tick += interval;
             }
 
-            axis.Children.Add(new GeometryModel3D() { Geometry = yTagsBuilder.ToMesh(), Material = material2, BackMaterial = material2 });
+            axis.Children.Add(new GeometryModel3D() { Geometry = yTagsBuilder.ToMesh(), Material = gridMaterial, BackMaterial = gridMaterial });
 
             // Z axis tage
             count = (int)((zAxisMax - zAxisMin) / this.ZAxisInterval);
             interval = (zAxisMax - zAxisMin) / count;
-            i1 = zAxisMin;
+            tick = zAxisMin;
 
             MeshBuilder zTagsBuilder = new MeshBuilder();
             for (int i = 0; i < count + 1; i++)
             {
                 // Z has labels only, no grid lines, and the label at 0 is skipped.
-                if (i1 != 0)
+                if (tick != 0)
                 {
-                    axis.Children.Add(TextCreator.CreateTextLabelModel3D(i1.ToString("0.##"), Brushes.White, true, tagThickness, new Point3D(-tagThickness * 3, 0, i1), new Vector3D(1, 0, 0), new Vector3D(0, 0, 1)));
+                    axis.Children.Add(TextCreator.CreateTextLabelModel3D(tick.ToString("0.##"), Brushes.White, true, tagThickness, new Point3D(-tagThickness * 3, 0, tick), new Vector3D(1, 0, 0), new Vector3D(0, 0, 1)));
                 }
 
-                i1 += interval;
+                tick += interval;
             }
 
             // This mesh has no geometry added, so the model added here is empty.
-            axis.Children.Add(new GeometryModel3D() { Geometry = zTagsBuilder.ToMesh(), Material = material2, BackMaterial = material2 });
+            axis.Children.Add(new GeometryModel3D() { Geometry = zTagsBuilder.ToMesh(), Material = gridMaterial, BackMaterial = gridMaterial });
 
             return axis;
         }

@@ -189,15 +189,15 @@ namespace UI.AHRS
         /// </summary>
         List<Ahrs.XYZData> ApplyCalToData(List<Ahrs.XYZData> magData, Ahrs.MagCalValues cal)
         {
-            List<Ahrs.XYZData> cs = new List<Ahrs.XYZData>();
+            List<Ahrs.XYZData> corrected = new List<Ahrs.XYZData>();
             for(int n = 0; n< magData.Count; n++)
             {
                 double x = (magData[n].x - cal.offsetX) * cal.multiplierX;
                 double y = (magData[n].y - cal.offsetY) * cal.multiplierY;
                 double z = (magData[n].z - cal.offsetZ) * cal.multiplierZ;
-                cs.Add(new Ahrs.XYZData(x, y, z));
+                corrected.Add(new Ahrs.XYZData(x, y, z));
             }
-            return cs;
+            return corrected;
         }
     }
 }

@@ -115,10 +115,10 @@ namespace UI.FMD
 
             double Radius;
 
-            var Level1 = Level;
+            var level = Level;
             // Clamps the level to the diameter so the water never goes above the top of the pipe.
-            if (Level1 > PipeDiameter)
-                Level1 = PipeDiameter;
+            if (level > PipeDiameter)
+                level = PipeDiameter;
 
             // Uses the smaller side so the circle fits the control.
             if (ActualHeight>ActualWidth)
@@ -133,7 +133,7 @@ namespace UI.FMD
             // 2 times the Radius is at PipeDiameter 
             // so multiple with ActualHeight 
 
-            var LevelY = Radius * 2 - (Level1 * (Radius * 2 / PipeDiameter));
+            var LevelY = Radius * 2 - (level * (Radius * 2 / PipeDiameter));
 
             // Keeps LevelY just below the top edge, so a full pipe does not give an arc with the
             // same start and end point.

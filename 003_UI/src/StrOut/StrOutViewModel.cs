@@ -153,8 +153,8 @@ namespace UI.StrOut
         {
             if (PortOpen)
             {
-                byte[] len = System.Text.Encoding.UTF8.GetBytes(str);
-                comPort.SendFrame(len, len.Length);
+                byte[] bytes = System.Text.Encoding.UTF8.GetBytes(str);
+                comPort.SendFrame(bytes, bytes.Length);
             }
         }
         public void SendData(byte[] data)
