@@ -891,8 +891,7 @@ namespace UI.FMD
             // Every field that FMD relies on is overwritten here, including tilt correction,
             // orientation flags, triggers and analogue output, so earlier user settings on the
             // device cannot change how readings are taken.
-            ISA500Device.Settings settings = new ISA500Device.Settings();
-            settings = Isa500.settings;          
+            ISA500Device.Settings settings = Isa500.settings;
 
             settings.speedOfSound = (float)SpeedOfSound;
             settings.minRange = 0.3f;

@@ -469,10 +469,8 @@ namespace UI.ISA500
 
         private Settings ReadUiSettings()
         {
-            Settings settings = new Settings();
-
             // Copy device properties not in UI
-            settings = isa500.settings;
+            Settings settings = isa500.settings;
 
             // Baudrate
             settings.baudrate = 9600;
@@ -656,15 +654,15 @@ namespace UI.ISA500
                 // '<' would start a tag, so it is written as its code too.
                 if(str[i] < 32 || str[i] > 126 || str[i] == '<')
                 {
-                    string hex;
+                    string tag;
                     if (str[i] == '\r')
-                        hex = "CR";
+                        tag = "CR";
                     else if(str[i] == '\n')
-                        hex = "LF";
+                        tag = "LF";
                     else
-                        hex = Convert.ToInt16(str[i]).ToString();
+                        tag = Convert.ToInt16(str[i]).ToString();
 
-                    decStr += "<" + hex +  ">";
+                    decStr += "<" + tag +  ">";
                 } else
                 {
                     decStr += str[i].ToString();

@@ -654,39 +654,38 @@ namespace UI.ISD4000
         }
         private GARVOTOR.Devices.ISD4000Device.Settings ReadUiSettings()
         {
-            ISD4000Device.Settings d = new ISD4000Device.Settings();
             // This starts from the device's current settings object. Fields not shown in the UI
             // keep the device values, and every field that is shown is overwritten below.
-            d = isd4000.settings;
+            ISD4000Device.Settings settings = isd4000.settings;
             // Falls back to 9600 when the baud box is blank. A non-numeric entry still makes
             // int.Parse throw.
-            d.baudrate = 9600;
+            settings.baudrate = 9600;
             if (!string.IsNullOrWhiteSpace(Baudrate))
             {
-                d.baudrate = int.Parse(Baudrate);
+                settings.baudrate = int.Parse(Baudrate);
             }
-            d.parity = (ISD4000Device.Settings.SerialParity)Parity;
-            d.wordLength = WordLength;
-            d.stopBits = StopBits;
-            d.serialMode = (ISD4000Device.Settings.SerialMode)SerialMode;
-            d.headingOffset = HeadingOffset;
-            d.pitchOffset = PitchOffset;
-            d.rollOffset = RollOffset;
-            d.inertialMode = InertialMode;
-            d.orientationHorizontal = OrientationHorizontal;
-            d.orientationInverted = OrientationInverted;
-            d.depthUseAutoInterval = DepthUseAutoInterval;
-            d.depthUseString = DepthUseString;
+            settings.parity = (ISD4000Device.Settings.SerialParity)Parity;
+            settings.wordLength = WordLength;
+            settings.stopBits = StopBits;
+            settings.serialMode = (ISD4000Device.Settings.SerialMode)SerialMode;
+            settings.headingOffset = HeadingOffset;
+            settings.pitchOffset = PitchOffset;
+            settings.rollOffset = RollOffset;
+            settings.inertialMode = InertialMode;
+            settings.orientationHorizontal = OrientationHorizontal;
+            settings.orientationInverted = OrientationInverted;
+            settings.depthUseAutoInterval = DepthUseAutoInterval;
+            settings.depthUseString = DepthUseString;
             if (DepthAutoInterval > 0)
             {
                 // Converts hertz back to milliseconds, truncating. For example, 3 Hz gives 333 ms,
                 // which reads back as about 3.003 Hz. An infinite rate from a 0 ms read also gives
                 // 0 here. Zero or negative rates are written as 0 ms.
-                d.depthAutoIntervalMs = (int)(1000.0f / DepthAutoInterval);
+                settings.depthAutoIntervalMs = (int)(1000.0f / DepthAutoInterval);
             }
             else
             {
-                d.depthAutoIntervalMs = 0;
+                settings.depthAutoIntervalMs = 0;
             }
 
             string s = EncodeStringToBin(DepthInterrogationStr);
@@ -696,39 +695,39 @@ namespace UI.ISD4000
             {
                 s = "";
             }
-            d.depthInterrogationStr = s;
+            settings.depthInterrogationStr = s;
 
-            d.ahrsUseAutoInterval = AhrsUseAutoInterval;
-            d.ahrsUseString = AhrsUseString;
+            settings.ahrsUseAutoInterval = AhrsUseAutoInterval;
+            settings.ahrsUseString = AhrsUseString;
 
             if (AhrsAutoInterval > 0)
             {
-                d.ahrsAutoIntervalMs = (int)(1000.0f / AhrsAutoInterval);
+                settings.ahrsAutoIntervalMs = (int)(1000.0f / AhrsAutoInterval);
             }
             else
             {
-                d.ahrsAutoIntervalMs = 0;
+                settings.ahrsAutoIntervalMs = 0;
             }
             s = EncodeStringToBin(AhrsInterrogationStr);
             if (s == null)
             {
                 s = "";
             }
-            d.ahrsInterrogationStr = s;
-            d.useTareString = TareUseString;
+            settings.ahrsInterrogationStr = s;
+            settings.useTareString = TareUseString;
             s = EncodeStringToBin(TareStr);
             if (s == null)
             {
                 s = "";
             }
-            d.tareStr = s;
-            d.depthOutputStr = SelectedDepthOutputStr;
-            d.ahrsOutputStr = SelectedAhrsOutputStr;
-            d.depthTare = DepthTare;
-            d.depthOffset = DepthOffset;
-            d.latitude = Latitude;
+            settings.tareStr = s;
+            settings.depthOutputStr = SelectedDepthOutputStr;
+            settings.ahrsOutputStr = SelectedAhrsOutputStr;
+            settings.depthTare = DepthTare;
+            settings.depthOffset = DepthOffset;
+            settings.latitude = Latitude;
 
-            return d;
+            return settings;
         }
 
         /// <summary>
@@ -740,8 +739,7 @@ namespace UI.ISD4000
             {
                 return 0;
             }
-            var _enum = Enum.Parse(enumType, str) as Enum;
-            return Convert.ToInt32(_enum);
+            return Convert.ToInt32(Enum.Parse(enumType, str) as Enum);
         }
 
         private void LoadSetingsFile()
@@ -797,14 +795,14 @@ namespace UI.ISD4000
                 // '<' would start a tag, so it is written as its code too.
                 if (str[i] < ' ' || str[i] > '~' || str[i] == '<')
                 {
-                    string s = null;
+                    string tag = null;
                     if (str[i] == '\r')
                     {
-                        s = "CR";
+                        tag = "CR";
                     }
                     else if (str[i] == '\n')
                     {
-                        s = "LF";
+                        tag = "LF";
                     }
                     else
                     {
@@ -812,14 +810,14 @@ namespace UI.ISD4000
                         {
                             // A char always fits in Int16 range up to 32767. Higher code points
                             // make this throw, and they are then shown as "<>".
-                            s = Convert.ToInt16(str[i]).ToString();
+                            tag = Convert.ToInt16(str[i]).ToString();
                         }
                         catch
                         {
-                            s = "";
+                            tag = "";
                         }
                     }
-                    result += "<" + s + ">";
+                    result += "<" + tag + ">";
                 }
                 else
                 {

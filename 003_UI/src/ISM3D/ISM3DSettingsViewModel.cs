@@ -383,12 +383,11 @@ namespace UI.ISM3D
 
         /// <summary>
         /// result refers to the device's current settings, so fields not set here keep their device
-        /// values, and the object created on the line above is discarded.
+        /// values.
         /// </summary>
         private ISM3DDevice.Settings ReadUiSettings()
         {
-            var result = new ISM3DDevice.Settings();
-            result = ism3d.settings;
+            var result = ism3d.settings;
 
             // An empty baud rate falls back to 9600; text that is not a number makes int.Parse
             // throw.
@@ -464,11 +463,11 @@ namespace UI.ISM3D
                 // '<' would start a tag, so it is written as its code too.
                 if (str[i] < 32 || str[i] > 126 || str[i] == '<')
                 {
-                    string @sbyte;
-                    if (str[i] == '\r') @sbyte = "CR";
-                    else if (str[i] == '\n') @sbyte = "LF";
-                    else @sbyte = Convert.ToInt16(str[i]).ToString();
-                    result += "<" + @sbyte + ">";
+                    string tag;
+                    if (str[i] == '\r') tag = "CR";
+                    else if (str[i] == '\n') tag = "LF";
+                    else tag = Convert.ToInt16(str[i]).ToString();
+                    result += "<" + tag + ">";
                 }
                 else result += str[i].ToString();
             }
@@ -493,21 +492,21 @@ namespace UI.ISM3D
                     // the '<'.
                     i += section.Length + 1;
 
-                    int isbyte;
-                    if (!int.TryParse(section, out isbyte))
+                    int code;
+                    if (!int.TryParse(section, out code))
                     {
                         // A tag that is not a number is -1 unless it names CR or LF in any letter
                         // case, so unknown names fail the range check below.
-                        isbyte = -1;
+                        code = -1;
                         switch (section.ToLower())
                         {
-                            case "cr": isbyte = 0x0D; break;
-                            case "lf": isbyte = 0x0A; break;
+                            case "cr": code = 0x0D; break;
+                            case "lf": code = 0x0A; break;
                         }
                     }
 
-                    if (isbyte >= 0 && isbyte <= 255)
-                        result += Convert.ToChar(isbyte).ToString();
+                    if (code >= 0 && code <= 255)
+                        result += Convert.ToChar(code).ToString();
                     else return null;
                 }
                 else result += str[i].ToString();
