@@ -236,18 +236,18 @@ namespace UI.ISA500HydroSurvey
                 double maxY = double.MinValue;
                 double minY = double.MaxValue;
 
-                double refLat = dataRefPoint.X;
-                double refLon = dataRefPoint.Y;
+                double refLon = dataRefPoint.X;
+                double refLat = dataRefPoint.Y;
 
                 // A reference point of (0,0) means "unset", so the first sample becomes the origin
                 // instead. The same rule is repeated in DrawGraph.
-                if (refLat == 0 && refLon == 0)
+                if (refLon == 0 && refLat == 0)
                 {
-                    refLat = points[0].X;
-                    refLon = points[0].Y;
+                    refLon = points[0].X;
+                    refLat = points[0].Y;
                 }
                 // East-west offsets shrink with the cosine of the reference latitude.
-                double cosLat = Math.Cos(refLon * (Math.PI / 180));
+                double cosLat = Math.Cos(refLat * (Math.PI / 180));
                 for (int i = 0; i < points.Length; i++)
                 {
                     // Offsets from the reference point in metres: the degree difference is taken
@@ -256,8 +256,8 @@ namespace UI.ISA500HydroSurvey
                     // returns NaN once the difference goes past about 57.3 degrees. This formula
                     // must match the one in DrawGraph, or the fitted extent will not line up with
                     // the plotted points.
-                    var Xval = (Math.Asin((points[i].X - refLat) * (Math.PI / 180))) * 6371000 * cosLat;
-                    var Yval = (Math.Asin((points[i].Y - refLon) * (Math.PI / 180))) * 6371000;
+                    var Xval = (Math.Asin((points[i].X - refLon) * (Math.PI / 180))) * 6371000 * cosLat;
+                    var Yval = (Math.Asin((points[i].Y - refLat) * (Math.PI / 180))) * 6371000;
 
                     maxX = Math.Max(maxX, Xval);
                     maxY = Math.Max(maxY, Yval);
@@ -340,20 +340,20 @@ namespace UI.ISA500HydroSurvey
 
 
                 double x, y;
-                double refLat = dataRefPoint.X;
-                double refLon = dataRefPoint.Y;
+                double refLon = dataRefPoint.X;
+                double refLat = dataRefPoint.Y;
 
-                if (refLat == 0 && refLon == 0)
+                if (refLon == 0 && refLat == 0)
                 {
-                    refLat = points[0].X;
-                    refLon = points[0].Y;
+                    refLon = points[0].X;
+                    refLat = points[0].Y;
                 }
-                double cosLat = Math.Cos(refLon * (Math.PI / 180));
+                double cosLat = Math.Cos(refLat * (Math.PI / 180));
 
                 for (int i = 0; i < points.Length; i++)
                 {
-                    x = (Math.Asin((points[i].X - refLat) * (Math.PI / 180)) * 6371000 * cosLat) - axisMin.X;
-                    y = (Math.Asin((points[i].Y - refLon) * (Math.PI / 180)) * 6371000) - axisMin.Y;
+                    x = (Math.Asin((points[i].X - refLon) * (Math.PI / 180)) * 6371000 * cosLat) - axisMin.X;
+                    y = (Math.Asin((points[i].Y - refLat) * (Math.PI / 180)) * 6371000) - axisMin.Y;
 
                     mappedPoints[i].X = plotArea.Left + (x * scale);
                     mappedPoints[i].Y = plotArea.Bottom - (y * scale);
@@ -373,8 +373,8 @@ namespace UI.ISA500HydroSurvey
                 {
                     if (CurrentPosition.Y != 0)
                     {
-                        x = plotArea.Left + ((Math.Asin((CurrentPosition.X - refLat) * (Math.PI / 180)) * 6371000 * cosLat) - axisMin.X) * scale;
-                        y = plotArea.Bottom - ((Math.Asin((CurrentPosition.Y - refLon) * (Math.PI / 180)) * 6371000) - axisMin.Y) * scale;
+                        x = plotArea.Left + ((Math.Asin((CurrentPosition.X - refLon) * (Math.PI / 180)) * 6371000 * cosLat) - axisMin.X) * scale;
+                        y = plotArea.Bottom - ((Math.Asin((CurrentPosition.Y - refLat) * (Math.PI / 180)) * 6371000) - axisMin.Y) * scale;
 
                         if (x >= plotArea.Left && x <= plotArea.Right && y >= plotArea.Top && y <= plotArea.Bottom)
                         {
@@ -402,8 +402,7 @@ namespace UI.ISA500HydroSurvey
             drawingContext.DrawLine(pen, new Point(plotArea.Left, axisPosition), new Point(plotArea.Right, axisPosition));
 
 
-            double wid = plotArea.Width;
-            double div = wid / gridSpacing;
+            double div = plotArea.Width / gridSpacing;
             // Ticks are fixed in pixels, and their labels come from the data origin plus i cells,
             // so the labels change with zoom and pan while the grid lines stay in place.
             for (int i = 0; i < div + 1; i++)
@@ -447,15 +446,14 @@ namespace UI.ISA500HydroSurvey
             drawingContext.DrawLine(pen, new Point(axisPosition, plotArea.Top), new Point(axisPosition, plotArea.Bottom));
 
 
-            double heig = plotArea.Height;
-            double div = heig / gridSpacing;
+            double div = plotArea.Height / gridSpacing;
             for (int i = 0; i < div + 1; i++)
             {
                 // Y grid lines count upward from the bottom of the plot area, to match the
                 // inverted data Y.
                 double y = plotArea.Bottom - gridSpacing * i;
                 drawingContext.DrawLine(pen, new Point(axisPosition - 10, y), new Point(axisPosition + plotArea.Width, y));
-                FormattedText xtext = new FormattedText(
+                FormattedText ytext = new FormattedText(
                     (min + gridSpacing * i / scale).ToString("0"),
                     CultureInfo.CurrentCulture,
                     FlowDirection.LeftToRight,
@@ -463,8 +461,8 @@ namespace UI.ISA500HydroSurvey
                     FontSize,
                     Foreground);
                 drawingContext.DrawText(
-                    xtext,
-                    new Point(axisPosition - xtext.Width - 15, y - xtext.Height / 2));
+                    ytext,
+                    new Point(axisPosition - ytext.Width - 15, y - ytext.Height / 2));
 
             }
         }

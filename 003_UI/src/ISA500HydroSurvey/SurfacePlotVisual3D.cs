@@ -167,14 +167,14 @@ namespace UI.ISA500HydroSurvey
             }
 
             //build x y axis labels
-            double tsize = (maxX - minX) / 500;
-            double tsize25 = (maxX - minX) / 100;
+            double axisThickness = (maxX - minX) / 500;
+            double tagThickness = (maxX - minX) / 100;
             double zheight = -maxZ;
             // These fixed sizes replace the extent-based values computed just above.
-            tsize = .50;
-            tsize25 = .50;
+            axisThickness = .50;
+            tagThickness = .50;
 
-            Material lmat = MaterialHelper.CreateMaterial(Colors.Gray);
+            Material axisMaterial = MaterialHelper.CreateMaterial(Colors.Gray);
             //x-axis
             int xStepCount = (int)((maxX - minX) / xStep);
             // When the X extent is smaller than one step, xStepCount is 0 and this division yields
@@ -182,31 +182,31 @@ namespace UI.ISA500HydroSurvey
             double xStepDiv = (maxX - minX) / xStepCount;
             double xCur = minX;
             MeshBuilder mb = new MeshBuilder();
-            mb.AddPipe(new Point3D(0, 0, zheight), new Point3D(((maxX - minX) / xStep), ((xCur - minX) / xStep), zheight), 0, tsize, 4);
+            mb.AddPipe(new Point3D(0, 0, zheight), new Point3D(((maxX - minX) / xStep), ((xCur - minX) / xStep), zheight), 0, axisThickness, 4);
             for (int f = 0; f <= xStepCount; f++)
             {
-                group.Children.Add(TextCreator.CreateTextLabelModel3D(xCur.ToString("0"), Brushes.White, true, tsize25, new Point3D(((xCur - minX) / xStep), tsize25 * -5, zheight), new Vector3D(0, 1, 0), new Vector3D(1, 0, 0)));
+                group.Children.Add(TextCreator.CreateTextLabelModel3D(xCur.ToString("0"), Brushes.White, true, tagThickness, new Point3D(((xCur - minX) / xStep), tagThickness * -5, zheight), new Vector3D(0, 1, 0), new Vector3D(1, 0, 0)));
                 xCur += xStepDiv;
             }
 
             //Y-Axis
-            mb.AddPipe(new Point3D(0, ((maxY - minY) / yStep), zheight), new Point3D(((maxX - minX) / xStep), ((maxY - minY) / yStep), zheight), 0, tsize, 4);
-            group.Children.Add(new GeometryModel3D() { Geometry = mb.ToMesh(), Material = lmat, BackMaterial = lmat });
+            mb.AddPipe(new Point3D(0, ((maxY - minY) / yStep), zheight), new Point3D(((maxX - minX) / xStep), ((maxY - minY) / yStep), zheight), 0, axisThickness, 4);
+            group.Children.Add(new GeometryModel3D() { Geometry = mb.ToMesh(), Material = axisMaterial, BackMaterial = axisMaterial });
 
             int yStepCount = (int)((maxY - minY) / yStep);
             double yStepDiv = (maxY - minY) / yStepCount;
             double yCur = minY;
             mb = new MeshBuilder();
-            mb.AddPipe(new Point3D(0, 0, zheight), new Point3D((yCur - minY) / yStep, ((maxY - minY) / yStep), zheight), 0, tsize, 4);
+            mb.AddPipe(new Point3D(0, 0, zheight), new Point3D((yCur - minY) / yStep, ((maxY - minY) / yStep), zheight), 0, axisThickness, 4);
             for (int f = 0; f <= yStepCount; f++)
             {
-                group.Children.Add(TextCreator.CreateTextLabelModel3D(yCur.ToString("0"), Brushes.White, true, tsize25, new Point3D(tsize25 * -5, (yCur - minY) / yStep, zheight), new Vector3D(1, 0, 0), new Vector3D(0, 1, 0)));
+                group.Children.Add(TextCreator.CreateTextLabelModel3D(yCur.ToString("0"), Brushes.White, true, tagThickness, new Point3D(tagThickness * -5, (yCur - minY) / yStep, zheight), new Vector3D(1, 0, 0), new Vector3D(0, 1, 0)));
                 yCur += yStepDiv;
             }
 
             //x-plane
-            mb.AddPipe(new Point3D(((maxX - minX) / xStep), 0, zheight), new Point3D(((maxX - minX) / xStep), ((maxY - minY) / yStep), zheight), 0, tsize, 4);
-            group.Children.Add(new GeometryModel3D() { Geometry = mb.ToMesh(), Material = lmat, BackMaterial = lmat });
+            mb.AddPipe(new Point3D(((maxX - minX) / xStep), 0, zheight), new Point3D(((maxX - minX) / xStep), ((maxY - minY) / yStep), zheight), 0, axisThickness, 4);
+            group.Children.Add(new GeometryModel3D() { Geometry = mb.ToMesh(), Material = axisMaterial, BackMaterial = axisMaterial });
 
             //z-axis
             int zStepCount = (int)(maxZ - minZ+0.5);
@@ -214,26 +214,26 @@ namespace UI.ISA500HydroSurvey
             mb = new MeshBuilder();
             for (int f = 0; f <= zStepCount; f++)
             {
-                group.Children.Add(TextCreator.CreateTextLabelModel3D(f.ToString("0.##"), Brushes.White, true, tsize25, new Point3D(tsize25 * -3, tsize25 * -3, -f), new Vector3D(1, 0, 0), new Vector3D(0, 0, 1)));
+                group.Children.Add(TextCreator.CreateTextLabelModel3D(f.ToString("0.##"), Brushes.White, true, tagThickness, new Point3D(tagThickness * -3, tagThickness * -3, -f), new Vector3D(1, 0, 0), new Vector3D(0, 0, 1)));
             }
-            mb.AddPipe(new Point3D(0, 0, 0), new Point3D(0, 0, -maxZ), 0, tsize, 4);
-            group.Children.Add(new GeometryModel3D() { Geometry = mb.ToMesh(), Material = lmat, BackMaterial = lmat });
+            mb.AddPipe(new Point3D(0, 0, 0), new Point3D(0, 0, -maxZ), 0, axisThickness, 4);
+            group.Children.Add(new GeometryModel3D() { Geometry = mb.ToMesh(), Material = axisMaterial, BackMaterial = axisMaterial });
 
             //x-axis label
-            group.Children.Add(TextCreator.CreateTextLabelModel3D("Longitude (meters)", Brushes.White, true, tsize25, new Point3D((((maxX - minX) / xStep) / 2), tsize25 * -10, zheight), new Vector3D(1, 0, 0), new Vector3D(0, 1, 0)));
+            group.Children.Add(TextCreator.CreateTextLabelModel3D("Longitude (meters)", Brushes.White, true, tagThickness, new Point3D((((maxX - minX) / xStep) / 2), tagThickness * -10, zheight), new Vector3D(1, 0, 0), new Vector3D(0, 1, 0)));
             //y-axis label
-            group.Children.Add(TextCreator.CreateTextLabelModel3D("Latitude (meters)", Brushes.White, true, tsize25, new Point3D(tsize25 * -10, (((maxY - minY) / yStep) / 2), zheight), new Vector3D(0, 1, 0), new Vector3D(1, 0, 0)));
+            group.Children.Add(TextCreator.CreateTextLabelModel3D("Latitude (meters)", Brushes.White, true, tagThickness, new Point3D(tagThickness * -10, (((maxY - minY) / yStep) / 2), zheight), new Vector3D(0, 1, 0), new Vector3D(1, 0, 0)));
             //z-axis label
-            group.Children.Add(TextCreator.CreateTextLabelModel3D("Depth (meters)", Brushes.White, true, tsize25, new Point3D(tsize25 * -8, tsize25 * -3, -((maxZ - minZ) / 2)), new Vector3D(0, 0, 1), new Vector3D(1, 0, 0)));
+            group.Children.Add(TextCreator.CreateTextLabelModel3D("Depth (meters)", Brushes.White, true, tagThickness, new Point3D(tagThickness * -8, tagThickness * -3, -((maxZ - minZ) / 2)), new Vector3D(0, 0, 1), new Vector3D(1, 0, 0)));
 
             // The surface brush is sampled along U by depth, since CreateMesh sets U to each
             // vertex Z.
             GeometryModel3D surface = new GeometryModel3D(CreateMesh(gridPoints, xCount, yCount), MaterialHelper.CreateMaterial(this.SurfaceBrush, 100, 255, true));
             surface.BackMaterial = surface.Material;
-            MeshBuilder baseMeshBddder = new MeshBuilder();
+            MeshBuilder baseMeshBuilder = new MeshBuilder();
             // The box spans the full grid from -maxZ up to 0, enclosing the surface.
-            baseMeshBddder.AddBox(new Rect3D(0, 0, -maxZ, ((maxX - minX) / xStep), ((maxY - minY) / yStep), (maxZ - minZ)));
-            GeometryModel3D surfBase = new GeometryModel3D(baseMeshBddder.ToMesh(), MaterialHelper.CreateMaterial(Colors.Blue, 0.1));
+            baseMeshBuilder.AddBox(new Rect3D(0, 0, -maxZ, ((maxX - minX) / xStep), ((maxY - minY) / yStep), (maxZ - minZ)));
+            GeometryModel3D surfBase = new GeometryModel3D(baseMeshBuilder.ToMesh(), MaterialHelper.CreateMaterial(Colors.Blue, 0.1));
             surfBase.BackMaterial = surfBase.Material;
 
             group.Children.Add(surface);
@@ -247,7 +247,7 @@ namespace UI.ISA500HydroSurvey
         /// used in the result. There are only four distance slots, so more than four neighbours
         /// overflows the array.
         /// </summary>
-        private double Interoplate(List<Point3D> nearest, int x, int y)
+        private double Interpolate(List<Point3D> nearest, int x, int y)
         {
             double[] distances = new double[4];
             double dist = 0;
