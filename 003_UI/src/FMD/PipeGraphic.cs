@@ -326,23 +326,23 @@ namespace UI.FMD
                 // Pixels per metre along the pipe's vertical span, from its upper end rL to its
                 // lower end rR.
                 double skyRatio = ((rR.Y - rL.Y) / pipeHeight);
-                double DepthTemp;
+                double clampedDepth;
 
                 skyRatio = (rR.Y - rL.Y) / pipeHeight;
-                DepthTemp = Depth;
-                if (DepthTemp < 0)
+                clampedDepth = Depth;
+                if (clampedDepth < 0)
                 {
-                    DepthTemp = 0;
+                    clampedDepth = 0;
                 }
 
                 // Depths above the pipe's top end map into the sky band between R.Top and rL using
                 // a separate scale, so the shallow range is not squeezed.
-                if (DepthTemp < (PipeDepth - pipeHeight))
+                if (clampedDepth < (PipeDepth - pipeHeight))
                 {
                     skyRatio = (rL.Y - R.Top) / (PipeDepth - pipeHeight);
-                    lineY = rL.Y + (DepthTemp * skyRatio) + ((pipeHeight - PipeDepth) * skyRatio);
+                    lineY = rL.Y + (clampedDepth * skyRatio) + ((pipeHeight - PipeDepth) * skyRatio);
                 }
-                else if (DepthTemp > PipeDepth)
+                else if (clampedDepth > PipeDepth)
                 {
                     // Below the pipe bottom the line is pinned to the canvas bottom instead of
                     // being scaled.
@@ -350,7 +350,7 @@ namespace UI.FMD
                 }
                 else
                 {
-                    lineY = rL.Y + (DepthTemp * skyRatio) + ((pipeHeight - PipeDepth) * skyRatio);
+                    lineY = rL.Y + (clampedDepth * skyRatio) + ((pipeHeight - PipeDepth) * skyRatio);
                 }
             }
 
@@ -444,10 +444,10 @@ namespace UI.FMD
             TextBlock lblBackDashedLine = new TextBlock();
             lblBackDashedLine.HorizontalAlignment = HorizontalAlignment.Left;
             lblBackDashedLine.VerticalAlignment = VerticalAlignment.Top;
-            System.Windows.Data.Binding bb = new System.Windows.Data.Binding("PipeDepth");
-            bb.Source = this;
-            bb.StringFormat = "{0:0.### m}";
-            lblBackDashedLine.SetBinding(TextBlock.TextProperty, bb);
+            System.Windows.Data.Binding depthBinding = new System.Windows.Data.Binding("PipeDepth");
+            depthBinding.Source = this;
+            depthBinding.StringFormat = "{0:0.### m}";
+            lblBackDashedLine.SetBinding(TextBlock.TextProperty, depthBinding);
             // Uses R.Width / 2, not center.X, so the label sits left of the pipe centre by
             // barThickness.
             Canvas.SetLeft(lblBackDashedLine, R.Width / 2);
@@ -456,44 +456,43 @@ namespace UI.FMD
             // Draw the movable depth line
             double SkyRatio;
             double lineY = 0;
-            double _lblY = 0;
+            double waterlineY = 0;
             double pipeHeight = PipeLength * Math.Sin(angleInRad);
             if (pipeHeight != 0)
             {
                 SkyRatio = (rR.Y - rL.Y) / pipeHeight;
-                // _lblY is the waterline, where depth 0 falls on the PipeDepth scale. When the
-                // pipe top would be above the surface it is clamped to 0, so the sky gets no
-                // height.
-                _lblY = ((pipeHeight - PipeDepth) * SkyRatio);
-                if (_lblY < 0)
+                // waterlineY is where depth 0 falls on the PipeDepth scale. When the pipe top would
+                // be above the surface it is clamped to 0, so the sky gets no height.
+                waterlineY = ((pipeHeight - PipeDepth) * SkyRatio);
+                if (waterlineY < 0)
                 {
-                    _lblY = 0;
+                    waterlineY = 0;
                 }
                 else
                 {
-                    _lblY = (_lblY + rL.Y);
+                    waterlineY = (waterlineY + rL.Y);
                 }
 
                 SkyRatio = (rR.Y - rL.Y) / pipeHeight;
-                double DepthTemp = Depth;
-                if (DepthTemp < 0)
+                double clampedDepth = Depth;
+                if (clampedDepth < 0)
                 {
-                    DepthTemp = 0;
+                    clampedDepth = 0;
                 }
 
                 // Same mapping as UpdateDepthLine; keep both copies identical.
-                if (DepthTemp < (PipeDepth - pipeHeight))
+                if (clampedDepth < (PipeDepth - pipeHeight))
                 {
                     SkyRatio = (rL.Y - R.Top) / (PipeDepth - pipeHeight);
-                    lineY = rL.Y + (DepthTemp * SkyRatio) + ((pipeHeight - PipeDepth) * SkyRatio);
+                    lineY = rL.Y + (clampedDepth * SkyRatio) + ((pipeHeight - PipeDepth) * SkyRatio);
                 }
-                else if (DepthTemp > PipeDepth)
+                else if (clampedDepth > PipeDepth)
                 {
                     lineY = ActualHeight;
                 }
                 else
                 {
-                    lineY = rL.Y + (DepthTemp * SkyRatio) + ((pipeHeight - PipeDepth) * SkyRatio);
+                    lineY = rL.Y + (clampedDepth * SkyRatio) + ((pipeHeight - PipeDepth) * SkyRatio);
                 }
             }
 
@@ -508,14 +507,14 @@ namespace UI.FMD
                 Canvas.SetTop(depthTextBlock, lineY - 20);
 
             //sky
-            var sky = DrawPolyRect(new Point(ActualWidth / 2, _lblY / 2), new Size(ActualWidth, _lblY), 0);
+            var sky = DrawPolyRect(new Point(ActualWidth / 2, waterlineY / 2), new Size(ActualWidth, waterlineY), 0);
             sky.Stroke = null;
             sky.Fill = SkyBrush;
 
             //sea
-            double _val = ActualHeight - _lblY;
-            if (_val < 0) _val = 0;
-            var sea = DrawPolyRect(new Point(ActualWidth / 2, ActualHeight - _val / 2), new Size(ActualWidth, _val), 0);
+            double seaHeight = ActualHeight - waterlineY;
+            if (seaHeight < 0) seaHeight = 0;
+            var sea = DrawPolyRect(new Point(ActualWidth / 2, ActualHeight - seaHeight / 2), new Size(ActualWidth, seaHeight), 0);
             sea.Stroke = null;
             sea.Fill = SeaBrush;
 
@@ -550,10 +549,10 @@ namespace UI.FMD
                 {
                     // Hover detail element, shown only while the bar is hovered. It is kept on the
                     // bar's Tag so the mouse handlers can reach it.
-                    FrameworkElement xNumber = ItemTemplate.LoadContent() as FrameworkElement;
-                    xNumber.DataContext = reading;
+                    FrameworkElement detailElement = ItemTemplate.LoadContent() as FrameworkElement;
+                    detailElement.DataContext = reading;
 
-                    xNumber.Visibility = Visibility.Hidden;
+                    detailElement.Visibility = Visibility.Hidden;
 
                     //displacement from centre
                     double ratio = pipeWidth / PipeLength;
@@ -622,11 +621,11 @@ namespace UI.FMD
                         polyA.Stroke = Brushes.White;
                         this.selectedPoly = polyA;
                     }
-                    polyA.MouseDown += A_MouseDown;
+                    polyA.MouseDown += Bar_MouseDown;
                     polyA.MouseEnter += Bar_MouseEnter;
                     polyA.MouseLeave += Bar_MouseLeave;
 
-                    polyA.Tag = xNumber;
+                    polyA.Tag = detailElement;
 
                     this.Children.Add(polyA);
 
@@ -642,9 +641,9 @@ namespace UI.FMD
                                          p.Y + (vShiftStatControls) * Math.Cos(angleInRad));
                     // Width and Height must be set explicitly in the template; NaN leaves the
                     // element unpositioned.
-                    Canvas.SetLeft(xNumber, vs.X - (xNumber.Width / 2));
-                    Canvas.SetTop(xNumber, vs.Y - (xNumber.Height / 2));
-                    this.Children.Add(xNumber);
+                    Canvas.SetLeft(detailElement, vs.X - (detailElement.Width / 2));
+                    Canvas.SetTop(detailElement, vs.Y - (detailElement.Height / 2));
+                    this.Children.Add(detailElement);
 
                 }
 
@@ -722,7 +721,7 @@ namespace UI.FMD
             return new Point(xnew, ynew);
         }
 
-        private void A_MouseDown(object sender, MouseButtonEventArgs e)
+        private void Bar_MouseDown(object sender, MouseButtonEventArgs e)
         {
             Polygon clicked = sender as Polygon;
             if (clicked == null) return;

@@ -404,7 +404,7 @@ namespace UI.ISD4000
         private Quaternion tare;
         private Quaternion modelOrientation;
         private int depthGraphWindowSize;
-        private int z;
+        private int depthSample;
         private StrOut.StrOutViewModel serialOut;
 
         /// <summary>
@@ -607,7 +607,7 @@ namespace UI.ISD4000
         private void ClearChart()
         {
             DepthGraph.Clear();
-            z = 0;
+            depthSample = 0;
         }
 
         private void Isd4000_NewInfoReceived(ISD4000Device.DataType dataType)
@@ -650,12 +650,12 @@ namespace UI.ISD4000
 
                     // Add to graph
                     if (UseFeet)
-                        DepthGraph.Add(new Point(z++, Depth * 3.28084));
+                        DepthGraph.Add(new Point(depthSample++, Depth * 3.28084));
                     else
-                        DepthGraph.Add(new Point(z++, Depth));
+                        DepthGraph.Add(new Point(depthSample++, Depth));
 
                     // Keeps at most depthGraphWindowSize (600) points; the oldest is dropped while
-                    // x keeps increasing from z.
+                    // x keeps increasing from depthSample.
                     if (DepthGraph.Count > depthGraphWindowSize)
                         DepthGraph.RemoveAt(0);
 

@@ -187,14 +187,14 @@ namespace UI.ISM3D
         private Quaternion tare;
         private Quaternion modelOrientation;
 
-        private int n;
+        private int angleSample;
         private int graphWinSize;
 
         public ISM3DViewModel() : base()
         {
             View = new ISM3DView(this);
             graphWinSize = 200;
-            n = 0;
+            angleSample = 0;
 
             // uint.MaxValue is passed to the device constructor as given.
             SetDevice(0, new ISM3DDevice(uint.MaxValue));
@@ -327,20 +327,20 @@ namespace UI.ISM3D
                 Roll = Ism3d.status.roll;
                 Heading = Ism3d.status.heading;
                 // The graphics turn the opposite way, so a heading of 30 draws as 330.
-                HeadingGraphic = 360 - (float)Ism3d.status.heading;
+                HeadingGraphic = 360 - Ism3d.status.heading;
                 RollGraphic = 360 - Roll;
 
-                modelOrientation.W = (double)Ism3d.status.q0;
-                modelOrientation.X = (double)Ism3d.status.q1;
-                modelOrientation.Y = (double)Ism3d.status.q2;
-                modelOrientation.Z = (double)Ism3d.status.q3;
+                modelOrientation.W = Ism3d.status.q0;
+                modelOrientation.X = Ism3d.status.q1;
+                modelOrientation.Y = Ism3d.status.q2;
+                modelOrientation.Z = Ism3d.status.q3;
                 // Children[0] is replaced rather than changed in place, so the transform group
                 // updates the 3D view.
                 ModelTransform.Children[0] = new RotateTransform3D(new QuaternionRotation3D(tare * modelOrientation*offset));
 
-                // n keeps counting so the X values go on rising while the window holds at most 200
-                // points, dropping the oldest first.
-                AngleGraph.Add(new xyz(n++, Heading, Pitch, Roll));
+                // angleSample keeps counting so the X values go on rising while the window holds at
+                // most 200 points, dropping the oldest first.
+                AngleGraph.Add(new xyz(angleSample++, Heading, Pitch, Roll));
                 if (AngleGraph.Count > graphWinSize) AngleGraph.RemoveAt(0);
 
                 // A log line is written only on status updates while logging is on.
