@@ -382,8 +382,8 @@ namespace UI.FMD
             }
         }
 
-        BaseViewModel vm;
-        BaseViewModel vm2;
+        BaseViewModel isa500ConnectionVm;
+        BaseViewModel isd4000ConnectionVm;
         Quaternion offset;
         List<UInt32> licenedDevices;
         FmdHelp helpWindow;
@@ -628,8 +628,8 @@ namespace UI.FMD
             // of the pipe angle. For example, with PipeDepth 20, Depth 4 and an angle of 30°: 16 /
             // 0.5 = 32. At an angle of 0 the sine is 0, so the division is skipped and the
             // previous Distance is kept.
-            double angle = Math.Sin(PipeAngle * (Math.PI / 180));
-            if (angle != 0) Distance = (PipeDepth - Depth) / angle;
+            double sinAngle = Math.Sin(PipeAngle * (Math.PI / 180));
+            if (sinAngle != 0) Distance = (PipeDepth - Depth) / sinAngle;
         }
 
         private void AddReading(bool add)
@@ -748,15 +748,15 @@ namespace UI.FMD
 
         private void ShowConnectionPage()
         {           
-            vm = new ConnectionViewModel(this, 0, false);
-            vm.SetView = SetChildView;
+            isa500ConnectionVm = new ConnectionViewModel(this, 0, false);
+            isa500ConnectionVm.SetView = SetChildView;
 
-            vm2 = new ConnectionViewModel(this, 1, false);
-            vm2.SetView = SetChildView;      
+            isd4000ConnectionVm = new ConnectionViewModel(this, 1, false);
+            isd4000ConnectionVm.SetView = SetChildView;      
 
             StackPanel panel = new StackPanel { VerticalAlignment = VerticalAlignment.Center }; 
-            panel.Children.Add(vm.View);            
-            panel.Children.Add(vm2.View);
+            panel.Children.Add(isa500ConnectionVm.View);            
+            panel.Children.Add(isd4000ConnectionVm.View);
             ChildView = panel;
         }
 
@@ -771,8 +771,8 @@ namespace UI.FMD
         /// </summary>
         private void SetChildView(UIElement view)
         {
-            vm = null;
-            vm2 = null;
+            isa500ConnectionVm = null;
+            isd4000ConnectionVm = null;
             ChildView = view;      
         }
 

@@ -814,13 +814,13 @@ namespace UI.ISA500HydroSurvey
             Point3D[] data = new Point3D[TerrainPoints.Count];
 
             // find the highest values
-            double x = double.MinValue;
-            double y = double.MinValue;
+            double maxX = double.MinValue;
+            double maxY = double.MinValue;
 
             for (int i = 0; i < TerrainPoints.Count; i++)
             {
-                x = Math.Max(x, TerrainPoints[i].X);
-                y = Math.Max(y, TerrainPoints[i].Y);
+                maxX = Math.Max(maxX, TerrainPoints[i].X);
+                maxY = Math.Max(maxY, TerrainPoints[i].Y);
             }
 
             // Every point is measured from the maximum X and Y, so all surface coordinates are
@@ -833,8 +833,8 @@ namespace UI.ISA500HydroSurvey
                 // 0.00001 * π / 180 * 6371000 ≈ 1.11 m. Asin is nearly linear for such small
                 // arguments, so the result is effectively radians times radius. No cos(latitude)
                 // factor is applied to X.
-                data[i].X = Math.Asin((x - TerrainPoints[i].X) * (Math.PI / 180)) * 6371000;
-                data[i].Y = Math.Asin((y - TerrainPoints[i].Y) * (Math.PI / 180)) * 6371000;
+                data[i].X = Math.Asin((maxX - TerrainPoints[i].X) * (Math.PI / 180)) * 6371000;
+                data[i].Y = Math.Asin((maxY - TerrainPoints[i].Y) * (Math.PI / 180)) * 6371000;
                 data[i].Z = TerrainPoints[i].Z;
             }
 

@@ -45,7 +45,7 @@ namespace UI.ISS360
         /// <summary>
         /// Forwards a full data set, the newest update and the head angle to the GPU radar chart.
         /// </summary>
-        public void UpDataRadarChart(List<RadarChartData> data, RadarChartData update, double headAngle)
+        public void UpdateRadarChart(List<RadarChartData> data, RadarChartData update, double headAngle)
         {
             RadarChart.DrawRadarChart(data, update, headAngle);
         }

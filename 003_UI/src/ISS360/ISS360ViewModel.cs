@@ -368,7 +368,7 @@ namespace UI.ISS360
             {
                 _chartMax = value;
                 NotifyPropertyChanged("ChartMax");
-                ((ISS360View)View).UpDataRadarChart(ImageData, null, HeadPosition);
+                ((ISS360View)View).UpdateRadarChart(ImageData, null, HeadPosition);
             }
         }
 
@@ -380,7 +380,7 @@ namespace UI.ISS360
             {
                 _chartMin = value;
                 NotifyPropertyChanged("ChartMin");
-                ((ISS360View)View).UpDataRadarChart(ImageData, null, HeadPosition);
+                ((ISS360View)View).UpdateRadarChart(ImageData, null, HeadPosition);
             }
         }
 
@@ -613,51 +613,51 @@ namespace UI.ISS360
 
         public void SetSetup()
         {
-            ISS360Device.Setup ss = iss360.setup;
-            ss.running = Running;
-            ss.maxRange = MaxRange;
-            ss.minRange = 0;
+            ISS360Device.Setup setup = iss360.setup;
+            setup.running = Running;
+            setup.maxRange = MaxRange;
+            setup.minRange = 0;
             // StepDirection is the inverse of the device's clockwise flag. It is inverted here and
             // again when setup data is received.
-            ss.stepClockwies = !StepDirection;
-            ss.stepSize = (float)(StepAngleVal);
+            setup.stepClockwies = !StepDirection;
+            setup.stepSize = (float)(StepAngleVal);
             if (HeadMode)
             {
                 // The sector is sent as a start angle and a size, not a centre. With centre 10 and
                 // size 40 the start is -10, which becomes 350. The % 360 folds centres above 360
                 // back into range.
-                ss.sectorStart = SectorCentre - SectorSize * 0.5;
-                if (ss.sectorStart < 0)
-                    ss.sectorStart += 360;
-                ss.sectorStart %= 360;
-                ss.sectorSize = SectorSize;
+                setup.sectorStart = SectorCentre - SectorSize * 0.5;
+                if (setup.sectorStart < 0)
+                    setup.sectorStart += 360;
+                setup.sectorStart %= 360;
+                setup.sectorSize = SectorSize;
 
                 // Outside head mode, sector and flyback are forced to zero and false whatever the
                 // UI holds, so only head mode uses these values.
-                ss.flybackMode = FlybackMode; ;
+                setup.flybackMode = FlybackMode;
             }
             else
             {
-                ss.sectorStart = 0;
-                ss.sectorSize = 0;
-                ss.flybackMode = false;
+                setup.sectorStart = 0;
+                setup.sectorSize = 0;
+                setup.flybackMode = false;
             }
-            ss.compressionMin = 0;
-            ss.compressionMax = 65535;
-            ss.imageDataPoint = Points;
+            setup.compressionMin = 0;
+            setup.compressionMax = 65535;
+            setup.imageDataPoint = Points;
             // compressionMode 0 is paired with Bit16, and 1 is used otherwise. This matches the
             // Bit16 setter's DataType mapping and the mapping used when setup data is received.
-            ss.compressionMode = 1;
+            setup.compressionMode = 1;
             if (Bit16)
-                ss.compressionMode = 0;
-            iss360.SetSetup(ss);
+                setup.compressionMode = 0;
+            iss360.SetSetup(setup);
         }
 
         /// <summary>
         /// This writes the ideal cross-correlation of the ramp 1..sz against a zero-padded copy of
         /// itself, one lag per line, together with the magnitude of each value.
         /// </summary>
-        void xc(int sz)
+        void WriteIdealCrossCorrelation(int sz)
         {
             int[] a = new int[sz];
             int[] b = new int[a.Length * 2];
@@ -853,7 +853,7 @@ namespace UI.ISS360
                             line.data[i] = iss360.imageLine.data[i];
                         }
                         ImageData.Add(line);
-                        ((ISS360View)View).UpDataRadarChart(null, line, HeadPosition);
+                        ((ISS360View)View).UpdateRadarChart(null, line, HeadPosition);
                     }
                     break;
 
