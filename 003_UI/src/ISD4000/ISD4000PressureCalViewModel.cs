@@ -45,7 +45,7 @@ namespace UI.ISD4000
         private List<CalData> calData;
         private List<CalData> verifyCalData;
 
-        private int n;
+        private int graphSample;
         DisplayInfo currentDisplayInfo;
         CalStage CalProgress;
         bool GotCert;
@@ -522,7 +522,7 @@ namespace UI.ISD4000
 
             currentDisplayInfo = DisplayInfo.isd4000Cal;
             CalProgress = CalStage.start;
-            n = 0;
+            graphSample = 0;
             Msg = "";
 
             PassThreshold = 0.0;
@@ -581,16 +581,16 @@ namespace UI.ISD4000
             {
                 case ISD4000Device.DataType.status:
 
-                    const double f = 0.03; //smoothing
+                    const double smoothing = 0.03; //smoothing
                     // Readings within 0.005 of the displayed value are low-pass filtered with
                     // weight 0.03 so small jitter is smoothed; a jump larger than 0.005 is taken
                     // at once so real pressure changes are not lagged. Example: shown 10.000, new
                     // 10.004 gives 0.03*10.004 + 0.97*10.000 = 10.00012.
                     if (Math.Abs(UnCalPressure - isd4000.status.unCalPressure) > 0.005) { UnCalPressure = isd4000.status.unCalPressure; }
-                    else { UnCalPressure = f * isd4000.status.unCalPressure + (1 - f) * UnCalPressure; }
+                    else { UnCalPressure = smoothing * isd4000.status.unCalPressure + (1 - smoothing) * UnCalPressure; }
 
                     if (Math.Abs(Pressure - isd4000.status.pressure) > 0.005) { Pressure = isd4000.status.pressure; }
-                    else { Pressure = f * isd4000.status.pressure + (1 - f) * Pressure; }
+                    else { Pressure = smoothing * isd4000.status.pressure + (1 - smoothing) * Pressure; }
 
                     MaxPressure = isd4000.status.maxPressure;
                     // Pass band is 0.01% of full scale. Example: MaxPressure 1000 gives
@@ -603,14 +603,14 @@ namespace UI.ISD4000
                         // While collecting calibration points the graph plots the uncalibrated
                         // reading, because those are the values written as the new calibration; in
                         // every other stage it plots the calibrated reading.
-                        PressureGraph.Add(new Point(n++, UnCalPressure));
+                        PressureGraph.Add(new Point(graphSample++, UnCalPressure));
                     }
                     else
                     {
-                        PressureGraph.Add(new Point(n++, Pressure));
+                        PressureGraph.Add(new Point(graphSample++, Pressure));
                     }
-                    // Keeps the rolling graph to the latest 100 samples; n keeps rising so the x
-                    // axis scrolls instead of restarting.
+                    // Keeps the rolling graph to the latest 100 samples; graphSample keeps rising so
+                    // the x axis scrolls instead of restarting.
                     if (PressureGraph.Count > 100) { PressureGraph.RemoveAt(0); }
 
                     // The certificate is requested once more on the first status message, in case

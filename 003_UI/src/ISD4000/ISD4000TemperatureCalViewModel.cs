@@ -286,7 +286,7 @@ namespace UI.ISD4000
             set { if (_verifyCalErrorGraph != value) { _verifyCalErrorGraph = value; NotifyPropertyChanged("VerifyCalErrorGraph"); } }
         }
 
-        int n;
+        int graphSample;
 
         bool _showCalValues;
         public bool ShowCalValues
@@ -399,7 +399,7 @@ namespace UI.ISD4000
             currentDisplayInfo = DisplayInfo.isd4000Cal;
             CalProgress = CalStage.start;
 
-            n = 0;
+            graphSample = 0;
 
             Msg = "";
 
@@ -438,33 +438,33 @@ namespace UI.ISD4000
             {
                 case ISD4000Device.DataType.status:
 
-                    double a = 0.03;    // Smoothing factor
+                    double smoothing = 0.03;    // Smoothing factor
 
                     // A step of more than 0.05 since the last shown value is taken as-is so real
-                    // changes show at once; smaller steps are blended in with weight a. Example:
-                    // shown 20.000, new 20.040 gives 0.03*20.040 + 0.97*20.000 = 20.0012.
+                    // changes show at once; smaller steps are blended in with weight smoothing.
+                    // Example: shown 20.000, new 20.040 gives 0.03*20.040 + 0.97*20.000 = 20.0012.
                     if (Math.Abs(this.UnCalTemperature - isd4000.status.unCalTemperature) > 0.05)
                         UnCalTemperature = isd4000.status.unCalTemperature;
                     else
-                        this.UnCalTemperature = a * isd4000.status.unCalTemperature + (1 - a) * this.UnCalTemperature; ;
+                        this.UnCalTemperature = smoothing * isd4000.status.unCalTemperature + (1 - smoothing) * this.UnCalTemperature;
 
                     // Same rule as the uncalibrated reading: jumps over 0.05 bypass the filter,
-                    // small noise is averaged with weight a.
+                    // small noise is averaged with weight smoothing.
                     if (Math.Abs(this.Temperature - isd4000.status.temperature) > 0.05)
                         Temperature = isd4000.status.temperature;
                     else
-                        this.Temperature = a * isd4000.status.temperature + (1 - a) * this.Temperature; ;
+                        this.Temperature = smoothing * isd4000.status.temperature + (1 - smoothing) * this.Temperature;
 
                     // While points are being collected the plot shows the raw reading, since the
                     // device's own calibration is about to be replaced; otherwise it shows the
                     // calibrated reading.
                     if(CalProgress == CalStage.collectPoints)
-                        TemperatureGraph.Add(new Point(n++, UnCalTemperature));
+                        TemperatureGraph.Add(new Point(graphSample++, UnCalTemperature));
                     else
-                        TemperatureGraph.Add(new Point(n++,Temperature));
+                        TemperatureGraph.Add(new Point(graphSample++,Temperature));
 
-                    // The plot keeps a sliding window of the latest 100 samples; n keeps counting,
-                    // so the x axis moves with time.
+                    // The plot keeps a sliding window of the latest 100 samples; graphSample keeps
+                    // counting, so the x axis moves with time.
                     if (TemperatureGraph.Count > 100)
                         TemperatureGraph.RemoveAt(0);
 
