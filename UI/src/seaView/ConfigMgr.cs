@@ -172,10 +172,10 @@ namespace seaView
                                     var device = uiApp.GetDevice(ix);
                                     if ((tmpPn != 65535) && (tmpSn != 65535))
                                     {
-                                        var tradeDevice = GetDeviceFromSn(tmpPn, tmpSn);
-                                        if (tradeDevice != null)
+                                        var existingDevice = GetDeviceFromSn(tmpPn, tmpSn);
+                                        if (existingDevice != null)
                                         {
-                                            uiApp.SetDevice(ix, tradeDevice);
+                                            uiApp.SetDevice(ix, existingDevice);
                                             device = null;
                                         }
                                     }
@@ -184,11 +184,11 @@ namespace seaView
                                     if (device != null)
                                     {
                                         bool con=false;
-                                        PhyType dInt;
-                                        if (!(bool.TryParse(GetAttribute(devNode, "connect"), out con) && Enum.TryParse(GetAttribute(devNode, "interface"), out dInt))) continue;
+                                        PhyType phyType;
+                                        if (!(bool.TryParse(GetAttribute(devNode, "connect"), out con) && Enum.TryParse(GetAttribute(devNode, "interface"), out phyType))) continue;
 
                                         //open port
-                                        if (dInt == PhyType.SERIAL)
+                                        if (phyType == PhyType.SERIAL)
                                         {
                                             int port = CommsMgr.StrToInt(GetAttribute(devNode, "port"));
                                             int baud;
@@ -196,14 +196,14 @@ namespace seaView
                                             device.UseSerial(port, baud);
                                         }
 
-                                        else if (dInt == PhyType.USB)
+                                        else if (phyType == PhyType.USB)
                                         {
                                             int vid, pid;
                                             if (!(int.TryParse(GetAttribute(devNode, "vid"), out vid) && int.TryParse(GetAttribute(devNode, "pid"), out pid))) continue;
                                             device.UseUSB(vid, pid);
                                         }
 
-                                        else if (dInt == PhyType.NETWORK) device.UseNetwork();
+                                        else if (phyType == PhyType.NETWORK) device.UseNetwork();
 
                                         device.isMultiDrop = multi;
                                         if (multi)
@@ -247,10 +247,10 @@ namespace seaView
                 var attr = element.Attribute(str);
                 if (attr != null)
                 {
-                    var name = attr.Value;
-                    if (name != null)
+                    var value = attr.Value;
+                    if (value != null)
                     {
-                        return name;
+                        return value;
                     }
                 }
             }
