@@ -217,8 +217,8 @@ namespace CustomControl
             // Children[0] is the disc and Children[1] is the sweep line, in the order the
             // constructor added them.
             model.Children[0] = this.chartGeometryModel3D;
-            // With only pitch set, EulerToQuaternion gives a turn about Z. Negating the angle turns the line
-            // clockwise from +Y toward +X, matching the disc's bearing layout.
+            // With only pitch set, EulerToQuaternion gives a turn about Z. Negating the angle turns
+            // the line clockwise from +Y toward +X, matching the disc's bearing layout.
             model.Children[1].Transform = new RotateTransform3D(new QuaternionRotation3D(EulerToQuaternion(0, -currentAngle, 0)));
             this.radarImage.Content = model;
         }
